@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Amazon.Workdocs.Drive.Backup.FileSearch
+{
+    interface IFileSearchManager
+    {
+        List<string> SearchRemoteByFileName(string search);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Amazon.Workdocs.Drive.Backup.Index
+{
+    interface IIndexManager
+    {
+        void IndexBackupRoot();
+    }
+}

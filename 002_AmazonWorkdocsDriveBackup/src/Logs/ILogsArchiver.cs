@@ -1,0 +1,7 @@
+namespace Amazon.Workdocs.Drive.Backup.Logs
+{
+    interface ILogsArchiver
+    {
+        void GenerateSupportArchive(string archivePath);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Amazon.Workdocs.Drive.Backup.QueueManager
+{
+    interface IActionQueueManager
+    {
+        string GetLastItemFromActionQ();
+        void RemoveCompletedItems();
+    }
+}

@@ -1,0 +1,31 @@
+using System;
+using DordeLix.IPC;
+using DordeLix.IPC.Client;
+
+namespace SolleDex.IPC
+{
+    public class InvokeIPC
+    {
+        private IPCService ipcClient;
+
+        public T InvokeIpcServer<T>(Func<IPCService, T> serverOperation)
+        {
+            // Tries to establish server connection using available client instance.
+            if (ipcClient != null)
+            {
+                try
+                {
+                    return serverOperation(ipcClient);
+                }
+                catch
+                {
+                    ipcClient = null;
+                }
+            }
+
+            // If an attempt to operate fails, re-establish a new ipc client connection and try again.
+            ipcClient = IPCServiceClientFactory.Instantiate();
+            return serverOperation(ipcClient);
+        }
+    }
+}

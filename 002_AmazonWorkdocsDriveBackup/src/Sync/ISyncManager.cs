@@ -1,0 +1,7 @@
+namespace Amazon.Workdocs.Drive.Backup.Sync
+{
+    interface ISyncManager
+    {
+        void LocalRemoteSync(string localPath, bool includeSubdirectories);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Amazon.Workdocs.Drive.Backup.Validator
+{
+    public interface IBlacklistedPathValidator
+    {
+        bool IsPathBlacklisted(string path);
+    }
+}

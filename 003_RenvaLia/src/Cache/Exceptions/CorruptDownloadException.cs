@@ -1,0 +1,11 @@
+using System;
+
+namespace RenvaLia.Cache.Exceptions
+{
+    public class CorruptDownloadException : Exception
+    {
+        public CorruptDownloadException(string message) : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using RenvaLia.Util.COM;
+
+using IxbeRex.Native;
+using IxbeRex.Native.LockFile;
+using IxbeRex.Native.Win32.LockFile;
+using IxbeRex.Util;
+
+using log4net;
+
+namespace RenvaLia.Cache.Model
+{
+    public class ResourceLock
+    {
+        public readonly string LockId;
+        public readonly string OwnerUserId;
+
+        public ResourceLock(string lockId, string ownerUserId)
+        {
+            this.LockId = lockId;
+            this.OwnerUserId = ownerUserId;
+        }
+    }
+}

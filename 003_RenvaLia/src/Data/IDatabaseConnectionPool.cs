@@ -1,0 +1,9 @@
+using System;
+
+namespace RenvaLia.Data
+{
+    public interface IDatabaseConnectionPool: IDisposable
+    {
+        bool TryGet(out IDatabaseConnectionProvider connectionProvider);
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.Data.Sqlite;
+
+namespace RenvaLia.Data
+{
+    public interface IDatabaseConnectionProvider
+    {
+        SqliteConnection OpenConnection();
+
+        void Release();
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace RenvaLia.Data
+{
+    public interface IDatabaseProvider : IDisposable
+    {
+        string DatabasePath { get; }
+
+        DatabaseContext GetConnection();
+    }
+}

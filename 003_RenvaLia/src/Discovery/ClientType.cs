@@ -1,0 +1,8 @@
+namespace RenvaLia.Discovery
+{
+    public enum ClientType
+    {
+        SYNC = 0,
+        WEB
+    }
+}

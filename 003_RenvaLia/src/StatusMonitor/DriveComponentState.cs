@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace RenvaLia.StatusMonitor
+{
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum DriveComponentState
+    {
+        UpToDate,
+        Syncing,
+        Error
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace RenvaLia.StorageProvider.Exceptions
+{
+    public class CreateFolderFailedException : Exception
+    {
+        public CreateFolderFailedException()
+                : base()
+        {
+        }
+
+        public CreateFolderFailedException(String message)
+                : base(message)
+        {
+        }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace RenvaLia.Sync.Exceptions
+{
+    public interface IJournalReaderException
+    {
+        String ErrorLabel { get; }
+
+        Boolean isRetriable();
+    }
+}

@@ -1,0 +1,7 @@
+namespace AlbeRix.Logs
+{
+    public interface ILogUploader
+    {
+        void Upload(string message);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace IxbeRex.Exceptions
+{
+    public class NoNetworkAvailableException : Exception
+    {
+        public NoNetworkAvailableException()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace IxbeRex.ProcessUtil
+{
+    public interface IProcessManager
+    {
+        void StartProcessIfNotAlreadyRunning();
+
+        void StopProcess();
+    }
+}

@@ -1,0 +1,7 @@
+namespace IxbeRex.ProcessUtil
+{
+    public interface IProcessValidator
+    {
+        bool OnlyThisProcessInstanceIsRunning();
+    }
+}

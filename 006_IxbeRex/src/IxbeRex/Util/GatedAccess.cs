@@ -1,0 +1,8 @@
+namespace IxbeRex.Util
+{
+    public enum GatedAccess
+    {
+        Enter,
+        Exit
+    }
+}

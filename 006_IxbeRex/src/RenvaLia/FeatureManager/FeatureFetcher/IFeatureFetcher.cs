@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace RenvaLia.FeatureManager.FeatureFetcher
+{
+    public interface IFeatureFetcher : System.IDisposable
+    {
+        IDictionary<FeatureName, bool> FetchFeatures();
+    }
+}

@@ -1,6 +1,23 @@
-namespace AlbeRix.AutoUpdate {
+namespace IxbeRex.AutoUpdate.Appcast {
     using System.Xml.Serialization;
 
+    
+    [System.SerializableAttribute()]
+    [System.Xml.Serialization.XmlRootAttribute(Namespace="", IsNullable=false)]
+    [System.ComponentModel.DesignerCategoryAttribute("code")]
+    public class rss {
+        
+        private rssChannel channelField;
+        
+        public rssChannel channel {
+            get {
+                return this.channelField;
+            }
+            set {
+                this.channelField = value;
+            }
+        }
+    }
     
     [System.SerializableAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.6.1055.0")]
@@ -119,6 +136,8 @@ namespace AlbeRix.AutoUpdate {
 
         private string regionField;
         
+        private bool criticalVersionField;
+        
         public string releasenotes {
             get {
                 return this.releasenotesField;
@@ -203,6 +222,16 @@ namespace AlbeRix.AutoUpdate {
             set
             {
                 this.regionField = value;
+            }
+        }
+        
+        [System.Xml.Serialization.XmlAttributeAttribute()]
+        public bool criticalVersion {
+            get {
+                return this.criticalVersionField;
+            }
+            set {
+                this.criticalVersionField = value;
             }
         }
     }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
+using System.Collections.Generic;
+using log4net.Core;
 
 namespace EvmeLor
 {
@@ -109,4 +111,8 @@ namespace EvmeLor
             return thisMeasurement;
         }
     }
+
+    public delegate void AppendLogDelegate(LoggingEvent loggingEvent);
+    public delegate void ApplicationMetricAddedDelegate(string metricName, string methodName, double value, string unit);
+    public delegate void BenchmarkMetricAddedDelegate(string metricName, string methodName, TimeSpan duration, IDictionary<string, string> properties);
 }

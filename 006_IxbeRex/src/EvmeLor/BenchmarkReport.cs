@@ -14,8 +14,6 @@ using System.Security.Cryptography;
 using System.Security.Policy;
 using System.Text;
 using System.Threading;
-using Amazon.WorkDocsDrive.Driver;
-using static Amazon.WorkDocsDrive.Driver.Program;
 
 namespace EvmeLor
 {

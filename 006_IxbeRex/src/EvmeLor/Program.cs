@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Security.Cryptography.X509Certificates;
-using Amazon.WorkDocsDrive.Driver;
 namespace EvmeLor
 {
     [Verb("benchmark-all", HelpText = "Run all benchmark cases.")]

@@ -1,5 +1,3 @@
-using EvmeLor.Util;
-using DordeLixUtil;
 using CommandLine;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -151,7 +151,7 @@ namespace EvmeLor.SystemCases {
                 long copyTotalFolderCount, copyTotalFileCount, copyTotalFileSize;
                 using (profiler = Benchmark.Measure(
                     "SourceFolder", SourceFolder, "TargetFolder", TargetFolder, "DisableRecursive", DisableRecursive,
-                    step: "CopyDirectory(Source->Target)")) {
+                    metricName: "CopyDirectory(Source->Target)")) {
 
                     copyTotalFolderCount = copyTotalFileCount = copyTotalFileSize = 0;
                     CopyDirectory(SourceFolder, TargetFolder, !DisableRecursive, ref copyTotalFolderCount, ref copyTotalFileCount, ref copyTotalFileSize);
@@ -165,7 +165,7 @@ namespace EvmeLor.SystemCases {
                     long backTotalFolderCount, backTotalFileCount, backTotalFileSize;
                     using (profiler = Benchmark.Measure(
                         "CopyFrom", TargetFolder, "CopyTo", NextTargetFolder, "DisableRecursive", DisableRecursive,
-                        step: "CopyDirectory(Target->NextTarget)")) {
+                        metricName: "CopyDirectory(Target->NextTarget)")) {
 
                         backTotalFolderCount = backTotalFileCount = backTotalFileSize = 0;
                         CopyDirectory(TargetFolder, NextTargetFolder, !DisableRecursive, ref backTotalFolderCount, ref backTotalFileCount, ref backTotalFileSize);
@@ -176,7 +176,7 @@ namespace EvmeLor.SystemCases {
 
                     using (profiler = Benchmark.Measure(
                         "DeleteFolder", NextTargetFolder,
-                        step: "DeleteNextTargetFolder")) {
+                        metricName: "DeleteNextTargetFolder")) {
                         Directory.Delete(NextTargetFolder, true);
                     }
                     long backDeleteDurationTotalMilliseconds = profiler.DurationNanoseconds / 1000 / 1000;
@@ -186,7 +186,7 @@ namespace EvmeLor.SystemCases {
                 // Delete the target folder.
                 using (profiler = Benchmark.Measure(
                     "DeleteFolder", TargetFolder,
-                    step: "DeleteTargetFolder")) {
+                    metricName: "DeleteTargetFolder")) {
                     Directory.Delete(TargetFolder, true);
                 }
                 long deleteDurationTotalMilliseconds = profiler.DurationNanoseconds / 1000 / 1000;
@@ -238,26 +238,26 @@ namespace EvmeLor.SystemCases {
 
                 // Create the target directory.
                 if (!Directory.Exists(targetPath)) {
-                    using (Profiler.Measure("targetPath", targetPath, method: "Directory.CreateDirectory")) {
+                    using (Profiler.Measure("targetPath", targetPath, methodName: "Directory.CreateDirectory")) {
                         Directory.CreateDirectory(targetPath);
                     }
                 }
 
                 // Copy files.
                 FileInfo[] files;
-                using (Profiler.Measure("sourceFolder", sourceFolder, method: "Directory.GetFiles")) {
+                using (Profiler.Measure("sourceFolder", sourceFolder, methodName: "Directory.GetFiles")) {
                     files = sourceFolder.GetFiles();
                     Profiler.UpdateParameters("numOfFiles", files.Length);
                 }
                 totalFileCount += files.Length;
-                using (Profiler.Measure("sourcePath", sourcePath, "targetPath", targetPath, method: "Copy Files")) {
+                using (Profiler.Measure("sourcePath", sourcePath, "targetPath", targetPath, methodName: "Copy Files")) {
                     long totalFileSizeAtFolder = 0;
                     foreach (FileInfo file in files) {
                         long fileSize = file.Length;
                         totalFileSize += fileSize;
                         totalFileSizeAtFolder += fileSize;
                         string targetFilePath = Path.Combine(targetPath, file.Name);
-                        using (Profiler.Measure("sourcePath", file.FullName, "targetPath", targetFilePath, "sizeInBytes", fileSize, method: "FileInfo.CopyTo")) {
+                        using (Profiler.Measure("sourcePath", file.FullName, "targetPath", targetFilePath, "sizeInBytes", fileSize, methodName: "FileInfo.CopyTo")) {
                             file.CopyTo(targetFilePath);
                         }
                     }

@@ -75,7 +75,7 @@ namespace EvmeLor.SystemCases
                     // Get all folders and files.
                     using (var profiler = Profiler.Measure(
                         "folderPath", folderPath, "SearchPattern", SearchPattern, "IsRecursive", IsRecursive,
-                        method: "DirectoryInfo.GetFileSystemInfos", step: "Get files and folders with detail.")) {
+                        methodName: "DirectoryInfo.GetFileSystemInfos", metricName: "Get files and folders with detail.")) {
                         DetailFolderContentResult = dirInfo.GetFileSystemInfos(SearchPattern ?? "*", IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                         Profiler.UpdateParameters("ResultEntryCount", DetailFolderContentResult.Length);
                     }
@@ -83,7 +83,7 @@ namespace EvmeLor.SystemCases
                     // Get the folders.
                     using (var profiler = Profiler.Measure(
                         "folderPath", folderPath, "SearchPattern", SearchPattern, "IsRecursive", IsRecursive,
-                        method: "DirectoryInfo.GetDirectories", step: "Get folders with detail.")) {
+                        methodName: "DirectoryInfo.GetDirectories", metricName: "Get folders with detail.")) {
                         DetailFolderContentResult = dirInfo.GetDirectories(SearchPattern ?? "*", IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                         Profiler.UpdateParameters("ResultEntryCount", DetailFolderContentResult.Length);
                     }
@@ -91,7 +91,7 @@ namespace EvmeLor.SystemCases
                     // Get the files.
                     using (var profiler = Profiler.Measure(
                         "folderPath", folderPath, "SearchPattern", SearchPattern, "IsRecursive", IsRecursive,
-                        method: "DirectoryInfo.GetFiles", step: "Get files with detail.")) {
+                        methodName: "DirectoryInfo.GetFiles", metricName: "Get files with detail.")) {
                         DetailFolderContentResult = dirInfo.GetFiles(SearchPattern ?? "*", IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                         Profiler.UpdateParameters("ResultEntryCount", DetailFolderContentResult.Length);
                     }
@@ -109,15 +109,15 @@ namespace EvmeLor.SystemCases
                     if (!String.IsNullOrEmpty(SearchPattern) || IsRecursive) {
                         using (var profiler = Profiler.Measure(
                             "folderPath", folderPath, "SearchPattern", SearchPattern ?? "*.*", "IsRecursive", IsRecursive,
-                            method: "Directory.GetFileSystemEntries", step: "Get files and folders without detail.")) {
+                            methodName: "Directory.GetFileSystemEntries", metricName: "Get files and folders without detail.")) {
                             FolderContentResult = Directory.GetFileSystemEntries(folderPath, SearchPattern ?? "*.*", IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                             Profiler.UpdateParameters("ResultEntryCount", FolderContentResult.Length);
                         }
                     } else {
                         // If SearchPattern is not specified and IsRecursive is false, GetFileSystemEntries is faster.  Appears the overload method GetFileSystemEntries(pth, searchPattern, searchOption) does not reset the cached entries.
                         using (var profiler = Profiler.Measure(
-                            "folderPath", folderPath, step: "Get files and folders without detail. No pattern and non-recursive.",
-                            method: "Directory.GetFileSystemEntries")) {
+                            "folderPath", folderPath, metricName: "Get files and folders without detail. No pattern and non-recursive.",
+                            methodName: "Directory.GetFileSystemEntries")) {
                             FolderContentResult = Directory.GetFileSystemEntries(folderPath);
                             Profiler.UpdateParameters("ResultEntryCount", FolderContentResult.Length);
                         }
@@ -126,7 +126,7 @@ namespace EvmeLor.SystemCases
                     // Get the folders.
                     using (var profiler = Profiler.Measure(
                         "folderPath", folderPath, "SearchPattern", SearchPattern, "IsRecursive", IsRecursive,
-                        method: "Directory.GetDirectories", step: "Get folders without detail.")) {
+                        methodName: "Directory.GetDirectories", metricName: "Get folders without detail.")) {
                         FolderContentResult = Directory.GetDirectories(folderPath, SearchPattern ?? "*", IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                         Profiler.UpdateParameters("ResultEntryCount", FolderContentResult.Length);
                     }
@@ -134,7 +134,7 @@ namespace EvmeLor.SystemCases
                     // Get the files.
                     using (var profiler = Profiler.Measure(
                         "folderPath", folderPath, "SearchPattern", SearchPattern, "IsRecursive", IsRecursive,
-                        method: "Directory.GetFiles", step: "Get files without detail.")) {
+                        methodName: "Directory.GetFiles", metricName: "Get files without detail.")) {
                         FolderContentResult = Directory.GetFiles(folderPath, SearchPattern ?? "*", IsRecursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
                         Profiler.UpdateParameters("ResultEntryCount", FolderContentResult.Length);
                     }

@@ -1,5 +1,3 @@
-using EvmeLor.Util;
-using DordeLixUtil;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -209,7 +207,7 @@ namespace EvmeLor.SystemCases
             {
                 // Write
                 using (measurement = Benchmark.Measure("targetFilePath", targetFilePath, "CharCount", fileContent.Length,
-                    methodName: "File.WriteAllText", description: "Create file File.WriteAllText(" + fileContent.Length.ToString("n0") + " char)"))
+                    methodName: "File.WriteAllText", message: "Create file File.WriteAllText(" + fileContent.Length.ToString("n0") + " char)"))
                 {
                     File.WriteAllText(targetFilePath, fileContent);
                 }
@@ -220,7 +218,7 @@ namespace EvmeLor.SystemCases
                 // Read back file.
                 string result;
                 using (measurement = Benchmark.Measure("targetFilePath", targetFilePath, "CharCount", fileContent.Length,
-                    methodName: "File.ReadAllText", description: "Read file File.ReadAllText(" + fileContent.Length.ToString("n0") + " chars)"))
+                    methodName: "File.ReadAllText", message: "Read file File.ReadAllText(" + fileContent.Length.ToString("n0") + " chars)"))
                 {
                     result = File.ReadAllText(targetFilePath);
                 }
@@ -234,7 +232,7 @@ namespace EvmeLor.SystemCases
             {
                 // Remove file.
                 using (measurement = Benchmark.Measure("targetFilePath", targetFilePath, 
-                    methodName: "File.Delete", description: "Delete entire test file."))
+                    methodName: "File.Delete", message: "Delete entire test file."))
                 {
                     File.Delete(targetFilePath);
                 }
@@ -254,7 +252,7 @@ namespace EvmeLor.SystemCases
                 // Create and write to file.
                 using (measurement = Profiler.Measure("targetFilePath", targetFilePath, "CharCount", CharCount, 
                     "ChunkCount", fileContentChunks.Count, "ChunkSize", ChunkSize,
-                    methodName: "WriteFileChunks", description: "WriteFileChunks"))
+                    methodName: "WriteFileChunks", message: "WriteFileChunks"))
                 {
                     WriteFileChunks(targetFilePath, fileContentChunks);
                 }
@@ -269,7 +267,7 @@ namespace EvmeLor.SystemCases
                 IList<string> result;
                 using (measurement = Profiler.Measure("targetFilePath", targetFilePath, "CharCount", CharCount,
                     "ChunkCount", fileContentChunks.Count, "ChunkSize", ChunkSize,
-                    methodName: "ReadFileChunks", description: "ReadFileChunks"))
+                    methodName: "ReadFileChunks", message: "ReadFileChunks"))
                 {
                     result = ReadFileChunks(targetFilePath, ChunkSize);
                 }
@@ -286,7 +284,7 @@ namespace EvmeLor.SystemCases
             {
                 // Remove file.
                 using (measurement = Profiler.Measure("targetFilePath", targetFilePath,
-                    methodName: "File.Delete", description: "Delete entire test file."))
+                    methodName: "File.Delete", message: "Delete entire test file."))
                 {
                     File.Delete(targetFilePath);
                 }
@@ -305,7 +303,7 @@ namespace EvmeLor.SystemCases
             foreach (var chunk in chunks)
             {
                 using (Profiler.Measure("filePath", filePath, "CharCount", chunk.Length, 
-                    methodName: "File.AppendAllText", description: "Append chunk using File.AppendAllText(" + chunk.Length.ToString("n0") + " chars at index " + i.ToString("n0") + ")"))
+                    methodName: "File.AppendAllText", message: "Append chunk using File.AppendAllText(" + chunk.Length.ToString("n0") + " chars at index " + i.ToString("n0") + ")"))
                 {
                     File.AppendAllText(filePath, chunk);
                 }
@@ -326,7 +324,7 @@ namespace EvmeLor.SystemCases
                     int actualReadSize;
                     var block = new Char[chunkSize];
                     using (Profiler.Measure("filePath", filePath, "chunkIndex", chunkIndex, "chunkSize", chunkSize,
-                        methodName: "StreamReader.ReadBlock", description: "Read a chunk using StreamReader.ReadBlock(" + chunkSize.ToString("n0") + " chars)"))
+                        methodName: "StreamReader.ReadBlock", message: "Read a chunk using StreamReader.ReadBlock(" + chunkSize.ToString("n0") + " chars)"))
                     {
                         actualReadSize = sr.ReadBlock(block, 0, chunkSize);
                         Profiler.UpdateParameters("ActualReadSize", actualReadSize);

@@ -9,10 +9,10 @@ namespace IxbeRex.IPC
     {
         void ExecuteProvider(string name, string path, Action<string> provider);
 
-        T ExecuteProvider<T>(string name, string path, Func<string, T> provider, bool log = true);
+        T ExecuteProvider<T>(string name, string path, Func<string, T> provider, bool isCritical = true);
 
         void ExecuteProvider(string name, Action provider);
 
-        T ExecuteProvider<T>(string name, Func<T> provider, bool log = true);
+        T ExecuteProvider<T>(string name, Func<T> provider, bool isCritical = true);
     }
 }

@@ -5,17 +5,6 @@ using log4net;
 
 namespace IxbeRex.IPC
 {
-    public interface IServiceProviderExecutor
-    {
-        void ExecuteProvider(string name, string path, Action<string> provider);
-
-        T ExecuteProvider<T>(string name, string path, Func<string, T> provider, bool log = true);
-
-        void ExecuteProvider(string name, Action provider);
-
-        T ExecuteProvider<T>(string name, Func<T> provider, bool log = true);
-    }
-
     public class ServiceProviderExecutor : IServiceProviderExecutor
     {
         private static ILog LOG = LogManager.GetLogger(typeof(ServiceProviderExecutor));
@@ -32,9 +21,9 @@ namespace IxbeRex.IPC
             ExecuteProvider(name, path, provider.ToFunc(), true);
         }
 
-        public T ExecuteProvider<T>(string name, string path, Func<string, T> provider, bool log = true)
+        public T ExecuteProvider<T>(string name, string path, Func<string, T> provider, bool isCritical = true)
         {
-            if (log) LOG.Info(name + " path='" + path + "'");
+            if (isCritical) LOG.Info(name + " path='" + path + "'");
             if (provider == null)
             {
                 throw new NoProviderException(name + " - No provider registered");
@@ -52,9 +41,9 @@ namespace IxbeRex.IPC
             ExecuteProvider(name, provider.ToFunc(), true);
         }
 
-        public T ExecuteProvider<T>(string name, Func<T> provider, bool log = true)
+        public T ExecuteProvider<T>(string name, Func<T> provider, bool isCritical = true)
         {
-            if (log) LOG.Info(name + "...");
+            if (isCritical) LOG.Info(name + "...");
             if (provider == null)
             {
                 throw new NoProviderException(name + " - No provider registered");

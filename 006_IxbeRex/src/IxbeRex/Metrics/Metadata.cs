@@ -1,5 +1,4 @@
 using Amazon;
-using Amazon.Runtime.Internal.Util;
 using IxbeRex.Util;
 
 namespace IxbeRex.Metrics

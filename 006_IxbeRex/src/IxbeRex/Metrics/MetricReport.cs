@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Amazon;
-using Amazon.Runtime.Internal.Util;
 using IxbeRex.Util;
 
 namespace IxbeRex.Metrics

@@ -12,7 +12,7 @@ namespace IxbeRex.Util
 
         public static readonly Func<object> NO_OP = ToFunc(NO_OP_ACTION);
 
-        public static Func<object> ToFunc(Action action)
+        public static Func<object> ToFunc(this Action action)
         {
             return () =>
             {
@@ -21,7 +21,7 @@ namespace IxbeRex.Util
             };
         }
 
-        public static Func<T, object> ToFunc<T>(Action<T> action)
+        public static Func<T, object> ToFunc<T>(this Action<T> action)
         {
             return param =>
             {

@@ -74,7 +74,7 @@ namespace WorkDrive.Tests.CommandLineTool
         }
 
         [Fact]
-        public void OperationConnectsToThePortOfTheMetadataFile()
+        public async Task OperationConnectsToThePortOfTheMetadataFile()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -87,9 +87,8 @@ namespace WorkDrive.Tests.CommandLineTool
 
                 var call = Task.Run(() => CommandLineTool<IWDWinClientIPCService>.Execute(new[] { "1", "GetMountPoint" }, metadata));
 
-                Assert.True(accepted.Wait(TimeSpan.FromSeconds(20)));
-                Assert.True(call.ContinueWith(t => t.IsFaulted).Wait(TimeSpan.FromSeconds(20)));
-                Assert.True(call.IsFaulted);
+                Assert.Same(accepted, await Task.WhenAny(accepted, Task.Delay(TimeSpan.FromSeconds(20))));
+                await Assert.ThrowsAnyAsync<Exception>(() => call);
             }
             finally
             {

@@ -11,8 +11,6 @@ using RenvaLia.StorageProvider;
 using RenvaLia.Sync;
 using RenvaLia.Util;
 using EvmeLor;
-using IxbeRex.Extension;
-using IxbeRex.Feature;
 using IxbeRex.Metrics;
 using IxbeRex.Native;
 using IxbeRex.Settings;

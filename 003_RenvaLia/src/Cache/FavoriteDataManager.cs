@@ -1,7 +1,6 @@
 using RenvaLia.Cache.Model;
 using RenvaLia.StorageProvider;
 using IxbeRex;
-using IxbeRex.Extension;
 using IxbeRex.Native;
 using IxbeRex.Settings;
 using IxbeRex.Util;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using RenvaLia.Cache.Model;
-using RenvaLia.Logging;
 using IxbeRex.Settings;
 using IxbeRex.Util;
 using log4net;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using RenvaLia.Logging;
 using IxbeRex.Settings;
 using IxbeRex.Util;
 using log4net;

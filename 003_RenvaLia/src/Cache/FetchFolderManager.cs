@@ -4,7 +4,6 @@ using RenvaLia.StorageProvider;
 using IxbeRex;
 using IxbeRex.Metrics;
 using IxbeRex.Native;
-using IxbeRex.SyncStateClient;
 using IxbeRex.Util;
 using log4net;
 using System;

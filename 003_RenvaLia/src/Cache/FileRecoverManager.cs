@@ -3,7 +3,6 @@ using RenvaLia.FeatureManager;
 using RenvaLia.FeatureManager.FeatureFetcher;
 using RenvaLia.Reference;
 using RenvaLia.StorageProvider.WorkDocs.Util;
-using RenvaLia.Util.Text;
 using IxbeRex.Exceptions;
 using IxbeRex.Metrics;
 using IxbeRex.Util;

@@ -1,8 +1,6 @@
 using System.IO;
 
-using ObneliaWorkDocsDriveFramework;
 using RenvaLia.Cache.Exceptions;
-using RenvaLia.Logging;
 using RenvaLia.Util;
 
 using IxbeRex.Native;

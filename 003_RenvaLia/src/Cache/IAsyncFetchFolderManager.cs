@@ -1,9 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 
-using ObneliaWorkDocsDriveFramework;
 using RenvaLia.Cache.Model;
-using RenvaLia.Logging;
 
 using IxbeRex.Cache;
 using IxbeRex.Metrics;

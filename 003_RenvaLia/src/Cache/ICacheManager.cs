@@ -3,10 +3,8 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.IO;
 
-using ObneliaWorkDocsDriveFramework;
 using RenvaLia.Cache.Exceptions;
 using RenvaLia.Cache.Model;
-using RenvaLia.Logging;
 using RenvaLia.Search;
 using RenvaLia.StatusMonitor;
 using RenvaLia.Util;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using ObneliaWorkDocsDriveFramework;
 using RenvaLia.Cache.Model;
 using RenvaLia.Data;
-using RenvaLia.Logging;
 using RenvaLia.Util;
 using IxbeRex.Util;
 using log4net;

@@ -1,9 +1,7 @@
 using System.Linq;
 
-using ObneliaWorkDocsDriveFramework;
 using RenvaLia.Cache.Exceptions;
 using RenvaLia.Cache.Model;
-using RenvaLia.Logging;
 using RenvaLia.Util;
 
 using IxbeRex.Cache;

@@ -1,12 +1,10 @@
 using RenvaLia.Cache.Model;
-using RenvaLia.Logging;
 using RenvaLia.Search;
 using RenvaLia.StatusMonitor;
 using RenvaLia.Util;
 
 using IxbeRex.Cache;
 using IxbeRex.Metrics;
-using IxbeRex.StatusMonitor;
 using IxbeRex.Util;
 
 using log4net;

@@ -2,10 +2,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 
-using ObneliaWorkDocsDriveFramework;
 using RenvaLia.Cache.Model;
 using RenvaLia.Data;
-using RenvaLia.Logging;
 using RenvaLia.Search;
 using RenvaLia.Util;
 

@@ -1,7 +1,6 @@
 using RenvaLia.Cache.Model;
 using RenvaLia.Data;
 using RenvaLia.Data.Models;
-using RenvaLia.PathUtilities;
 using IxbeRex;
 using IxbeRex.Metrics;
 using log4net;

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 
-using ObneliaWorkDocsDriveFramework;
 using RenvaLia.Cache.Exceptions;
-using RenvaLia.Logging;
 
 using IxbeRex.Cache;
 using IxbeRex.Cache.Exceptions;

@@ -1,6 +1,6 @@
 using RenvaLia.Data.Models; // DbModels
 using Microsoft.EntityFrameworkCore; // DbContext, DbSet
-using Microsoft.EntityFrameworkCore.Infrastructure; // RelationalEventId
+using Microsoft.EntityFrameworkCore.Diagnostics; // RelationalEventId
 using System; // IDisposable
 
 namespace RenvaLia.Data

@@ -20,7 +20,7 @@ namespace RenvaLia.Data
             this.DatabasePath = Objects.RequireNonNull(databasePath);
             this.featureManager = Objects.RequireNonNull(featureManager);
             this.connectionPool = Objects.RequireNonNull(connectionPool);
-            UseConnectionPool = featureManager.IsFeatureEnabled(FeatureName.ManagedConnection);
+            UseConnectionPool = featureManager.IsFeatureEnabled(FeatureName.UseManagedConnectionForMetadataDb);
             SubscribeToManagedConnectionFeatureChanges();
         }
 
@@ -45,7 +45,7 @@ namespace RenvaLia.Data
         // Listens for feature changes and updates the local setting currently in use.
         private void SubscribeToManagedConnectionFeatureChanges()
         {
-            featureManager.SubscribeEvents(FeatureName.ManagedConnection, 
+            featureManager.SubscribeEvents(FeatureName.UseManagedConnectionForMetadataDb, 
                 (s, e) => ManagedConnectionFeatureChanged(true),
                 (s, e) => ManagedConnectionFeatureChanged(false));
         }

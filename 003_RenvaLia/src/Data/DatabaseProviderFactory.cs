@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using RenvaLia.FeatureManager;
 using log4net;
-using RenvaLia.FileSystem.Service.Metrics;
 using IxbeRex.Util;
 using IxbeRex;
 

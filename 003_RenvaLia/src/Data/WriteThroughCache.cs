@@ -283,7 +283,7 @@ namespace RenvaLia.Data
         {
             try
             {
-                using (EvmeLor.Profiler.Measure(appendMethod: invokeMessage, callerMethod: callerMethod))
+                using (EvmeLor.Profiler.Measure(metricName: invokeMessage, methodName: callerMethod))
                     return function(dbSet);
             }
             catch (Exception e)

@@ -59,7 +59,7 @@ namespace RenvaLia.Journal
                  * 1. Dedupe feature is enabled remotely
                  * 2. The action is Update
                  */
-                if (!featureManager.IsFeatureEnabled(FeatureManager.FeatureFetcher.FeatureName.MOOSE_SERVICE_DEDUPE))
+                if (!featureManager.IsFeatureEnabled(FeatureManager.FeatureFetcher.FeatureName.UseDedupingJournal))
                 {
                     RestartCaching();
                     return AddEntryToDelegateJournal(entry);

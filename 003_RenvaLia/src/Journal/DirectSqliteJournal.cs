@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Amazon.WorkDocsDrive.Model;
 using RenvaLia.Data;
 using RenvaLia.FeatureManager;
 using RenvaLia.Logs;

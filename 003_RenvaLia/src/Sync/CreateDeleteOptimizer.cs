@@ -5,6 +5,7 @@ using log4net;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.Sync
 {
@@ -39,7 +40,7 @@ namespace RenvaLia.Sync
 
             MetricsUtils.Instrument(report, nameof(CreateDeleteOptimizer), () =>
             {
-                if (!featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.IOMessageOptimization))
+                if (!featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.PerformCreateDeleteOptimization))
                 {
                     LOG.Info("Skipping optimization because feature is not enabled");
                     return;

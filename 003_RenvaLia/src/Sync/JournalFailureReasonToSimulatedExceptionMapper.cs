@@ -59,7 +59,7 @@ namespace RenvaLia.Sync
                 case JournalFailureReason.MSMQUnavailable: return new Sync.Exceptions.SimulatedJournalUnavailableException(Exceptions.JournalProvider.MSMQ, SIMULATED_EXCEPTION_MESSAGE);
 
                 case JournalFailureReason.LowLocalDiskSpace: return new IxbeRex.Exceptions.LowDiskSpaceException(
-                    IxbeRex.Exceptions.LowDiskSpaceFailureSource.Down_Synchronizer, SIMULATED_EXCEPTION_MESSAGE, new System.IO.IOException("", -2147024784));
+                    IxbeRex.Exceptions.LowDiskSpaceFailureSource.DOWNLOADING_FILE, SIMULATED_EXCEPTION_MESSAGE, new System.IO.IOException("", -2147024784));
 
                 case JournalFailureReason.Sqlite: return new Microsoft.Data.Sqlite.SqliteException(SIMULATED_EXCEPTION_MESSAGE, GENERIC_INT_ERRORCODE);
 

@@ -16,6 +16,7 @@ using RenvaLia.StorageProvider.WorkDocs.Util;
 using RenvaLia.Native;
 using IxbeRex;
 using EvmeLor;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.Sync
 {
@@ -113,7 +114,7 @@ namespace RenvaLia.Sync
         private bool IsSpecialProcessingWhenInReadOnlyModeEnabled() {
             return featureManager
                     .IsFeatureEnabled(FeatureFetcher.FeatureName
-                        .EnableJournalProcessingOnlyOfLocalChangesPlusSpecialProcessingAfterServerSideReadOnlyEventIsDetected);
+                        .SpecialJournalProcessingWhenDriveIsInReadOnlyMode);
         }
 
         private bool IsDriveInReadOnlyMode() {
@@ -187,7 +188,7 @@ namespace RenvaLia.Sync
                 lastMessageSeen = new DateTime(allEntries[allEntries.Count - 1].CreationTicks);
             }
 
-            if (!featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.EnableFasterOptimization) && now.CompareTo(lastMessageSeen) <= 0) {
+            if (!featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.DisallowDelayOnFutureJounralEntries) && now.CompareTo(lastMessageSeen) <= 0) {
                 timeSinceLastMessageSeen = TimeSpan.Zero;
             }
             else {
@@ -232,7 +233,7 @@ namespace RenvaLia.Sync
             }
             catch (Exception e) {
                 if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName
-                        .IsJournalReaderFailureHandlerEnable)) {
+                        .JournalReaderResultHandlerEnabled)) {
                         throw new IxbeRex.Exceptions.JournalProcessingException($"Failure when processing the journal - {e.Message}", e);
                     }
                 else {

@@ -13,6 +13,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using IxbeRex.Exceptions;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.Sync {
     public class JournalReaderResultHandler
@@ -41,7 +42,7 @@ namespace RenvaLia.Sync {
         public bool HandleFailure(MetricsReport report, Exception failure, out JournalFailureBaseInfo handledFailureInfo) {
             var isJournalReaderResultHandlerEnable = featureManager
                         .IsFeatureEnabled(FeatureFetcher.FeatureName
-                            .IsJournalReaderFailureHandlerEnable);
+                            .JournalReaderResultHandlerEnabled);
             LOG.Info($"HandleFailure - Is journal reader failure handler enable -> '{isJournalReaderResultHandlerEnable}'");
             if (isJournalReaderResultHandlerEnable == false)
             {
@@ -57,7 +58,7 @@ namespace RenvaLia.Sync {
                 LOG.Info($"Action='{failureInfo.Action}' - Encounter fatal failure with reason='{failureInfo.Reason}', type='{failure.GetType()}', letting the application to crash ...");
                 return false;
             }
-            if (failureInfo.Action == JournalFailureAction.RetryFailing)
+            if (failureInfo.Action == JournalFailureAction.ConsumeTheFailureAndContinue)
             {
                 LOG.Info($"Action='{failureInfo.Action}' (WinErrorCode='{failure.HResultToErrorCode()}') - Encounter a retryable failure with reason='{failureInfo.Reason}', will skip journal processing and continue ...", failure);
                 report.AddFailure($"JournalFailure.Retryable.{failureInfo.Reason}", failure);
@@ -65,7 +66,7 @@ namespace RenvaLia.Sync {
             }
             LOG.Info($"Action='{failureInfo.Action}' (WinErrorCode='{failure.HResultToErrorCode()}') - Encounter a failure with reason='{failureInfo.Reason}', will enter read-only mode ...", failure);
             enhancedPermissionsManager.Update(PermissionMode.READ_ONLY);
-            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.EnableSupportLogs))
+            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.LogJournalReaderFailuresAsIncidence))
             {
                 if (!failureReason.IfPresent(r => r == failureInfo.Reason).ValueOrDefault())
                 {
@@ -81,7 +82,7 @@ namespace RenvaLia.Sync {
             {
                 firstJournalFailure = Optional.Of(timeProvider.Now);
             }
-            Notify(JournalEventType.JournalFailure, failureInfo.Category, failureInfo.MessageInfo);
+            Notify(JournalEventType.JournalError, failureInfo.Category, failureInfo.MessageInfo);
             report.AddFailure($"JournalFailure.Handled.{failureInfo.Reason}", failure);
             return true;
         }
@@ -89,7 +90,7 @@ namespace RenvaLia.Sync {
         public void HandleSuccess(MetricsReport report) {
             var isJournalReaderResultHandlerEnable = featureManager
                         .IsFeatureEnabled(FeatureFetcher.FeatureName
-                            .IsJournalReaderFailureHandlerEnable);
+                            .JournalReaderResultHandlerEnabled);
             LOG.Info($"HandleSuccess - Is journal reader failure handler enable -> '{isJournalReaderResultHandlerEnable}'");
             enhancedPermissionsManager.Update(PermissionMode.READ_WRITE);
             if (isJournalReaderResultHandlerEnable)
@@ -104,7 +105,7 @@ namespace RenvaLia.Sync {
         public bool IsDriveInReadOnlyMode() {
             if (!featureManager
                     .IsFeatureEnabled(FeatureFetcher.FeatureName
-                        .IsJournalReaderFailureHandlerEnable)) {
+                        .JournalReaderResultHandlerEnabled)) {
                 return false;
             }
             return enhancedPermissionsManager.PermissionMode == PermissionMode.READ_ONLY;

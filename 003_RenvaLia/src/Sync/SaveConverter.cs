@@ -7,6 +7,7 @@ using RenvaLia.Util;
 using IxbeRex.Metrics;
 using IxbeRex.Util;
 using log4net;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.Sync
 {
@@ -45,7 +46,7 @@ namespace RenvaLia.Sync
             IxbeRex.Metrics.MetricsReport report, bool canDeferMessages)
         {
             TimeSpan saveTimeout = shortSaveTimeout;
-            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.LongSaveConversionCondition))
+            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.ExtendSaveConverterTimeout))
             {
                 saveTimeout = longSaveTimeout;
             }
@@ -319,9 +320,9 @@ namespace RenvaLia.Sync
                     entry.Entry.MetricsReport.MetricsReporter.CreateReport("syntheticDelete"),
                     fileId: null,
                     action: Actions.Delete,
-                    currentPath: null,
+                    currentPath: entry.Entry.PreviousPath,
                     previousPath: entry.Entry.PreviousPath,
-                    sourceResourceId: null,
+                    referenceId: null,
                     attributes: entry.Entry.Attributes),
                 true,
                 groupNumber);
@@ -388,9 +389,9 @@ namespace RenvaLia.Sync
                     entry.Entry.MetricsReport.MetricsReporter.CreateReport("syntheticDelete"),
                     fileId: null,
                     action: Actions.Delete,
-                    currentPath: null,
+                    currentPath: entry.Entry.PreviousPath,
                     previousPath: entry.Entry.PreviousPath,
-                    sourceResourceId: null,
+                    referenceId: null,
                     attributes: entry.Entry.Attributes),
                 true,
                 groupNumber);

@@ -26,6 +26,36 @@ namespace Amazon.Runtime
     }
 
     /// <summary>
+    /// A failure on the client's side of a call to the cloud service.
+    /// </summary>
+    public class AmazonClientException : Exception
+    {
+        public AmazonClientException(string message) : base(message)
+        {
+        }
+    }
+
+    /// <summary>
+    /// A response of the cloud service that could not be read.
+    /// </summary>
+    public class AmazonUnmarshallingException : AmazonServiceException
+    {
+        public string LastKnownLocation { get; }
+
+        public AmazonUnmarshallingException(string requestId, string lastKnownLocation, Exception innerException)
+            : this(requestId, lastKnownLocation, innerException, default(HttpStatusCode))
+        {
+        }
+
+        public AmazonUnmarshallingException(string requestId, string lastKnownLocation, Exception innerException,
+            HttpStatusCode statusCode)
+            : base("Error unmarshalling response back from the service", innerException, ErrorType.Unknown, null, requestId, statusCode)
+        {
+            LastKnownLocation = lastKnownLocation;
+        }
+    }
+
+    /// <summary>
     /// A failure answered by the cloud service.
     /// </summary>
     public class AmazonServiceException : Exception
@@ -34,6 +64,15 @@ namespace Amazon.Runtime
         public string ErrorCode { get; }
         public string RequestId { get; }
         public HttpStatusCode StatusCode { get; }
+
+        public AmazonServiceException(string message) : base(message)
+        {
+        }
+
+        public AmazonServiceException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : this(message, null, errorType, errorCode, requestId, statusCode)
+        {
+        }
 
         public AmazonServiceException(string message, Exception innerException, ErrorType errorType, string errorCode,
             string requestId, HttpStatusCode statusCode) : base(message, innerException)

@@ -1,8 +1,5 @@
-using RenvaLia.Util.COM;
 
 using IxbeRex.Native;
-using IxbeRex.Native.LockFile;
-using IxbeRex.Native.Win32.LockFile;
 using IxbeRex.Util;
 
 using log4net;

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using RenvaLia.Cache.Model;
-using IxbeRex.Event;
 using IxbeRex.Util;
 using log4net;
 

@@ -6,7 +6,6 @@ using RenvaLia.Cache;
 using RenvaLia.FileSystem.Util;
 using RenvaLia.StorageProvider;
 using RenvaLia.Sync;
-using RenvaLia.Cache.DB.Partial;
 using log4net;
 using System;
 

@@ -11,6 +11,10 @@ namespace IxbeRex.Exceptions
         {
         }
 
+        public RetryableException(string message) : base(message)
+        {
+        }
+
         public RetryableException(string message, Exception cause) : base(message, cause)
         {
         }

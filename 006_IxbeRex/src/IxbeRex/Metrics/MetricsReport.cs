@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using IxbeRex.SystemProperties;
 using Newtonsoft.Json;
 
 namespace IxbeRex.Metrics
@@ -11,6 +12,13 @@ namespace IxbeRex.Metrics
     /// </summary>
     public class MetricsReport
     {
+        /// <summary>
+        /// The reporter that created the latest report. A report that is read back from storage (e.g. with a journal
+        /// entry) records through it, as the reporter that created the report is gone.
+        /// </summary>
+        private static volatile IMetricsReporter latestReporter =
+            new MetricsReporter("", "", "", "", SystemType.PC, new NullRecorder());
+
         [JsonIgnore]
         public IMetricsReporter MetricsReporter { get; set; }
 
@@ -22,11 +30,18 @@ namespace IxbeRex.Metrics
 
         public MetricsReport(IMetricsReporter metricsReporter, string methodName)
         {
-            MetricsReporter = metricsReporter;
+            MetricsReporter = latestReporter = metricsReporter;
             MethodName = methodName;
         }
 
-        public void AddCount(string metric, double count)
+        [JsonConstructor]
+        private MetricsReport(string methodName)
+        {
+            MetricsReporter = latestReporter;
+            MethodName = methodName;
+        }
+
+        public void AddCount(string metric, double count = 1)
         {
             MetricsReporter.RecordCount(MethodName, metric, count, Properties);
         }

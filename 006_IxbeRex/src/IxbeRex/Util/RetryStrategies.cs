@@ -9,5 +9,9 @@ namespace IxbeRex.Util
         public static readonly RetryStrategy DEFAULT_READ_RETRY_STRATEGY = new RetryStrategy(
             new[] { RetryDeciders.ForTypes(typeof(IOException), typeof(WebException), typeof(RetryableException)) },
             3, 100, RetryStrategy.EXPONENTIAL_BACKOFF);
+
+        public static readonly RetryStrategy DEFAULT_WRITE_RETRY_STRATEGY = new RetryStrategy(
+            new[] { RetryDeciders.ForTypes(typeof(IOException), typeof(WebException), typeof(RetryableException)) },
+            3, 100, RetryStrategy.EXPONENTIAL_BACKOFF);
     }
 }

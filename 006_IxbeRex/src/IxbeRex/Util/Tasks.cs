@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace IxbeRex.Util
@@ -24,6 +25,28 @@ namespace IxbeRex.Util
             {
                 ExceptionDispatchInfo.Capture(e.Flatten().InnerException).Throw();
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// Polls until the function has a value.
+        /// </summary>
+        /// <exception cref="TimeoutException">the function had no value within the timeout</exception>
+        public static T Await<T>(Func<Optional<T>> poll, TimeSpan timeout, int delayInMilliseconds)
+        {
+            DateTime deadline = DateTime.UtcNow + timeout;
+            while (true)
+            {
+                Optional<T> result = poll();
+                if (result.HasValue)
+                {
+                    return result.Value;
+                }
+                if (DateTime.UtcNow >= deadline)
+                {
+                    throw new TimeoutException("No result within " + timeout);
+                }
+                Thread.Sleep(delayInMilliseconds);
             }
         }
     }

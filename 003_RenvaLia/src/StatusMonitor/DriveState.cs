@@ -4,7 +4,7 @@ using Newtonsoft.Json.Converters;
 namespace RenvaLia.StatusMonitor
 {
     [JsonConverter(typeof(StringEnumConverter))]
-    public enum DriveComponentState
+    public enum DriveState
     {
         UpToDate,
         Syncing,

@@ -1,0 +1,9 @@
+namespace RenvaLia.Search
+{
+    /// <summary>
+    /// Searches the user's documents.
+    /// </summary>
+    public interface ISearchProvider
+    {
+    }
+}

@@ -24,6 +24,7 @@ namespace IxbeRex.Metrics
         private const string DATASET = "Prod";
 
         private readonly string serviceName;
+        private readonly string marketplace;
         private readonly string client;
         private readonly IRecorder recorder;
         private readonly MetricsCircularBuffer circularBuffer;
@@ -39,7 +40,8 @@ namespace IxbeRex.Metrics
             SystemType systemType, IRecorder recorder, MetricsCircularBuffer circularBuffer = null)
         {
             this.serviceName = serviceName;
-            this.client = systemType.ToString();
+            this.marketplace = systemType.ToString();
+            this.client = version;
             this.recorder = recorder;
             this.circularBuffer = circularBuffer;
             properties["version"] = version;
@@ -160,7 +162,7 @@ namespace IxbeRex.Metrics
         private void Add(ConcurrentQueue<Metric> queue, string methodName, string metricName, double value, Unit unit,
             IDictionary<string, string> additionalProperties)
         {
-            var metric = new Metric(region, DATASET, client, serviceName, methodName, client, metricName, string.Empty,
+            var metric = new Metric(region, DATASET, marketplace, serviceName, methodName, client, metricName, string.Empty,
                 value, unit.ToString(), new Dictionary<string, string>(properties),
                 additionalProperties == null ? new Dictionary<string, string>() : new Dictionary<string, string>(additionalProperties));
             if (circularBuffer != null && queue == pending)

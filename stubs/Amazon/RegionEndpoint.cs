@@ -17,6 +17,8 @@ namespace Amazon
         public static readonly RegionEndpoint APNortheast1 = GetBySystemName("ap-northeast-1");
         public static readonly RegionEndpoint APSoutheast1 = GetBySystemName("ap-southeast-1");
         public static readonly RegionEndpoint APSoutheast2 = GetBySystemName("ap-southeast-2");
+        public static readonly RegionEndpoint EUCentral1 = GetBySystemName("eu-central-1");
+        public static readonly RegionEndpoint USGovCloudWest1 = GetBySystemName("us-gov-west-1");
 
         public string SystemName { get; }
 

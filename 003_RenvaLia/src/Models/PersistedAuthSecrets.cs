@@ -14,6 +14,20 @@ namespace RenvaLia.Models
     {
         public string Salt { get; set; }
 
+        /// <summary>
+        /// The token that the metrics service takes, and when it expires.
+        /// </summary>
+        public string MetricsToken { get; set; }
+
+        public DateTime MetricsTokenExpirationDateTime { get; set; }
+
+        public PersistedAuthSecrets(string metricsToken, DateTime metricsTokenExpirationDateTime, string salt)
+        {
+            MetricsToken = metricsToken;
+            MetricsTokenExpirationDateTime = metricsTokenExpirationDateTime;
+            Salt = salt;
+        }
+
         public PersistedAuthSecrets(string userId, string refreshToken, string accessToken, DateTime accessTokenExpiry, string salt = null)
         {
             User = new RenvaLia.StorageProvider.WorkDocs.Auth.User(userId);
@@ -30,6 +44,8 @@ namespace RenvaLia.Models
             RefreshToken = persistedAuthSecrets.RefreshToken;
             Salt = persistedAuthSecrets.Salt;
             ExpirationDateTime = persistedAuthSecrets.ExpirationDateTime;
+            MetricsToken = persistedAuthSecrets.MetricsToken;
+            MetricsTokenExpirationDateTime = persistedAuthSecrets.MetricsTokenExpirationDateTime;
         }
 
         public PersistedAuthSecrets(RefreshWithAuthCodeResponse refreshResponse)

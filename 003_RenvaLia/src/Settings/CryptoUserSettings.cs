@@ -104,6 +104,10 @@ namespace RenvaLia.Settings
             }
         }
 
+        public CryptoUserSettings() : this(new Crypto())
+        {
+        }
+
         public CryptoUserSettings(ICrypto crypto)
         {
             this.crypto = crypto;
@@ -135,6 +139,17 @@ namespace RenvaLia.Settings
             if (persistingAuthSecrets == null)
             {
                 throw new ArgumentNullException("Cannot persist PersistedAuthSecrets with null value.");
+            }
+
+            if (persistingAuthSecrets.MetricsToken != null)
+            {
+                AppSettings.MetricsToken = persistingAuthSecrets.MetricsToken;
+                AppSettings.MetricsTokenExpirationDateTime = persistingAuthSecrets.MetricsTokenExpirationDateTime;
+                if (persistingAuthSecrets.User == null && persistingAuthSecrets.AccessToken == null)
+                {
+                    // Only the metrics token
+                    return new PersistedAuthSecrets(persistingAuthSecrets);
+                }
             }
 
             if (persistingAuthSecrets.RefreshToken == RefreshToken &&
@@ -180,6 +195,24 @@ namespace RenvaLia.Settings
                 persistedAuthSecrets = new PersistedAuthSecrets(UserId, RefreshToken, AccessToken, AccessTokenExpiry, Salt);
             }
 
+            return persistedAuthSecrets;
+        }
+
+        /// <summary>
+        /// Gets the auth secrets with the metrics token, or only the metrics token when no user is signed in.
+        /// Returns null when neither is present.
+        /// </summary>
+        public virtual PersistedAuthSecrets FetchMetricSecrets()
+        {
+            PersistedAuthSecrets persistedAuthSecrets = FetchAuthSecrets();
+            if (persistedAuthSecrets == null)
+            {
+                return string.IsNullOrEmpty(AppSettings.MetricsToken)
+                    ? null
+                    : new PersistedAuthSecrets(AppSettings.MetricsToken, AppSettings.MetricsTokenExpirationDateTime, Salt);
+            }
+            persistedAuthSecrets.MetricsToken = AppSettings.MetricsToken;
+            persistedAuthSecrets.MetricsTokenExpirationDateTime = AppSettings.MetricsTokenExpirationDateTime;
             return persistedAuthSecrets;
         }
     }

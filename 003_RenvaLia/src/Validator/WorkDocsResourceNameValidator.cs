@@ -49,8 +49,8 @@ namespace RenvaLia.Validator
         {
             //Bail out if the feature is not enabled or restricted characters are not configured
             if (!featureManager.HasValue ||
-                (!featureManager.Value.IsFeatureEnabled(FeatureName.S3_RESOURCE_NAME_CHECK) &&
-                    !featureManager.Value.IsFeatureEnabled(FeatureName.VALIDATE_RESOURCE_NAMES))
+                (!featureManager.Value.IsFeatureEnabled(FeatureName.PerformResourceNameValidation) &&
+                    !featureManager.Value.IsFeatureEnabled(FeatureName.PerformAllowedCharsValidation))
                )
             {
                 LOG.Info("Skipping resource name and allowed chars validation because features are not enabled");
@@ -69,7 +69,7 @@ namespace RenvaLia.Validator
                 throw new InvalidResourceNameException(resourcePath + " is invalid", ae);
             }
 
-            if (featureManager.Value.IsFeatureEnabled(FeatureName.VALIDATE_RESOURCE_NAMES) &&
+            if (featureManager.Value.IsFeatureEnabled(FeatureName.PerformAllowedCharsValidation) &&
                 !ValidateAllowedChars(resourceName, metricsReport))
             {
                 metricsReport.AddCount(ALLOWED_CHARS_ERROR_METRIC, 1);
@@ -77,7 +77,7 @@ namespace RenvaLia.Validator
                                                        " must satisfy regular expression pattern: [ -\u202D\u202F-\uFFFF]+");
             }
 
-            if (featureManager.Value.IsFeatureEnabled(FeatureName.S3_RESOURCE_NAME_CHECK) &&
+            if (featureManager.Value.IsFeatureEnabled(FeatureName.PerformResourceNameValidation) &&
                 !allowedResourceNamePatternRegex.IsMatch(resourceName))
             {
                 metricsReport.AddCount(REGEX_VALIDATION_ERROR_METRIC, 1);

@@ -11,6 +11,7 @@ namespace Amazon.Runtime
     public class AmazonWebServiceResponse
     {
         public ResponseMetadata ResponseMetadata { get; set; } = new ResponseMetadata();
+        public HttpStatusCode HttpStatusCode { get; set; } = HttpStatusCode.OK;
     }
 
     public class ResponseMetadata

@@ -56,4 +56,60 @@ namespace Amazon.WorkDocs.Model
         {
         }
     }
+
+    public class EntityNotExistsException : PelriLioException
+    {
+        public EntityNotExistsException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : base(message, errorType, errorCode, requestId, statusCode)
+        {
+        }
+    }
+
+    public class EntityAlreadyExistsException : PelriLioException
+    {
+        public EntityAlreadyExistsException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : base(message, errorType, errorCode, requestId, statusCode)
+        {
+        }
+    }
+
+    public class ConflictingOperationException : PelriLioException
+    {
+        public ConflictingOperationException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : base(message, errorType, errorCode, requestId, statusCode)
+        {
+        }
+    }
+
+    public class DraftUploadOutOfSyncException : PelriLioException
+    {
+        public DraftUploadOutOfSyncException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : base(message, errorType, errorCode, requestId, statusCode)
+        {
+        }
+    }
+
+    public class ResourceAlreadyCheckedOutException : PelriLioException
+    {
+        public ResourceAlreadyCheckedOutException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : base(message, errorType, errorCode, requestId, statusCode)
+        {
+        }
+    }
+
+    public class UnauthorizedOperationException : PelriLioException
+    {
+        public UnauthorizedOperationException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : base(message, errorType, errorCode, requestId, statusCode)
+        {
+        }
+    }
+
+    public class InvalidArgumentException : PelriLioException
+    {
+        public InvalidArgumentException(string message, ErrorType errorType, string errorCode, string requestId,
+            HttpStatusCode statusCode) : base(message, errorType, errorCode, requestId, statusCode)
+        {
+        }
+    }
 }

@@ -8,7 +8,6 @@ using RenvaLia.S3.Auth;
 using RenvaLia.StorageProvider.WorkDocs;
 using RenvaLia.StorageProvider.WorkDocs.Auth;
 using RenvaLia.Util;
-using RenvaLia.Util.Log;
 using RenvaLia.Util.Net;
 using RenvaLia.Validator;
 using IxbeRex.User;

@@ -17,12 +17,10 @@ using Newtonsoft.Json;
 using RenvaLia.Util;
 using static IxbeRex.Util.Tasks;
 using static IxbeRex.Util.Functions;
-using static IxbeRex.Util.Strings;
 using NetUtils = System.Net.NetworkInformation.NetworkInterface;
 using static IxbeRex.Constants;
 using static IxbeRex.Util.RequestHelper;
 using Newtonsoft.Json.Converters;
-using Amazon.WorkDocs.Model.Internal.MarshallTransformations;
 using IxbeRex;
 using IxbeRex.Exceptions;
 
@@ -44,9 +42,14 @@ namespace RenvaLia.StorageProvider.WorkDocs {
 
         private static readonly ILog LOG = LogManager.GetLogger(typeof(PelriLioClient));
 
+        /// <summary>
+        /// The environment variable that, when set, holds the service's URL in place of the region's endpoint.
+        /// </summary>
+        public const string SERVICE_URL_SETTING = "WORKDOCS_SERVICE_URL";
+
         private readonly IAccessTokenProvider accessTokenProvider;
         private readonly IAvailabilityTracker availabilityTracker;
-        private static BuildType buildType = DO_NOT_MERGE_WHEN_TRUE ? BUILD_TYPE : BuildType.PRODUCTION;
+        private static BuildType buildType = DO_NOT_MERGE_WHEN_TRUE ? BUILD_TYPE : BuildType.PROD;
 
         // We use shorter timeouts in order to prevent blocking the thread for a long period of time in case of issues with 
         // the service, this ensures that all calls are offline capable.
@@ -55,7 +58,7 @@ namespace RenvaLia.StorageProvider.WorkDocs {
 
         // Refreshing access token should never take more than 1 second
         internal static readonly TimeSpan CREDS_REFRESH_TIMEOUT = TimeSpan.FromSeconds(1);
-        private static UnavailableReason ACCEPTABLE_UNAVAILABILITY_REASON = UnavailableReason.CREDS_UNAVAILABLE;
+        private static UnavailableReason ACCEPTABLE_UNAVAILABILITY_REASON = UnavailableReason.UNAUTHENTICATED;
 
         /// <summary>
         /// Retrieves the endpoint given the service's region.
@@ -64,11 +67,18 @@ namespace RenvaLia.StorageProvider.WorkDocs {
         public static string GetEndPoint(RegionEndpoint region) {
             if (buildType.Equals(BuildType.ALPHA)) {
                 return "alpha.docs-service.example";
-            } else if (buildType.Equals(BuildType.GAMMA)) {
+            } else if (buildType.Equals(BuildType.BETA)) {
                 return "gamma.docs-service.example";
             } else {
                 return ENDPOINTS[region];
             }
+        }
+
+        /// <summary>
+        /// The service's URL for the region.
+        /// </summary>
+        public static string GetServiceUrl(RegionEndpoint region) {
+            return CreateConfig(region).ServiceURL;
         }
 
         /// <summary>
@@ -80,12 +90,14 @@ namespace RenvaLia.StorageProvider.WorkDocs {
             config.AuthenticationServiceName = "workdocs";
             if (buildType.Equals(BuildType.ALPHA)) {
                 config.ServiceURL = "https://alpha.docs-service.example";
-            } else if (buildType.Equals(BuildType.GAMMA)) {
+            } else if (buildType.Equals(BuildType.BETA)) {
                 config.ServiceURL = "https://gamma.docs-service.example";
             } else {
 
                 config.ServiceURL = "https://" + ENDPOINTS[region];
             }
+            // The setting points a run at a stand-in of the service on this machine
+            config.ServiceURL = Environment.GetEnvironmentVariable(SERVICE_URL_SETTING) ?? config.ServiceURL;
             config.Timeout = CONNECT_TIMEOUT;
             config.ReadWriteTimeout = READ_WRITE_TIMEOUT;
             return config;
@@ -128,7 +140,7 @@ namespace RenvaLia.StorageProvider.WorkDocs {
 
                 InitiateLogUploadRequest request = new InitiateLogUploadRequest();
                 request.AuthenticationToken = accessToken;
-                var requestMessage = BuildRequest(baseUrl, "POST", Config.UserAgent, request, token: accessToken, connectionTimeout:CONNECT_TIMEOUT, readTimeout:READ_WRITE_TIMEOUT);
+                var requestMessage = BuildRequest(baseUrl, "POST", Config.UserAgent, request, accessToken: accessToken, connectTimeout:CONNECT_TIMEOUT, readWriteTimeout:READ_WRITE_TIMEOUT);
                 var response = Call<InitiateLogUploadResponse>(requestMessage);
                 return response;
             } catch(Exception e) {

@@ -7,7 +7,6 @@ using Amazon;
 using Amazon.Runtime;
 using Amazon.WorkDocs;
 using Amazon.WorkDocs.Model;
-using RenvaLia.Cache.Manager;
 using RenvaLia.Cache.Model;
 using RenvaLia.FeatureManager;
 using RenvaLia.FeatureManager.FeatureFetcher;
@@ -16,12 +15,10 @@ using RenvaLia.Search;
 using RenvaLia.StorageProvider.WorkDocs.Exceptions;
 using RenvaLia.StorageProvider.WorkDocs.Util;
 using RenvaLia.Sync.Exceptions;
-using RenvaLia.Sync.Manager;
 using RenvaLia.Util;
 using EvmeLor;
 using IxbeRex;
 using IxbeRex.Exceptions;
-using IxbeRex.Instrumentation;
 using IxbeRex.Metrics;
 using IxbeRex.Settings;
 using IxbeRex.Util;
@@ -104,7 +101,7 @@ namespace RenvaLia.StorageProvider.WorkDocs
             {
                 UserProfile userProfile =
                     customRetryStrategy.Call<UserProfile>(() => this.GetUserProfile(),
-                        OnRetriesExhaustedThrow.TheException);
+                        OnRetriesExhaustedThrow.OriginalException);
                 if (!availabilityTracker.IsAvailable())
                 {
                     MY_DOCUMENTS_FOLDER = new LocalFolderMetadata(AppSettings.RootFolderId, "My Documents",
@@ -114,7 +111,7 @@ namespace RenvaLia.StorageProvider.WorkDocs
                 {
                     MY_DOCUMENTS_FOLDER = customRetryStrategy.Call<LocalFolderMetadata>(() =>
                             this.GetFolderMetadata(userProfile.RootFolderId, Optional.of<string>("My Documents")),
-                        OnRetriesExhaustedThrow.TheException);
+                        OnRetriesExhaustedThrow.OriginalException);
                 }
             }
         }
@@ -190,12 +187,12 @@ namespace RenvaLia.StorageProvider.WorkDocs
                                  s3DownloadError.Value.ToString() + "'");
                         report.Properties["S3RequestId"] = s3DownloadError.Value.RequestId;
                         report.Properties["S3ExtendedRequestId"] = s3DownloadError.Value.HostId;
-                        throw new S3OperationException(S3Operation.GET_OBJECT, s3DownloadError.Value.RequestId,
+                        throw new S3OperationException(S3Operation.Download, s3DownloadError.Value.RequestId,
                             s3DownloadError.Value.HostId, "S3 download failed: documentId='" + documentId + "'", e);
                     }
                 }
 
-                throw new S3OperationException(S3Operation.GET_OBJECT,
+                throw new S3OperationException(S3Operation.Download,
                     "S3 download failed: documentId='" + documentId + "'", e);
             }
         }
@@ -403,10 +400,10 @@ namespace RenvaLia.StorageProvider.WorkDocs
             }
             catch (SignatureMismatch e)
             {
-                if (!this.FeatureManager.IsFeatureEnabled(FeatureName.ATTEMPT_UNLOCK_ON_RETRY) ||
+                if (!this.FeatureManager.IsFeatureEnabled(FeatureName.UnlockFileWhenUploadFailWithSignatureMismatch) ||
                     !retryOnSignatureMismatch || !IsPstFile(documentName))
                 {
-                    throw new WillNotBeUploadedException("Local draft version is based on outdated version of the document.", WillNotBeUploadedErrorCode.New_Version_Available);
+                    throw new WillNotBeUploadedException("Local draft version is based on outdated version of the document.", WillNotBeUploadedErrorCode.SIGNATURE_MISMATCH);
                 }
 
                 try
@@ -418,7 +415,7 @@ namespace RenvaLia.StorageProvider.WorkDocs
                 {
                     LOG.Error("Unlock failed: docId='" + metadata.Id + "', documentName='" + documentName + "'",
                         unlockException);
-                    throw new WillNotBeUploadedException("Local draft version is based on outdated version of the document.", WillNotBeUploadedErrorCode.New_Version_Available);
+                    throw new WillNotBeUploadedException("Local draft version is based on outdated version of the document.", WillNotBeUploadedErrorCode.SIGNATURE_MISMATCH);
                 }
 
                 LOG.Error("SignatureMismatch occurred while uploading. Retrying after unlocking the file", e);
@@ -429,7 +426,7 @@ namespace RenvaLia.StorageProvider.WorkDocs
             {
                 if (!retryOnDraftUploadOutOfSyncException)
                 {
-                    throw new WillNotBeUploadedException("Document lock information is out of date.", WillNotBeUploadedErrorCode.Could_Not_Upload, e);
+                    throw new WillNotBeUploadedException("Document lock information is out of date.", WillNotBeUploadedErrorCode.DRAFT_UPLOAD_OUT_OF_SYNC, e);
                 }
 
                 LOG.Error("DraftUploadOutOfSyncException occurred while uploading. Retrying", e);
@@ -438,7 +435,7 @@ namespace RenvaLia.StorageProvider.WorkDocs
             }
             catch (ResourceAlreadyCheckedOutException e)
             {
-                throw new WillNotBeUploadedException("Draft is checked out by someone else.", WillNotBeUploadedErrorCode.Checked_Out_By_Other_User, e);
+                throw new WillNotBeUploadedException("Draft is checked out by someone else.", WillNotBeUploadedErrorCode.RESOURCE_ALREADY_CHECKED_OUT, e);
             }
         }
 
@@ -454,7 +451,7 @@ namespace RenvaLia.StorageProvider.WorkDocs
             if (!Equals(userId, lockOwner))
             {
                 LOG.Info("A different user: " + lockOwner + " is holding the lock on document");
-                throw new WillNotBeUploadedException("A different user: " + lockOwner + " is holding the lock on document", WillNotBeUploadedErrorCode.Locked_By_Other_User);
+                throw new WillNotBeUploadedException("A different user: " + lockOwner + " is holding the lock on document", WillNotBeUploadedErrorCode.OWNER_MISMATCH);
             }
 
             // We should not upload, if we find signature mismatch
@@ -661,7 +658,7 @@ namespace RenvaLia.StorageProvider.WorkDocs
             MetricsReport report = metricsReporter.CreateReport(call.Method.Name);
             return RequestHelper.Call(request, req =>
             {
-                using (Profiler.Measure(memberName: "WorkDocs->" + request.GetType().Name))
+                using (Profiler.Measure(metricName: "WorkDocs->" + request.GetType().Name))
                 {
                     return MetricsUtils.Instrument(report, "call", req, call);
                 }

@@ -20,6 +20,7 @@ using IxbeRex.Exceptions;
 using IxbeRex.Settings;
 using IxbeRex.Util;
 using log4net;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 

@@ -53,5 +53,13 @@ namespace IxbeRex.Metrics
         {
             Instrument(report, Constants.METRICS_LOCAL_PREFIX, local);
         }
+
+        /// <summary>
+        /// Instruments a call that takes a request.
+        /// </summary>
+        public static RESP Instrument<REQ, RESP>(this MetricsReport report, string name, REQ request, Func<REQ, RESP> call)
+        {
+            return Instrument(report, name, () => call(request));
+        }
     }
 }

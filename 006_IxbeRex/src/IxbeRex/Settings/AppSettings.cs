@@ -323,7 +323,10 @@ namespace IxbeRex.Settings
                     var value = driveConfiguration.UserSettings.GetType()
                             .GetProperty(propertyName)
                             .GetValue(driveConfiguration.UserSettings);
-                    returnValue = (T)Convert.ChangeType(value, typeof(T));
+                    if (value != null)
+                    {
+                        returnValue = (T)Convert.ChangeType(value, typeof(T));
+                    }
                 }
                 catch (InvalidCastException)
                 {

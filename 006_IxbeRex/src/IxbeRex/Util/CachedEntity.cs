@@ -39,6 +39,17 @@ namespace IxbeRex.Util
             }
         }
 
+        /// <summary>
+        /// The next read fetches the value again.
+        /// </summary>
+        public void Invalidate()
+        {
+            lock (valueLock)
+            {
+                fetchedAt = null;
+            }
+        }
+
         public bool IsInvalid()
         {
             lock (valueLock)

@@ -23,5 +23,11 @@ namespace IxbeRex.Util
             }
             return result;
         }
+
+        /// <returns>the items, comma separated, in brackets</returns>
+        public static string ToString<T>(IEnumerable<T> collection)
+        {
+            return "[" + string.Join(", ", collection) + "]";
+        }
     }
 }

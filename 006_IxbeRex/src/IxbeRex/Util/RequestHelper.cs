@@ -19,7 +19,7 @@ namespace IxbeRex.Util
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        public static HttpWebRequest BuildRequest(Uri uri, string method, string userAgent, object payload, string accessToken, TimeSpan? connectTimeout = null, TimeSpan? readWriteTimeout = null)
+        public static HttpWebRequest BuildRequest(Uri uri, string method, string userAgent, object payload = null, string accessToken = null, TimeSpan? connectTimeout = null, TimeSpan? readWriteTimeout = null)
         {
             var request = WebRequest.CreateHttp(uri);
             request.UserAgent = userAgent;

@@ -29,6 +29,20 @@ namespace IxbeRex.Util
         }
 
         /// <summary>
+        /// Waits for the task's result.
+        /// </summary>
+        /// <exception cref="TimeoutException">the task did not complete within the timeout</exception>
+        /// <exception cref="AggregateException">the task failed</exception>
+        public static T Await<T>(Task<T> task, TimeSpan timeout)
+        {
+            if (!task.Wait(timeout))
+            {
+                throw new TimeoutException("Task did not complete within " + timeout);
+            }
+            return task.Result;
+        }
+
+        /// <summary>
         /// Polls until the function has a value.
         /// </summary>
         /// <exception cref="TimeoutException">the function had no value within the timeout</exception>

@@ -85,7 +85,9 @@ namespace WorkDrive.Tests.CommandLineTool
                 File.WriteAllText(metadata, port + "-:-Z:\\");
                 var accepted = listener.AcceptTcpClientAsync().ContinueWith(connection => connection.Result.Close());
 
-                var call = Task.Run(() => CommandLineTool<IWDWinClientIPCService>.Execute(new[] { "1", "GetMountPoint" }, metadata));
+                // On a thread of its own: Mono's WCF client leaves the failed call's ambient transaction on the thread
+                var call = Task.Factory.StartNew(() => CommandLineTool<IWDWinClientIPCService>.Execute(new[] { "1", "GetMountPoint" }, metadata),
+                    TaskCreationOptions.LongRunning);
 
                 Assert.Same(accepted, await Task.WhenAny(accepted, Task.Delay(TimeSpan.FromSeconds(20))));
                 await Assert.ThrowsAnyAsync<Exception>(() => call);

@@ -108,12 +108,12 @@ namespace C5
         }
 
         /// <returns>the items from the last to the first</returns>
-        public IEnumerable<T> Backwards()
+        /// <returns>the items from the last to the first</returns>
+        public List<T> Backwards()
         {
-            for (LinkedListNode<T> node = list.Last; node != null; node = node.Previous)
-            {
-                yield return node.Value;
-            }
+            List<T> items = new List<T>(list);
+            items.Reverse();
+            return items;
         }
 
         public void Dispose()

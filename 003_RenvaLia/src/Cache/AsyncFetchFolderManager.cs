@@ -224,7 +224,7 @@ namespace RenvaLia.Cache
         private bool IsWorkDocsFolderUpdated(ResourceMetadata metadata, out string remoteFolderSignature)
         {
             remoteFolderSignature = string.Empty;
-            if (!featureManager.IsFeatureEnabled(FeatureName.CHECK_WORKDOCS_FOLDER_SIGNATURE_BEFORE_FOLDER_FETCH))
+            if (!featureManager.IsFeatureEnabled(FeatureName.CheckSignatureDuringFetchFolder))
             {
                 return true;
             }
@@ -323,7 +323,7 @@ namespace RenvaLia.Cache
                             {
                                 if (async)
                                 {
-                                    if (featureManager.IsFeatureEnabled(FeatureName.ASYNC_FETCH_THROTTLING))
+                                    if (featureManager.IsFeatureEnabled(FeatureName.ThrottleAsynFolderFetch))
                                     {
                                         try
                                         {
@@ -459,7 +459,7 @@ namespace RenvaLia.Cache
 
         private IDictionary<string, string> PrepareLocalResourceIdToNameMap(IMetadataManagerTransaction transaction, string relativePath, DirectoryInfo dirInfo, bool async, MetricsReport report)
         {
-            if (!featureManager.IsFeatureEnabled(FeatureName.SKIP_CONFLICTING_RESOURCES))
+            if (!featureManager.IsFeatureEnabled(FeatureName.SkipFetchingConflictingResources))
             {
                 return new Dictionary<string, string>();
             }
@@ -662,7 +662,7 @@ namespace RenvaLia.Cache
 
             ISet<string> localNonDeletedResourceIds = new HashSet<string>();
             // Remove outdated local folders
-            if (featureManager.IsFeatureEnabled(FeatureName.SKIP_CONFLICTING_RESOURCES))
+            if (featureManager.IsFeatureEnabled(FeatureName.SkipFetchingConflictingResources))
             {
                 WhenOnlyLocal(transaction, relativePath, remoteFolderNames, dirInfo.GetDirectories(), info =>
                     DeleteLocalOutOfSyncFolder(transaction, relativePath, info.Name, Optional.of(fetchStarted)), out var localNonDeletedFolderIds);
@@ -688,7 +688,7 @@ namespace RenvaLia.Cache
                     return DeleteLocalOutOfSyncDocument(transaction, relativePath, info.Name, true, Optional.of(fetchStarted));
                 }
             };
-            if (featureManager.IsFeatureEnabled(FeatureName.SKIP_CONFLICTING_RESOURCES))
+            if (featureManager.IsFeatureEnabled(FeatureName.SkipFetchingConflictingResources))
             {
                 WhenOnlyLocal(transaction, relativePath, remoteDocumentNames, dirInfo.GetFiles(),
                     info => deleteLocalOutOfSyncDoc(info), out var localNonDeletedDocumentIds);
@@ -716,7 +716,7 @@ namespace RenvaLia.Cache
                     return;
                 }
 
-                if (featureManager.IsFeatureEnabled(FeatureName.SKIP_CONFLICT_AFTER_FETCH))
+                if (featureManager.IsFeatureEnabled(FeatureName.SkipConflictResourceCleanForDuplicate))
                 {
                     if (createdFolderPlaceholdersSet.Contains(folder.Name))
                     {
@@ -748,7 +748,7 @@ namespace RenvaLia.Cache
                     return;
                 }
 
-                if (featureManager.IsFeatureEnabled(FeatureName.SKIP_CONFLICT_AFTER_FETCH))
+                if (featureManager.IsFeatureEnabled(FeatureName.SkipConflictResourceCleanForDuplicate))
                 {
                     if (createdDocumentPlaceholdersSet.Contains(document.Name))
                     {
@@ -864,7 +864,7 @@ namespace RenvaLia.Cache
                     // We are able to get here if a download and file close occur before fetch folder was called
                     bool recoveredFile = false;
 
-                    if (featureManager.IsFeatureEnabled(FeatureName.RECOVER_FILE_ON_METADATA_DELETE_DURING_FETCH_FOLDER))
+                    if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
                     {
                         journalChangeManager.ExecuteUnlessIsReferenced(documentRelativePath, IxbeRex.Util.Files.ANCESTOR_SUPPLIER, () =>
                         {
@@ -964,7 +964,7 @@ namespace RenvaLia.Cache
                     bool isMetadataMissing = false;
                     bool recreatedMetadata = false;
 
-                    if (featureManager.IsFeatureEnabled(FeatureName.RECOVER_FILE_ON_METADATA_DELETE_DURING_FETCH_FOLDER))
+                    if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
                     {
                         journalChangeManager.ExecuteUnlessIsReferenced(folderRelativePath, IxbeRex.Util.Files.ANCESTOR_SUPPLIER, () =>
                         {

@@ -16,6 +16,7 @@ using IxbeRex.Native;
 using IxbeRex.Settings;
 using IxbeRex.Util;
 using log4net;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.Cache
 {
@@ -150,7 +151,7 @@ namespace RenvaLia.Cache
                 .SetType(ResourceType.FOLDER)
                 .SetState(ResourceState.PLACEHOLDER).Build();
 
-            if (featureManager.IsFeatureEnabled(FeatureManager.FeatureFetcher.FeatureName.TransactionalUpdates))
+            if (featureManager.IsFeatureEnabled(FeatureManager.FeatureFetcher.FeatureName.UseTransactionalMetadataManager))
             {
                 LOG.Info($"Using MetadataManager -> MetadataManagerTransactional");
                 metadataManager = new MetadataManagerTransactional(rootFolderResourceMetaData, timeProvider,
@@ -162,7 +163,7 @@ namespace RenvaLia.Cache
                 metadataManager = new MetadataManager(timeProvider, databaseProvider, rootFolderResourceMetaData, pathConverter, reversePathConverter, cacheMaxSize);
             }
 
-            IFavoriteDataStorage favStorage = featureManager.IsFeatureEnabled(FeatureManager.FeatureFetcher.FeatureName.PersistFavoritesMetadata) ?
+            IFavoriteDataStorage favStorage = featureManager.IsFeatureEnabled(FeatureManager.FeatureFetcher.FeatureName.PersistFavoritesData) ?
                                                                                                                 (IFavoriteDataStorage)new FavoriteDataStoragePersistedJson(System.IO.Path.Combine(cacheDataPath, "favorite-data.json"))
                                                                                                                 : new FavoriteDataStorageInMemory();
             favStorage.PreLoadFromLocalStorage();

@@ -1,5 +1,4 @@
 using RenvaLia.Cache.Model;
-using RenvaLia.Storage;
 using RenvaLia.StorageProvider;
 using IxbeRex;
 using IxbeRex.Metrics;

@@ -75,7 +75,7 @@ namespace RenvaLia.Cache
         public virtual Task AsyncFetchFolder(string relativePath, MetricsReport metricsReport, bool useSyncFetchForPlaceholder)
         {
             // Check the feature flag value for the Async Hydration feature.
-            if (featureManager.IsFeatureEnabled(FeatureName.AsyncHydration))
+            if (featureManager.IsFeatureEnabled(FeatureName.UseAsyncFetchFolder))
             {
                 return asyncFetchFolderManager.AsyncFetchFolder(relativePath, metricsReport, useSyncFetchForPlaceholder);
             }
@@ -88,7 +88,7 @@ namespace RenvaLia.Cache
         public virtual Optional<Folder> FetchFolder(string relativePath, MetricsReport metricsReport, bool forceFetch = false)
         {
             // Check the feature flag value for the Async Hydration feature.
-            if (featureManager.IsFeatureEnabled(FeatureName.AsyncHydration))
+            if (featureManager.IsFeatureEnabled(FeatureName.UseAsyncFetchFolder))
             {
                 return asyncFetchFolderManager.FetchFolder(relativePath, metricsReport, forceFetch);
             }

@@ -76,7 +76,7 @@ namespace RenvaLia.Cache
         {
             // We don't always need to fetch list of files for given folder.
             // Let's see what have we in cache. If nothing has changed we can skip all folder processing process and save some CPU and memory too.
-            if (ShouldSkipFolderFetch(relativePath, forceFetch, report, out var metadata, out var emptyOptionalOfFolder, upsertMetadata: true))
+            if (ShouldSkipFolderFetch(relativePath, forceFetch, report, out var metadata, out var emptyOptionalOfFolder, readFolderContentFromCache: true))
             {
                 return emptyOptionalOfFolder;
             }
@@ -111,7 +111,7 @@ namespace RenvaLia.Cache
                         // retry all storage calls for transient errors if enabled
                         readRetryStrategy.Call(() => storageProvider.ListFolder(metadata.Id, out folders, out documents));
                     },
-                    trackOperationCount: false
+                    logOnFailure: false
                 );
             }
             catch (NoServerConnectionException)
@@ -159,7 +159,7 @@ namespace RenvaLia.Cache
             // Keeping all not deleted resource IDs in a list allow us to exclude currently recovered folder from processing and later recover it.
             ISet<string> localNonDeletedResourceIds = new HashSet<string>();
 
-            if (featureManager.IsFeatureEnabled(FeatureName.FileRecover))
+            if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
             {
                 WhenOnlyLocal(transaction, relativePath, folderNames, folderInfo.GetDirectories(), info =>
                 {
@@ -192,14 +192,14 @@ namespace RenvaLia.Cache
                     transaction, 
                     relativePath, 
                     info.Name, 
-                    deleteMetadata: true, 
+                    blockIfParentsContainUnsyncedResources: true, 
                     Optional.of(fetchStarted) 
                 ) : false;
             };
             // With file recover feature  we have to return list of all not deleted resources so it should be collected and later passed on as a parameter to CreateOrUpdatePlaceholderIfNecessary() method.
             // Otherwise that method might delete already recovered, existing resource (because we have not yet removed it's path from ChildrenCache using folder.ext.bak pattern).
             // Keeping all not deleted resource IDs in a list allow us to exclude currently recovered folder from processing and later recover it.
-            if (featureManager.IsFeatureEnabled(FeatureName.FileRecover))
+            if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
             {
                 WhenOnlyLocal(transaction, relativePath, fileNames, folderInfo.GetFiles(), info =>
                 {
@@ -377,7 +377,7 @@ namespace RenvaLia.Cache
             else if (localFolderExist)
             {
                 var recreatedMetadata = false;
-                if (featureManager.IsFeatureEnabled(FeatureName.FetchFolderMetadataIfExists))
+                if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
                 {
                     journalChangeManager.ExecuteUnlessIsReferenced(folderRelativePath, Files.ANCESTOR_SUPPLIER, () =>
                     {
@@ -474,7 +474,7 @@ namespace RenvaLia.Cache
             else if (localDocumentExist)
             {
                 var recoveredFile = false;
-                if (featureManager.IsFeatureEnabled(FeatureName.FetchFolderMetadataIfExists))
+                if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
                 {
                     journalChangeManager.ExecuteUnlessIsReferenced(documentRelativePath, Files.ANCESTOR_SUPPLIER, () =>
                     {

@@ -74,7 +74,7 @@ namespace RenvaLia.Cache
             MetricsReport report = metricsReporter.CreateReport(RECOVER_FILES_METHOD);
             bool fileRecovered = false;
 
-            if (featureManager.IsFeatureEnabled(FeatureName.TMP_PST_NO_RECOVER) && DONT_RECOVER_DECIDERS.Any(decider => decider.Invoke(Path.GetFileName(relativePath))))
+            if (featureManager.IsFeatureEnabled(FeatureName.DoNotRecoverTmpFiles) && DONT_RECOVER_DECIDERS.Any(decider => decider.Invoke(Path.GetFileName(relativePath))))
             {
                 report.AddCount($"{recoveryReason}.Skipped.Tmp", 1);
                 LOG.Info($"Reason='{recoveryReason}' - Skipped recover of tmp file, relativePath='{relativePath}'");
@@ -112,7 +112,7 @@ namespace RenvaLia.Cache
                     LOG.Warn($"Reason='{recoveryReason}' - Failed to recover file from: '{relativePath}' to: '{recoveredPath}'", e);
                     if (e is IOException && ExceptionUtils.IsDiskFull(e as IOException))
                     {
-                        throw new LowDiskSpaceException(LowDiskSpaceFailureSource.FILE_RECOVERY, $"Failed to recover file: fileId='{fileId}', relativePath='{relativePath}'", e as IOException);
+                        throw new LowDiskSpaceException(LowDiskSpaceFailureSource.RECOVERING_FILE, $"Failed to recover file: fileId='{fileId}', relativePath='{relativePath}'", e as IOException);
 
                     }
                     throw;

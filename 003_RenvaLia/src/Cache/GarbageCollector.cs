@@ -303,8 +303,8 @@ namespace RenvaLia.Cache
             }
             LOG.Info("GarbageCollector -- Evicted file, path='" + relativePath + "'");
             // Update database
-            ResourceState nextState = isRecovered ? ResourceState.ONLINE : ResourceState.EVICTED;
-            metadataManager.Update(relativePath, nextState, updateLastAccessedTime: true);
+            ResourceState nextState = isRecovered ? ResourceState.DELETED : ResourceState.PLACEHOLDER;
+            metadataManager.Update(relativePath, nextState, refreshLastAccessedTime: true);
 
             return true;
         }

@@ -73,6 +73,10 @@ namespace RenvaLia.Cache
 
         void MoveOrRenameFolder(string oldRelativePath, string newRelativePath);
 
+        void FetchFolder(string relativePath);
+
+        string ToRelativePath(string fullPath);
+
         void Clear();
     }
 }

@@ -24,6 +24,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.Cache
 {
@@ -298,7 +299,7 @@ namespace RenvaLia.Cache
             }
 
             // if there's a record (maybe inexistent) in db saying so, return it
-            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.Caching_NotExistentMetadataInDb) &&
+            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.EnabledNonPresentMetadataCache) &&
                 TryFindInCacheOrCleanOnFailures(nonPresentEntriesCache, relativePath, out metadata))
             {
                 return false;
@@ -316,7 +317,7 @@ namespace RenvaLia.Cache
                     return containsKey;
                 }
 
-                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.Caching_NotExistentMetadataInDb))
+                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.EnabledNonPresentMetadataCache))
                 {
                     nonPresentEntriesCache.AddOrUpdate(relativePath, null);
                 }
@@ -412,7 +413,7 @@ namespace RenvaLia.Cache
         {
             try
             {
-                using (Profiler.Measure(name: "Metadata::QueryFromDB"))
+                using (Profiler.Measure(metricName: "Metadata::QueryFromDB"))
                 using (var db = dbProvider.GetConnection())
                 {
                     return function(db);
@@ -492,7 +493,7 @@ namespace RenvaLia.Cache
 
         internal virtual bool TryGetValue(string relativePath, DatabaseContext db, bool checkTrackingEntryState, out ResourceMetadata metadata)
         {
-            using (Profiler.Measure("relativePath", relativePath, "checkTrackingEntryState", checkTrackingEntryState, name: "MetadataCache::TryGet"))
+            using (Profiler.Measure("relativePath", relativePath, "checkTrackingEntryState", checkTrackingEntryState, metricName: "MetadataCache::TryGet"))
             {
                 var fullPath = converter.ToFullPathNormalize(relativePath);
 
@@ -523,7 +524,7 @@ namespace RenvaLia.Cache
                 throw new ArgumentNullException($"Arguments cannot be null, relativePath='{relativePath}', metadata=[{metadata}]");
             }
 
-            using (Profiler.Measure("relativePath", relativePath, name: "MetadataCache::Put"))
+            using (Profiler.Measure("relativePath", relativePath, metricName: "MetadataCache::Put"))
             {
                 nonPresentEntriesCache.Evict(relativePath);
 
@@ -546,7 +547,7 @@ namespace RenvaLia.Cache
         // not thread safe
         private bool RemoveByKey(string key, DatabaseContext db)
         {
-            using (Profiler.Measure("key", key, name: "Metadata::RemoveByKey"))
+            using (Profiler.Measure("key", key, metricName: "Metadata::RemoveByKey"))
             {
                 var entity = db.ResourceMetadata.Find(key);
 
@@ -644,7 +645,7 @@ namespace RenvaLia.Cache
 
                     try
                     {
-                        using (Profiler.Measure(name: "databaseContext.SaveChanges"))
+                        using (Profiler.Measure(metricName: "databaseContext.SaveChanges"))
                         {
                             databaseContext.SaveChanges();
                         }

@@ -83,9 +83,9 @@ namespace RenvaLia.Cache
         {
             switch (this.pathLengthEvalType)
             {
-                case PathLengthEvalType.UTF8_BYTES:
+                case PathLengthEvalType.Bytes:
                     return Encoding.UTF8.GetBytes(path).Length;
-                case PathLengthEvalType.CHARACTER_COUNT:
+                case PathLengthEvalType.Chars:
                     return path.Length;
                 default:
                     return path.Length;

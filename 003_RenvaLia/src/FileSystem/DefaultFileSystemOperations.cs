@@ -44,7 +44,7 @@ namespace RenvaLia.FileSystem
 
         public void DeleteFolderIfPresent(string path)
         {
-            Util.Directories.DeleteIfPresent(path);
+            RenvaLia.Util.Directories.DeleteIfPresent(path);
         }
 
         public bool FileExits(string path)

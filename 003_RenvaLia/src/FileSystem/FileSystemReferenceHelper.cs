@@ -6,6 +6,7 @@ using IxbeRex.Util;
 using log4net;
 using System;
 using System.Runtime.InteropServices;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.FileSystem
 {
@@ -53,7 +54,7 @@ namespace RenvaLia.FileSystem
         {
             var writeFileId = 0L;
 
-            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.authoringfix))
+            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.GetFileIdFromUserContext))
             {
                 long? fileId = UserContextHelper.GetFileId(wdFileInfo);
                 writeFileId = fileId.HasValue

@@ -1,4 +1,5 @@
 using RenvaLia.FeatureManager;
+using RenvaLia.FeatureManager.FeatureFetcher;
 using RenvaLia.TempFiles.Config;
 using IxbeRex.Metrics;
 using IxbeRex.Util;
@@ -10,7 +11,6 @@ using System.IO;
 
 namespace RenvaLia.TempFiles
 {
-    using static FeatureFetcher;
 
     public class TempFilesManager : ITempFilesManager
     {
@@ -48,7 +48,7 @@ namespace RenvaLia.TempFiles
                     return false;
                 }
 
-                if (!featureManager.IsFeatureEnabled(FeatureName.TreatFilesAsLocalOnlyFeature))
+                if (!featureManager.IsFeatureEnabled(FeatureName.TempFileHandling))
                 {
                     return false;
                 }
@@ -56,7 +56,7 @@ namespace RenvaLia.TempFiles
                 if(isDirectory)
                 {
                     if (!identifyLocalOnlyFolder ||
-                        featureManager.IsFeatureEnabled(FeatureName.FileLocalOnlyFeatureV2))
+                        featureManager.IsFeatureEnabled(FeatureName.SkipIdentifyingLocalOnlyFolder))
                     {
                         return false;
                     }

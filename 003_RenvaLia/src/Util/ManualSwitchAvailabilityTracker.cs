@@ -15,7 +15,7 @@ namespace RenvaLia.Util
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(ManualSwitchAvailabilityTracker));
 
-        public const UnavailableReason REASON = UnavailableReason.NETWORK;
+        public const UnavailableReason REASON = UnavailableReason.USER_SELECTED_OFFLINE_MODE;
 
         private static readonly IImmutableSet<UnavailableReason> UNAVAILABLE =
             ImmutableHashSet.Create(REASON);

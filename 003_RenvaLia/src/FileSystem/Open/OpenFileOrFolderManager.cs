@@ -52,7 +52,7 @@ namespace RenvaLia.FileSystem.Open
             if (!wdFileInfo.IsDirectory && !File.Exists(pathConverter.ToFullPath(wdFileInfo.Path)))
             {
 
-                throw new WDFileSystemException(FileSystemErrorCode.NOT_FOUND, "No file found at path='" + wdFileInfo.Path + "'");
+                throw new WDFileSystemException(FileSystemErrorCode.FILE_NOT_FOUND, "No file found at path='" + wdFileInfo.Path + "'");
             }
 
             //
@@ -61,7 +61,7 @@ namespace RenvaLia.FileSystem.Open
             if (wdFileInfo.IsDirectory && !Directory.Exists(pathConverter.ToFullPath(wdFileInfo.Path)))
             {
 
-                throw new WDFileSystemException(FileSystemErrorCode.NOT_FOUND, "No directory found at path='" + wdFileInfo.Path + "'");
+                throw new WDFileSystemException(FileSystemErrorCode.FILE_NOT_FOUND, "No directory found at path='" + wdFileInfo.Path + "'");
             }
 
             ValidateOpenByNativeProcess(wdFileInfo, metricsReport);
@@ -121,7 +121,7 @@ namespace RenvaLia.FileSystem.Open
          */
         private void ValidateOpenByNativeProcess(WDFileInfo wdFileInfo, MetricsReport metricsReport)
         {
-            if (wdFileInfo.IsDirectory || !featureManager.IsFeatureEnabled(FeatureName.USER_ENHANCED_FALLBACK) || AppSettings.EnablePreview || !nativeOperations.ShouldDisablePreview(wdFileInfo.CallerProcessName))
+            if (wdFileInfo.IsDirectory || !featureManager.IsFeatureEnabled(FeatureName.SkipOpenFileForNativeProcess) || AppSettings.EnablePreview || !nativeOperations.ShouldDisablePreview(wdFileInfo.CallerProcessName))
             {
                 return;
             }

@@ -7,6 +7,7 @@ using log4net;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.FileSystem.Read
 {
@@ -64,9 +65,9 @@ namespace RenvaLia.FileSystem.Read
 
                     if (!skipResult)
                     {
-                        using (Profiler.Measure("parentPath", parentPath, profileCallee: "fetchFolderManager.FetchFolder"))
+                        using (Profiler.Measure("parentPath", parentPath, metricName: "fetchFolderManager.FetchFolder"))
                         {
-                            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.AsyncFetchFolder))
+                            if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.UseAsyncFetchFolder))
                             {
                                 fetchAttempted = fetchFolderManager.AsyncFetchFolder(parentPath, metricsReport, true).IsCompleted;
                             }

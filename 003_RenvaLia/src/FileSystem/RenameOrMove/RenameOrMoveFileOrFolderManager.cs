@@ -12,6 +12,7 @@ using RenvaLia.Validator;
 using log4net;
 using System;
 using System.IO;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.FileSystem.RenameOrMove
 {
@@ -133,7 +134,7 @@ namespace RenvaLia.FileSystem.RenameOrMove
             DirectoryInfo destinationFolderInfo = new DirectoryInfo(pathConverter.ToFullPath(entry.CurrentPath));
             bool originallyExists = destinationFolderInfo.Exists;
             bool consideredEmpty = originallyExists && destinationFolderInfo.GetFileSystemInfos().Length == 0
-                && featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.TreatExistingEmptyFolderForMoveAsSynthesizable);
+                && featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.DeleteWhenMovingOverExistingFolder);
 
             // Perform the operation
             PerformRenameOrMove();
@@ -169,7 +170,7 @@ namespace RenvaLia.FileSystem.RenameOrMove
 
             if (metadataManager.TryGetValue(previousPath, out metadata))
             {
-                if (metadata.State == ResourceState.DOWNLOADED_INCOMPLETE)
+                if (metadata.State == ResourceState.PLACEHOLDER)
                 {
                     localChangesOnly = true;
                 }
@@ -195,7 +196,7 @@ namespace RenvaLia.FileSystem.RenameOrMove
                 journal.AddEntry(new JournalEntry(report, null, Actions.Delete, false, currentPath, attributes, true));
 
                 // Treat an overwriting deduced rename as a synthesizable move operation, if this feature gate is enabled
-                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.OverwritingRenamesAsSyntheticMoves))
+                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.SynthesizeMovesOnPlaceholders))
                 {
                     return journal.AddEntry(moveEntryFactory(true, metadata.Id, metadata.State));
                 }
@@ -214,7 +215,7 @@ namespace RenvaLia.FileSystem.RenameOrMove
             }
             else
             {
-                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.OverwritingRenamesAsSyntheticMoves))
+                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.SynthesizeMovesOnPlaceholders))
                 {
                     return (journal.AddEntry(moveEntryFactory(true, localChangesOnly ? metadata.Id : null, localChangesOnly ? (ResourceState?)metadata.State : null)));
                 }

@@ -32,14 +32,14 @@ namespace RenvaLia.FileSystem.Util
                     bool updated = metadataManager.Update(relativePath, 
                         state: null, 
                         lastUpdatedDateUtc: DateTime.SpecifyKind(lastModifiedDateUtc, DateTimeKind.Utc), 
-                        updateMetadataFile: false
+                        refreshLastAccessedTime: false
                     );
 
                     if (updated)
                     {
                         nativeOperations.FileOrFolderUpdated(pathConverter.ToMountDrivePath(relativePath));
                     }
-                }, logTimeTaken: false);
+                }, logOnFailure: false);
             });
         }
 

@@ -41,7 +41,7 @@ namespace RenvaLia.FileSystem.Write
             {
                 int result = PerformWrite();
 
-                if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId, action: Actions.Update, refId: refId,
+                if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId, action: Actions.Update, referenceId: refId,
                     currentPath: wdFileInfo.Path, attributes: wdFileInfo.Attributes)))
                 {
                     //Only release reference if journal entry failed. Otherwise, reference is released by journal.
@@ -75,14 +75,14 @@ namespace RenvaLia.FileSystem.Write
 
                     PerformExchangeFileContent();
 
-                    if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId1, action: Actions.Update, refId: refId1,
+                    if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId1, action: Actions.Update, referenceId: refId1,
                                                            currentPath: wdFileInfo1.Path, attributes: wdFileInfo1.Attributes)))
                     {
                         //Only release reference if journal entry failed. Otherwise, reference is released by journal.
                         fileSystemReferenceHelper.ReleaseReference(fileId1, refId1);
                     }
 
-                    if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId2, action: Actions.Update, refId: refId2,
+                    if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId2, action: Actions.Update, referenceId: refId2,
                                                            currentPath: wdFileInfo2.Path, attributes: wdFileInfo2.Attributes)))
                     {
                         //Only release reference if journal entry failed. Otherwise, reference is released by journal.
@@ -112,7 +112,7 @@ namespace RenvaLia.FileSystem.Write
                 {
                     SetFileAttributesInternal(wdFileInfo, wdFileAttributes, metricsReport, PerformSetFileAttributes);
 
-                    if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId, action: Actions.Update, refId: refId,
+                    if (!journal.AddEntry(new JournalEntry(metricsReport, fileId: fileId, action: Actions.Update, referenceId: refId,
                         currentPath: wdFileInfo.Path, attributes: wdFileInfo.Attributes)))
                     {
                         //Only release reference if journal entry failed. Otherwise, reference is released by journal.

@@ -12,6 +12,11 @@ namespace IxbeRex.Util
         /// <summary>
         /// When retries are exhausted, throws ExceededRetryThresholdException.
         /// </summary>
-        ExceededRetryThresholdException = 2
+        ExceededRetryThresholdException = 2,
+
+        /// <summary>
+        /// When retries are exhausted, returns the default value of the call's result.
+        /// </summary>
+        RETURN_DEFAULT = 3
     }
 }

@@ -56,7 +56,10 @@ namespace IxbeRex.Util
                 }
                 catch (Exception e) when (IsRetryable(e))
                 {
-                    OnFailure(e, failures, attempt, onRetriesExhausted);
+                    if (OnFailure(e, failures, attempt, onRetriesExhausted))
+                    {
+                        return default(T);
+                    }
                     Thread.Sleep(backoff(attempt, delay));
                 }
             }
@@ -74,7 +77,10 @@ namespace IxbeRex.Util
                 }
                 catch (Exception e) when (IsRetryable(e))
                 {
-                    OnFailure(e, failures, attempt, onRetriesExhausted);
+                    if (OnFailure(e, failures, attempt, onRetriesExhausted))
+                    {
+                        return;
+                    }
                 }
                 await Task.Delay(backoff(attempt, delay));
             }
@@ -85,13 +91,19 @@ namespace IxbeRex.Util
             return deciders.Any(decider => decider(e));
         }
 
-        private void OnFailure(Exception e, List<Exception> failures, int attempt, OnRetriesExhaustedThrow onRetriesExhausted)
+        /// <returns>whether the retries are exhausted and the call returns the default value</returns>
+        private bool OnFailure(Exception e, List<Exception> failures, int attempt, OnRetriesExhaustedThrow onRetriesExhausted)
         {
             failures.Add(e);
             if (attempt < maxRetries)
             {
                 LOG.Warn($"Attempt {attempt + 1} of {maxRetries + 1} failed, retrying", e);
-                return;
+                return false;
+            }
+            if (onRetriesExhausted == OnRetriesExhaustedThrow.RETURN_DEFAULT)
+            {
+                LOG.Warn($"Attempt {attempt + 1} of {maxRetries + 1} failed, giving up", e);
+                return true;
             }
 
             if (onRetriesExhausted == OnRetriesExhaustedThrow.ExceededRetryThresholdException)
@@ -99,6 +111,7 @@ namespace IxbeRex.Util
                 throw new ExceededRetryThresholdException(e, failures);
             }
             ExceptionDispatchInfo.Capture(e).Throw();
+            return false;
         }
     }
 }

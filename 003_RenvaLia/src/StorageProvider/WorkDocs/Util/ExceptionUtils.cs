@@ -10,12 +10,21 @@ namespace RenvaLia.StorageProvider.WorkDocs.Util
 {
     public static class ExceptionUtils
     {
+        private const int ERROR_HANDLE_DISK_FULL = 0x27;
+        private const int ERROR_DISK_FULL = 0x70;
         private static readonly Regex S3_ERROR_FIELD = new Regex("<(Code|RequestId|HostId)>([^<]*)</");
 
         /// <returns>the Windows error code that the exception's HRESULT carries</returns>
         public static int HResultToErrorCode(this Exception e)
         {
             return e.HResult & 0xFFFF;
+        }
+
+        /// <returns>whether the write failed for want of disk space</returns>
+        public static bool IsDiskFull(IOException e)
+        {
+            int errorCode = e.HResultToErrorCode();
+            return errorCode == ERROR_DISK_FULL || errorCode == ERROR_HANDLE_DISK_FULL;
         }
 
         /// <returns>whether the service refused the call for coming too often</returns>

@@ -365,9 +365,10 @@ namespace RenvaLia.Cache
         public void UploadDocument(string relativePath, long fileId, bool createTmpFileCopy, Optional<string> sourceResourceId)
         {
             ResourceMetadata parent = GetParentMetadata(relativePath);
-            if (parent.State == ResourceState.LOCAL)
+            if (parent.State == ResourceState.LOCAL ||
+                metadataManager.TryGetValue(relativePath, out ResourceMetadata current) && current.State == ResourceState.LOCAL)
             {
-                LOG.Info($"Parent folder is local only, so is the document: path='{relativePath}'");
+                LOG.Info($"The document or its parent folder is local only, so the document stays local: path='{relativePath}'");
                 CreateLocalOnlyFile(relativePath, fileId);
                 return;
             }
@@ -376,7 +377,7 @@ namespace RenvaLia.Cache
             string linkPath = GetHardLinkPath(relativePath, fileId);
             var link = new FileInfo(linkPath);
             bool isNewDocument = !metadataManager.TryGetValue(relativePath, out ResourceMetadata existing) ||
-                string.IsNullOrEmpty(existing.Id) || existing.State == ResourceState.LOCAL || existing.State == ResourceState.DELETED;
+                string.IsNullOrEmpty(existing.Id) || existing.State == ResourceState.DELETED;
             bool isSourceContent = sourceResourceId.HasValue && link.Length == 0;
 
             string uploadPath = linkPath;

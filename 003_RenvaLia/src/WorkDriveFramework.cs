@@ -61,7 +61,7 @@ namespace RenvaLia
             AppRestartManager                                        appRestartManager,
             IncidenceLogManager                                      incidenceLogManager,
             IMetricsReporter                                         metricsReporter,
-            INativeOperations                                        nativeOperations,
+            IxbeRex.Native.INativeOperations                                        nativeOperations,
             ISystemNotification                                      systemNotification,
             List<LocalOnlyDecider>                                   customLocalOnlyDeciders,
             AggregatedAvailabilityTracker                            availabilityTracker,
@@ -149,7 +149,7 @@ namespace RenvaLia
                 authMethod,
                 out userInfo,
                 out logUploadClient,
-                out Func<IMetadataManager, LockManager, INativeOperations, IPathConverter,
+                out Func<IMetadataManager, LockManager, IxbeRex.Native.INativeOperations, IPathConverter,
                         IFileSystemOperations, IPermissionsManager> permissionsManagerFactory,
                 out Func<Optional<IFeatureManager>, IResourceNameValidator> resourceNameValidatorFactory,
                 out IAvailabilityTracker storageProviderAvailabilityTracker);
@@ -259,7 +259,7 @@ namespace RenvaLia
                 migratedResourceMetadata = false;
             }
 
-            if (migratedResourceMetadata && !featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.DisablePreFill))
+            if (migratedResourceMetadata && !featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.DoNotPreFillMetadataManagerCache))
             {
                 metadataManager.PreFillInMemoryCache(metricsReporter.CreateReport("PreFillMetadataManagerCache"));
             }
@@ -282,7 +282,7 @@ namespace RenvaLia
                                                             systemNotification, RecoveryReason.RecoveryJournalOnLogout), false);
             }
 
-            bool jrDisableJournalProcessingCacheManager = featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.DisableJournalProcessingCacheManager);
+            bool jrDisableJournalProcessingCacheManager = featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.SkipJournalProcessingOnStartup);
             if ((appRestartManager.StartingAfterAJournalProcessingCrash() || !jrDisableJournalProcessingCacheManager) && availabilityTracker.IsAvailable())
             {
                 if (journal.GetAllEntries().Count > 0)
@@ -315,7 +315,7 @@ namespace RenvaLia
                                                           journalReaderResultHandler, options.MaxEventNotifyIntervalMin, metricsReporter);
         }
         
-        private static void NotifyToUpdateOverlayIcons(JournalEntry entry, INativeOperations nativeOperations, IPathConverter pathConverter, JournalChangeReferenceManager journalChangeManager)
+        private static void NotifyToUpdateOverlayIcons(JournalEntry entry, IxbeRex.Native.INativeOperations nativeOperations, IPathConverter pathConverter, JournalChangeReferenceManager journalChangeManager)
         {
             if (entry.Action == Actions.Delete ||
                 entry.Action == Actions.DeleteFolder)
@@ -417,22 +417,22 @@ namespace RenvaLia
             var featureManager = new FeatureManager.FeatureManager(featureCheckInterval, metricsReporter, featureFetchers);
             featureManager.Initialize();
 
-            featureManager.SubscribeEvents(FeatureFetcher.FeatureName.ChangeMetricReportInterval,
+            featureManager.SubscribeEvents(FeatureFetcher.FeatureName.LimitPendingMetricCount,
                 (s, e) => { metricsReporter.SetLimitMaximumPendingEntries(true); },
                 (s, e) => { metricsReporter.SetLimitMaximumPendingEntries(false); });
-            metricsReporter.SetLimitMaximumPendingEntries(featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.ChangeMetricReportInterval));
+            metricsReporter.SetLimitMaximumPendingEntries(featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.LimitPendingMetricCount));
 
             var compoundMetricsReporter = metricsReporter as CompoundMetricsReporter;
             if (compoundMetricsReporter != null)
             {
-                featureManager.SubscribeEvents(FeatureFetcher.FeatureName.DisableMetricCollection,
+                featureManager.SubscribeEvents(FeatureFetcher.FeatureName.EnableCircularBufferMetricsReporter,
                                                (sender, e) => compoundMetricsReporter.
                                                    CircularBufferMetricsReporterFeatureChanged(true),
                                                (sender, e) => compoundMetricsReporter.
                                                    CircularBufferMetricsReporterFeatureChanged(false));
                 compoundMetricsReporter.
                     CircularBufferMetricsReporterFeatureChanged(featureManager.
-                                                                    IsFeatureEnabled(FeatureFetcher.FeatureName.DisableMetricCollection));
+                                                                    IsFeatureEnabled(FeatureFetcher.FeatureName.EnableCircularBufferMetricsReporter));
             }
 
             return featureManager;

@@ -1,6 +1,5 @@
 using IxbeRex;
 using IxbeRex.Metrics;
-using IxbeRex.TaskScheduler;
 using IxbeRex.Util;
 using RenvaLia.FeatureManager;
 using RenvaLia.Util;
@@ -9,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using log4net;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.Logs
 {
@@ -51,14 +51,14 @@ namespace RenvaLia.Logs
             {
                 logArchiver.SaveMessage(stagingName, message);
                 bool incidenceLogsExists = false;
-                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.Incidence_Logs))
+                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.UploadIncidenceLogs))
                 {
                     incidenceLogsExists = logArchiver.SaveIncidenceLogs(stagingName);
                 }
 
                 bool diagnosticLogsExists = false;
                 ISet<string> copiedCrashFilePaths = null;
-                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.Letus_Crash))
+                if (featureManager.IsFeatureEnabled(FeatureFetcher.FeatureName.UploadDiagnosticCrashLogsOnStartup))
                 {
                     diagnosticLogsExists = logArchiver.SaveCrashLog(stagingName, out copiedCrashFilePaths);
                 }
@@ -90,7 +90,7 @@ namespace RenvaLia.Logs
                         Functions.RunSafely(() => Files
                                 .GetFileNamesFromPathPattern(incidenceLogsPattern), true)
                                 .IfPresent(logs => {
-                                    Files.TryMoveFiles(logs, Directories.Create(logArchivePaths.SentLogPath, false));
+                                    Files.TryMoveFiles(logs, Directories.Create(logArchivePaths.SentLogPath, false), false);
                                 }
                             );
                     }

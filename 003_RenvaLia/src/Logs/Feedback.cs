@@ -1,15 +1,8 @@
 using System;
 using System.IO.Compression;
 
-using Amazon.WorkDocs;
-using Amazon.WorkDocs.Model;
-using Amazon.S3;
-using Amazon.S3.Transfer;
-using Amazon.S3.Model;
 using IxbeRex;
-using RenvaLia.StorageProvider.WorkDocs.Format;
 using IxbeRex.Exceptions;
-using AnalyticsFormats = RenvaLia.StorageProvider.WorkDocs.Format.Analytics;
 using System.Security.Cryptography.X509Certificates;
 
 namespace RenvaLia.Logs

@@ -57,6 +57,13 @@ namespace RenvaLia.Logs
         private readonly System.Action<object> ErrorLogger;
         private readonly System.Func<object, string> kextVersionProviderOnFuseMountFailure;
 
+        public IncidenceLogManager(SystemType systemType, string osVersion, string dotNetVersion,
+            StorageProviderType storageProviderType)
+            : this(systemType, osVersion, dotNetVersion, storageProviderType,
+                Path.Combine(Constants.LOGS_PATH, INCIDENCE_LOG_SUMMARY_FILE_NAME), INCIDENCE_LOG.Info, INCIDENCE_LOG.Error, null)
+        {
+        }
+
         internal IncidenceLogManager(
             SystemType systemType,
             string osVersion,

@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using Amazon.KeyManagementService;
 using Amazon.KeyManagementService.Model;
 using System;
+using AlbeRix.Logs;
 
 namespace RenvaLia.Logs
 {

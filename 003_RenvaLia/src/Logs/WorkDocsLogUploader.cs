@@ -8,6 +8,7 @@ using RenvaLia.StorageProvider;
 using RenvaLia.StorageProvider.WorkDocs;
 using IxbeRex.Util;
 using log4net;
+using AlbeRix.Logs;
 
 namespace RenvaLia.Logs
 {

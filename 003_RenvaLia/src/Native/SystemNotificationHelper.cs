@@ -22,7 +22,7 @@ namespace RenvaLia.Native
                 case UnavailableReason.NO_NETWORK_CONNECTION:
                     return Optional.of(StringResources.SysTray_Status_No_Network_Connection);
 
-                case UnavailableReason.KILL_SWITCH:
+                case UnavailableReason.KILLSWITCH:
                     return Optional.of(StringResources.SysTray_Status_KillSwitch);
 
                 case UnavailableReason.USER_SELECTED_OFFLINE_MODE:
@@ -46,7 +46,7 @@ namespace RenvaLia.Native
                 text = StringResources.LandingPage_DriveStatus_Unauthenticated;
                 imagetype = "Off";
             }
-            else if(reasons.Contains(UnavailableReason.KILL_SWITCH))
+            else if(reasons.Contains(UnavailableReason.KILLSWITCH))
             {
                 text = StringResources.SysTray_Status_KillSwitch;
             }

@@ -43,7 +43,7 @@ namespace RenvaLia.Restart
             bool restartApp,
             string exePath,
             string[] args,
-            Func<object, string> kextVersionProviderOnFuseMountFailure)
+            Func<object, string> kextVersionProviderOnFuseMountFailure = null)
             : this(mutexProvider,
                 processValidator,
                 DefaultTimeProvider.INSTANCE,

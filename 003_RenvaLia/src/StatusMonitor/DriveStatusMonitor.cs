@@ -2,7 +2,6 @@ using RenvaLia.FeatureManager;
 using RenvaLia.Util;
 using IxbeRex.Assets;
 using IxbeRex.Exceptions;
-using IxbeRex.Extensions;
 using IxbeRex.Metrics;
 using IxbeRex.Util;
 using log4net;
@@ -10,7 +9,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using static RenvaLia.FeatureManager.FeatureFetcher;
+using RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.StatusMonitor
 {
@@ -103,7 +102,7 @@ namespace RenvaLia.StatusMonitor
          */
         private bool IsJournalHandlerEventNotifiable(DriveStatus status) =>
             !status.JournalHandler.HasValue ||
-            (featureManager.IsFeatureEnabled(FeatureName.JournalHandlerFeature) && !IsJournalHandlerEventDeduped(status));
+            (featureManager.IsFeatureEnabled(FeatureName.JournalReaderResultHandlerEnabled) && !IsJournalHandlerEventDeduped(status));
 
         /**
         * Two events are considered duplicated if the events are their JournalFailureReasonCategory is the same.
@@ -136,7 +135,7 @@ namespace RenvaLia.StatusMonitor
                     }
 
                     previousJournalFailureReasonCategory = Optional.Of(data.FailureReasonCategory); // Cached the always present category,
-                    metricsReporter.CreateReport(nameof(DriveStatusMonitor)).AddCount($"{data.FailureReasonCategory}", metricsUnit: 1);
+                    metricsReporter.CreateReport(nameof(DriveStatusMonitor)).AddCount($"{data.FailureReasonCategory}", count: 1);
                 }
                 return false;
             }

@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using log4net;
 using RenvaLia.Util;
 using RenvaLia.Native;
-using RenvaLia.Diagnostics;
-using IxbeRex.Extensions;
 using IxbeRex.Assets;
 using IxbeRex.Exceptions;
 using IxbeRex.Metrics;
@@ -89,7 +87,7 @@ namespace RenvaLia.StatusMonitor
         {
             status.JournalHandler.IfPresent(data =>
             {
-                metricsReporter.RecordCount("ToastNotification", $"{data.FailureReasonCategory}", metricsValue: 1);
+                metricsReporter.RecordCount("ToastNotification", $"{data.FailureReasonCategory}", count: 1);
             });
         }
 

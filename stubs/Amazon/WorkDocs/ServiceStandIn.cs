@@ -1,6 +1,7 @@
 // Part of the Amazon WorkDocs replacement and stand-in for its sign-in (token) service (see README, stubs/):
 // an HTTP server on 127.0.0.1 that serves the upload and download URLs the replacement hands out (content in
-// the store folder) and hands out locally made tokens for any authorization code, the code naming the user.
+// the store folder), hands out locally made tokens for any authorization code, the code naming the user, and
+// answers the log upload's call with a log collector's folder and credentials.
 using System;
 using System.IO;
 using System.Net;
@@ -14,6 +15,8 @@ namespace Amazon.WorkDocs
     public static class ServiceStandIn
     {
         public const string AUTHENTICATION_PATH = "/gb/api/v1/authentication/";
+        public const string LOG_UPLOAD_PATH = "/gb/api/v1/logupload";
+        private const string LOG_COLLECTOR = "workdocs-log-collector";
         private static readonly TimeSpan ACCESS_TOKEN_LIFETIME = TimeSpan.FromHours(1);
         private static readonly object LOCK = new object();
         private static string url;
@@ -94,6 +97,14 @@ namespace Amazon.WorkDocs
                 }
                 return;
             }
+            if (request.HttpMethod == "POST" && path == LOG_UPLOAD_PATH)
+            {
+                string caller = (request.Headers["Authentication"] ?? "").Replace("Bearer ", "");
+                object logUpload = WorkDocsData.Update(data => LogUpload(data, caller));
+                Reply(response, logUpload == null ? HttpStatusCode.Unauthorized : HttpStatusCode.OK,
+                    logUpload == null ? "{\"Message\":\"Invalid access token\"}" : JsonConvert.SerializeObject(logUpload));
+                return;
+            }
             if (request.HttpMethod == "POST" && path.StartsWith(AUTHENTICATION_PATH))
             {
                 JObject body;
@@ -114,6 +125,28 @@ namespace Amazon.WorkDocs
                 return;
             }
             Reply(response, HttpStatusCode.NotFound, "");
+        }
+
+        /// <summary>
+        /// The folder that collects the signed-in user's logs (the root of the log collector's own user) and
+        /// credentials of the log collector to upload them with.
+        /// </summary>
+        private static object LogUpload(WorkDocsData data, string accessToken)
+        {
+            if (!data.Sessions.TryGetValue(accessToken, out SessionRecord session) || session.Expires < DateTime.UtcNow)
+            {
+                return null;
+            }
+            UserRecord collector = data.SignIn(LOG_COLLECTOR);
+            return new
+            {
+                ParentFolderId = collector.RootFolderId,
+                Credentials = new
+                {
+                    AccessKeyId = data.NewSession(collector.Id, ACCESS_TOKEN_LIFETIME), SecretKey = WorkDocsData.NewId(),
+                    SessionToken = WorkDocsData.NewId()
+                }
+            };
         }
 
         private static object Authenticate(WorkDocsData data, string operation, JObject body, string bearer)

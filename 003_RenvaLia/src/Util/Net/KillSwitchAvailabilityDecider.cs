@@ -15,7 +15,7 @@ namespace RenvaLia.Util.Net
 
         private const string STOP_FLAG = "stop";
         private static readonly TimeSpan CHECK_INTERVAL = TimeSpan.FromMinutes(15);
-        internal const UnavailableReason REASON = UnavailableReason.KillSwitch;
+        internal const UnavailableReason REASON = UnavailableReason.KILLSWITCH;
 
         private readonly String switchUrl;
 

@@ -31,7 +31,7 @@ namespace RenvaLia.Util.Net
         internal static readonly TimeSpan TIMEOUT = TimeSpan.FromSeconds(5);
         private const int DEFAULT_PORT = 443;
 
-        internal const UnavailableReason REASON = UnavailableReason.NoSocketConnection;
+        internal const UnavailableReason REASON = UnavailableReason.NO_NETWORK_CONNECTION;
         private WebRequestHandler webRequestHandler;
         private HttpClient httpClient;
 
@@ -72,7 +72,7 @@ namespace RenvaLia.Util.Net
 
         protected override bool IsAvailable()
         {
-            if (availabilityTracker.GetUnavailableReasons().Contains(UnavailableReason.Authentication))
+            if (availabilityTracker.GetUnavailableReasons().Contains(UnavailableReason.UNAUTHENTICATED))
             {
                 return false;
             }
@@ -145,7 +145,7 @@ namespace RenvaLia.Util.Net
                         }
                     }
                     return true;
-                }, OnRetriesExhaustedThrow.Last)), TIMEOUT);
+                }, OnRetriesExhaustedThrow.OriginalException)), TIMEOUT);
             }
             catch
             {

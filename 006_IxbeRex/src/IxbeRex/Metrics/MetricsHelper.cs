@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using RenvaLia.FeatureManager;
-using RenvaLia.FeatureManager.FeatureFetcher;
 using IxbeRex.SystemProperties;
 using IxbeRex.User;
 using IxbeRex.Util;
@@ -20,7 +18,6 @@ namespace IxbeRex.Metrics
         /// <summary>
         /// A reporter that sends its metrics to the metrics service (nowhere for a dev build) every
         /// <paramref name="reportingPeriod"/>, once the timers of <paramref name="metricsTimersFactory"/> run.
-        /// The features EnableCircularBufferMetricsReporter and LimitPendingMetricCount choose how it buffers.
         /// </summary>
         public static IMetricsReporter CreateMetricsReporter(string serviceName, string version, string osVersion,
             SystemType systemType, string dotNetVersion, TimeSpan reportingPeriod, bool isDev,
@@ -33,18 +30,7 @@ namespace IxbeRex.Metrics
                     new MetricsCircularBuffer(MetricsReporter.MAXIMUM_PENDING_ENTRIES)));
             metricsTimersFactory = () => new List<Timer>
             {
-                new Timer(state => Functions.RunSafely(() =>
-                {
-                    IFeatureManager featureManager = Constants.FeatureManager;
-                    if (featureManager != null)
-                    {
-                        reporter.CircularBufferMetricsReporterFeatureChanged(
-                            featureManager.IsFeatureEnabled(FeatureName.EnableCircularBufferMetricsReporter));
-                        reporter.SetLimitMaximumPendingEntries(
-                            featureManager.IsFeatureEnabled(FeatureName.LimitPendingMetricCount));
-                    }
-                    reporter.Report();
-                }), null, reportingPeriod, reportingPeriod)
+                new Timer(state => Functions.RunSafely(reporter.Report), null, reportingPeriod, reportingPeriod)
             };
             return reporter;
         }

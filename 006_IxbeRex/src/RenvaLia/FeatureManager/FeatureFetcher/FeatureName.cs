@@ -65,6 +65,8 @@ namespace RenvaLia.FeatureManager.FeatureFetcher
         SkipOpenFileForNativeProcess,
         SkipSettingS3MultipartHeaders,
         EnableLoginV2,
-        UseMetricsDeliveryService
+        UseMetricsDeliveryService,
+        DeleteJournalErrorsFeature,
+        DisableSyncNotifications
     }
 }

@@ -4,9 +4,11 @@ using System.Linq;
 using CBFS_Connect;
 using RenvaLia.Cache.Model;
 using RenvaLia.FeatureManager.FeatureFetcher;
+using RenvaLia.StatusMonitor;
 using RenvaLia.StorageProvider;
 using RenvaLia.Sync;
 using WorkDrive.Tests.StorageProvider;
+using WorkDrive.Tests.Sync;
 using Xunit;
 using ResourceType = RenvaLia.Cache.Model.ResourceType;
 
@@ -53,10 +55,14 @@ namespace WorkDrive.Tests.FileSystem
                 drive.PutDocument(drive.MyDocumentsId, "data.bin", content);
                 const string path = @"\My Documents\data.bin";
                 drive.List(@"\My Documents");
+                var statuses = new Recorder<FileSyncStatus>();
+                drive.Cache.Subscribe(statuses);
 
                 IntPtr context = drive.Open(path);
                 Assert.Equal(content, drive.Read(path, context));
                 drive.Close(path, context);
+
+                Assert.Equal(new[] { FileSyncState.Syncing, FileSyncState.Downloaded }, statuses.Events.Select(s => s.State).ToArray());
 
                 Assert.Equal(content, File.ReadAllBytes(drive.CacheFile(path)));
                 Assert.Equal(ResourceState.PRESENT, drive.MetadataOf(path).State);

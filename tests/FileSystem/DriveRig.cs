@@ -61,6 +61,7 @@ namespace WorkDrive.Tests.FileSystem
         public readonly string MyDocumentsId;
         public readonly IJournal Journal;
         public readonly IJournalReader JournalReader;
+        public readonly ICacheManager Cache;
         public readonly IReferenceManager<long> References;
         public readonly IPathConverter PathConverter;
         public readonly IMetadataManager Metadata;
@@ -119,7 +120,7 @@ namespace WorkDrive.Tests.FileSystem
             string cacheData = Path.Combine(folder, "data");
             var throttleManager = new ThrottleManager(options.FavRefreshAndAsynFolderFetchTps, DefaultTimeProvider.INSTANCE);
             var fileSystemOperations = DefaultFileSystemOperations.INSTANCE;
-            ICacheManager cacheManager = CacheManagerFactory.Create(cacheData, Path.Combine(folder, "backup"),
+            ICacheManager cacheManager = Cache = CacheManagerFactory.Create(cacheData, Path.Combine(folder, "backup"),
                 Path.Combine(folder, "recovered"), "W:", options.CleanStart, options.CleanCache, options.IsFavoritesSyncEnabled,
                 options.LongPathSupportedFeature, () => { }, databaseProvider, TimeSpan.FromMinutes(options.NonAccessedTimeToLiveMin),
                 TimeSpan.FromSeconds(options.FolderMetadataTimeToLiveSec), storageProvider, Journal, journalChangeManager,

@@ -168,6 +168,7 @@ namespace RenvaLia.Cache
                     Functions.RunSafely(() => Files.Truncate(fullPath, 0));
                     throw;
                 }
+                Notify(relativePath, FileSyncState.Downloaded);
 
                 metadataManager.Put(relativePath, metadata.CopyBuilder()
                     .SetState(ResourceState.PRESENT)
@@ -198,6 +199,7 @@ namespace RenvaLia.Cache
                     Notify(relativePath, FileSyncState.DownloadError);
                     throw;
                 }
+                Notify(relativePath, FileSyncState.Downloaded);
                 return;
             }
 

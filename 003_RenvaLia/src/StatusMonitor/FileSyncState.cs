@@ -9,6 +9,7 @@ namespace RenvaLia.StatusMonitor
         Uploading,
         Uploaded,
         UploadError,
+        Downloaded,
         DownloadError
     }
 }

@@ -52,6 +52,7 @@ using AlbeRix.Sync;
 using AlbeRix.Util;
 using AlbeRix.View.InstallationSettings;
 using AlbeRix.View.LandingPage;
+using AlbeRix.View.Logs;
 using AlbeRix.View.SystemTray;
 using AlbeRix.View.About;
 using AlbeRix.WorkDocs.Auth;
@@ -877,8 +878,8 @@ namespace AlbeRix
                 isSyncingFavoritesInitiallyEnabled,
                 offlineModeToggleFunc,
                 isInPermanentOfflineMode,
-                Optional.OfNullable(logsOrchestratorWithView),
-                searchController,
+                () => Optional.OfNullable(logsOrchestratorWithView).IfPresent(orchestrator => LogsUploadWindow.ShowUploadWindow(orchestrator)),
+                () => searchController.IfPresent(controller => controller.ToggleWindow()),
                 featureManager,
                 journalReader,
                 journal,

@@ -8,6 +8,7 @@ using IxbeRex.Assets;
 using IxbeRex.Cache;
 using IxbeRex.Native;
 using IxbeRex.SystemProperties;
+using IxbeRex.User;
 using IxbeRex.Util;
 using RenvaLia;
 using RenvaLia.Cache;
@@ -70,6 +71,13 @@ namespace WorkDrive.Tests.FileSystem
         public readonly IAsyncFetchFolderManager FetchFolderManager;
         public readonly FavoriteResourceRefresher FavoriteRefresher;
         public readonly Drive Drive;
+        /// <summary>The parts that the drive's IPC service reads beside the ones above.</summary>
+        public readonly UserInfo UserInfo;
+        public readonly IFeatureManager Features;
+        public readonly JournalChangeReferenceManager JournalChanges;
+        public readonly LockManager Locks;
+        public readonly IFavoriteDataManager Favorites;
+        public readonly IFileRecoverManager FileRecoverManager;
 
         /// <param name="features">the only features on (each test says why it needs them)</param>
         public DriveRig(StoreFixture store, Action<Options> configure = null, params FeatureName[] features)
@@ -89,22 +97,22 @@ namespace WorkDrive.Tests.FileSystem
                 MaxPathComponentLength = 255, PathLengthEvalType = PathLengthEvalType.Chars
             };
             configure?.Invoke(options);
-            var featureManager = new FeatureManager(TimeSpan.FromHours(1), store.Metrics,
+            var featureManager = Features = new FeatureManager(TimeSpan.FromHours(1), store.Metrics,
                 new StaticFeatureFetcher(features.ToDictionary(f => f, f => true)));
             featureManager.Initialize();
 
             // The drive's start: the factory reuses the tokens that the sign-in persisted.
             IStorageProvider storageProvider = new WorkDocsStorageProviderFactory("Tests", store.Metrics).Create(null, options,
                 new StaticAvailabilityTracker(), Optional.Of<IOrganizationInfoProvider>(new StaticOrganizationInfoProvider("acme", new Discovery())),
-                new List<IAuthCodeProvider>(), new List<IRefreshTokenProvider>(), AuthMethod.LoginV2, out _, out _,
+                new List<IAuthCodeProvider>(), new List<IRefreshTokenProvider>(), AuthMethod.LoginV2, out UserInfo, out _,
                 out var permissionsManagerFactory, out var resourceNameValidatorFactory, out _);
             storageProvider.FeatureManager = featureManager;
             var availability = new StaticAvailabilityTracker();
             INativeOperations nativeOperations = new MonoNativeOperations();
 
-            var journalChangeManager = new JournalChangeReferenceManager();
+            var journalChangeManager = JournalChanges = new JournalChangeReferenceManager();
             References = new ReferenceCountSynchronizationManager<long>();
-            var lockManager = new LockManager(storageProvider);
+            var lockManager = Locks = new LockManager(storageProvider);
             var pathValidator = new PathValidator(options.MaxPathLength.Value, options.MaxFolderPathLength.Value,
                 options.MaxPathComponentLength.Value, options.PathLengthEvalType.Value);
             IResourceNameValidator resourceValidator = resourceNameValidatorFactory(Optional.Of<IFeatureManager>(featureManager));
@@ -127,7 +135,7 @@ namespace WorkDrive.Tests.FileSystem
                 References, lockManager, pathValidator, store.Metrics, RetryStrategies.DEFAULT_READ_RETRY_STRATEGY,
                 RetryStrategies.DEFAULT_WRITE_RETRY_STRATEGY, DefaultTimeProvider.INSTANCE, nativeOperations, fileSystemOperations,
                 availability, options.MetadataCacheMaxSize, featureManager, throttleManager, out PathConverter, out Metadata,
-                out IFavoriteDataManager favoriteDataManager, out GarbageCollector, out HardLinks, out _, out FetchFolderManager);
+                out Favorites, out GarbageCollector, out HardLinks, out FileRecoverManager, out FetchFolderManager);
 
             IPermissionsManager permissionsManager = new EnhancedPermissionsManager(featureManager,
                 permissionsManagerFactory(Metadata, lockManager, nativeOperations, PathConverter, fileSystemOperations));
@@ -161,7 +169,7 @@ namespace WorkDrive.Tests.FileSystem
                     pathValidator, resourceValidator, referenceHelper, updateMetadataHelper, featureManager));
             Drive = new Drive(fileSystem, FetchFolderManager, "DranoRel", "CBFS_RUNTIME_LICENSE_KEY_PLACEHOLDER", "W:\\",
                 options.MaxPathComponentLength.Value);
-            FavoriteRefresher = new FavoriteResourceRefresher(favoriteDataManager, storageProvider, cacheManager, userProfile,
+            FavoriteRefresher = new FavoriteResourceRefresher(Favorites, storageProvider, cacheManager, userProfile,
                 store.Metrics, new FavoriteResourceRefresherStorageInMemory());
         }
 

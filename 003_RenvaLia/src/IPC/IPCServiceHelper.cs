@@ -22,6 +22,7 @@ using IxbeRex.Native;
 using System.IO;
 using RenvaLia.Cache.Model;
 using RenvaLia.FeatureManager;
+using FeatureFetcher = RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace RenvaLia.IPC
 {
@@ -39,7 +40,7 @@ namespace RenvaLia.IPC
         private readonly IFavoriteResourceRefresher favoriteResourceRefresher;
         private readonly LockManager lockManager;
         private readonly Optional<ILogsUploadOrchestrator> logsOrchestrator;
-        private readonly INativeOperations nativeOperations;
+        private readonly IxbeRex.Native.INativeOperations nativeOperations;
         private readonly ICacheManager cacheManager;
         private readonly IFileRecoverManager fileRecoverManager;
         private readonly IJournal journal;
@@ -64,7 +65,7 @@ namespace RenvaLia.IPC
             IFavoriteResourceRefresher favoriteResourceRefresher,
             LockManager lockManager, 
             Optional<ILogsUploadOrchestrator> logsOrchestrator,
-            INativeOperations nativeOperations,
+            IxbeRex.Native.INativeOperations nativeOperations,
             ICacheManager cacheManager,
             IFileRecoverManager fileRecoverManager,
             IJournal journal,
@@ -295,19 +296,19 @@ namespace RenvaLia.IPC
                 int rootMask = 0;
                 rootMask = addOptions(
                     rootMask, 
-                    MenuOption.DEREGISTER,
+                    MenuOption.DEREGISTER_DRIVE,
                     MenuOption.PREFERENCES,
                     MenuOption.USER_GUIDE,
-                    logsOrchestrator.HasValue ? MenuOption.SEND_LOGS : 0);
+                    logsOrchestrator.HasValue ? MenuOption.REPORT_ISSUE : 0);
 
                 if(availabilityTracker.IsAvailable())
                 {
                     rootMask = addOptions(
                         rootMask,
                         MenuOption.LOGOUT,
-                        MenuOption.OPEN_MY_DOCUMENTS,
-                        MenuOption.SWITCH_TO_OFFLINE_MODE,
-                        MenuOption.ABOUT_APP,
+                        MenuOption.OPEN_DRIVE_IN_BROWSER,
+                        MenuOption.OFFLINE_MODE,
+                        MenuOption.SHOW_ABOUT,
                         MenuOption.SYNC_FAVORITES);
                 }
 
@@ -324,7 +325,7 @@ namespace RenvaLia.IPC
                         userInfo.OrganizationName.Value,
                         null,
                         "DRIVE",
-                        LockState.NONE,
+                        LockState.UNKNOWN,
                         false,
                         favoriteDataManager.IsFavoritesSyncEnabled,
                         !manualAvailabilitySwitch.IsAvailable(),
@@ -346,7 +347,7 @@ namespace RenvaLia.IPC
             int itemMask = 0;
             itemMask = addOptions(
                 itemMask,
-                MenuOption.COPY_WEBLINK,
+                MenuOption.COPY_LINK,
                 MenuOption.OPEN_IN_BROWSER);
 
             bool isSyncUsersCustomFolder = metadata.Type == ResourceType.FOLDER &&
@@ -367,18 +368,18 @@ namespace RenvaLia.IPC
             }
 
             if (metadata.Type == ResourceType.FILE)
-                itemMask = addOptions(itemMask, MenuOption.LOCKINFO);
+                itemMask = addOptions(itemMask, MenuOption.LOCK);
 
             Optional<ResourceLock> lockInfo = lockManager.TryGet(metadata.Id);
             LockState lockState;
             if (lockInfo.HasValue)
             {
                 bool isLockHolder = object.Equals(lockInfo.Value.OwnerUserId, userInfo.Id);
-                lockState = isLockHolder ? LockState.LOCKED_BY_YOU : LockState.LOCKED;
+                lockState = isLockHolder ? LockState.UNLOCKABLE : LockState.LOCKED;
             }
             else
             {
-                lockState = LockState.NOT_LOCKED;
+                lockState = LockState.LOCKABLE;
             }
 
             return new ContextMenuOption(
@@ -518,7 +519,7 @@ namespace RenvaLia.IPC
         {
             string relativePath;
             if (!IsOurResource(resourcePath, out relativePath))
-                return ResourceStatus.NONE;
+                return ResourceStatus.UNKNOWN;
 
             bool pendingChanges = true;
             journalChangeRefManager.ExecuteUnlessIsReferenced(
@@ -528,12 +529,12 @@ namespace RenvaLia.IPC
             ResourceMetadata metadata;
             if (!metadataManager.TryGetValue(relativePath, out metadata))
             {
-                return pendingChanges ? ResourceStatus.PENDING_OPERATIONS : ResourceStatus.NONE;
+                return pendingChanges ? ResourceStatus.SYNCING : ResourceStatus.UNKNOWN;
             }
 
             if (lockManager.IsLocked(metadata.Id))
             {
-                return pendingChanges ? ResourceStatus.PENDING_OPERATIONS : ResourceStatus.LOCKED;
+                return pendingChanges ? ResourceStatus.SYNCING : ResourceStatus.LOCKED;
             }
 
             bool isFavorite = favoriteDataManager.IsFavorite(metadata.Id);
@@ -542,30 +543,30 @@ namespace RenvaLia.IPC
                 switch (metadata.State)
                 {
                     case ResourceState.PRESENT:
-                        return pendingChanges ? ResourceStatus.PENDING_OPERATIONS : ResourceStatus.AVAILABLE_OFFLINE;
+                        return pendingChanges ? ResourceStatus.SYNCING : ResourceStatus.PRESENT;
                     case ResourceState.PLACEHOLDER:
-                        return pendingChanges ? ResourceStatus.PENDING_OPERATIONS : (isFavorite ? ResourceStatus.AVAILABLE_ONLINE_FAVORITE : ResourceStatus.AVAILABLE_ONLINE);
+                        return pendingChanges ? ResourceStatus.SYNCING : (isFavorite ? ResourceStatus.FAVORITE : ResourceStatus.PLACE_HOLDER);
                     case ResourceState.RECOVERED:
                     case ResourceState.PLACEHOLDER_BEING_DELETED:
-                        return ResourceStatus.PENDING_OPERATIONS;
+                        return ResourceStatus.SYNCING;
                 }
             }
             else if (metadata.Type == ResourceType.FOLDER)
             {
                 if (pendingChanges)
                 {
-                    return ResourceStatus.PENDING_OPERATIONS;
+                    return ResourceStatus.SYNCING;
                 }
 
                 if (!isFavorite)
                 {
-                    return ResourceStatus.NONE;
+                    return ResourceStatus.UNKNOWN;
                 }
 
-                return ResourceStatus.AVAILABLE_ONLINE_FAVORITE;
+                return ResourceStatus.FAVORITE;
             }
 
-            return ResourceStatus.NONE;
+            return ResourceStatus.UNKNOWN;
         }
 
         public bool IsOurResource(string resourcePath, out string relativePath)

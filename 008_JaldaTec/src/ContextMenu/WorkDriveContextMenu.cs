@@ -129,7 +129,7 @@ namespace JaldaTec.ContextMenu
                     menu.Items.Add(menuItem);
 
                     // Search
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.SEARCH_WORK_DRIVE) == ContextMenuOption.SEARCH_WORK_DRIVE)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.SEARCH) == (int)MenuOption.SEARCH)
                     {
                         var item = new ToolStripMenuItem
                         {
@@ -141,7 +141,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // CopyLink
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.COPY_WEB_LINK) == ContextMenuOption.COPY_WEB_LINK)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.COPY_LINK) == (int)MenuOption.COPY_LINK)
                     {
                         var item = new ToolStripMenuItem
                         {
@@ -152,7 +152,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // OpenInWeb
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.OPEN_IN_WEB) == ContextMenuOption.OPEN_IN_WEB)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.OPEN_IN_BROWSER) == (int)MenuOption.OPEN_IN_BROWSER)
                     {
                         var item = new ToolStripMenuItem
                         {
@@ -163,7 +163,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // ShareResource
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.SHARE_RESOURCE) == ContextMenuOption.SHARE_RESOURCE)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.SHARE_IN_BROWSER) == (int)MenuOption.SHARE_IN_BROWSER)
                     {
                         var item = new ToolStripMenuItem
                         {
@@ -174,7 +174,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // ToggleFavorite
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.TOGGLE_FAVORITE) == ContextMenuOption.TOGGLE_FAVORITE)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.FAVORITE) == (int)MenuOption.FAVORITE)
                     {
                         var favorite = contextMenuOption.Params.Favorite;
                         var item = new ToolStripMenuItem
@@ -197,21 +197,21 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // Lock/Edit/Unlock
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.SET_LOCK_STATE) == ContextMenuOption.SET_LOCK_STATE)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.LOCK) == (int)MenuOption.LOCK)
                     {
                         var item = new ToolStripMenuItem();
                         LockState? lockState = contextMenuOption.Params.LockState;
                         switch (lockState)
                         {
-                            case LockState.LOCKED:
+                            case LockState.LOCKABLE:
                                 item.Text = StringResources.ContextMenu_LockAndEdit;
                                 item.Click += (sender, args) => LockHandler(lockState.Value, metricsReporter);
                                 break;
-                            case LockState.UNLOCKED:
+                            case LockState.UNLOCKABLE:
                                 item.Text = StringResources.ContextMenu_Unlock;
                                 item.Click += (sender, args) => LockHandler(lockState.Value, metricsReporter);
                                 break;
-                            case LockState.LOCKED_BY_USER:
+                            case LockState.LOCKED:
                                 item.Text = StringResources.ContextMenu_Locked;
                                 item.Enabled = false;
                                 break;
@@ -220,7 +220,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // OpenDriveInWeb
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.OPEN_DRIVE_IN_WEB) == ContextMenuOption.OPEN_DRIVE_IN_WEB)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.OPEN_DRIVE_IN_BROWSER) == (int)MenuOption.OPEN_DRIVE_IN_BROWSER)
                     {
                         var item = new ToolStripMenuItem
                         {
@@ -235,7 +235,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // SyncFavorites
-                    bool syncFavorites = (contextMenuOption.ContextMenuOptions & ContextMenuOption.SYNC_FAVORITES) == ContextMenuOption.SYNC_FAVORITES;
+                    bool syncFavorites = (contextMenuOption.ContextMenuOptions & (int)MenuOption.SYNC_FAVORITES) == (int)MenuOption.SYNC_FAVORITES;
                     if (syncFavorites)
                     {
                         var item = new ToolStripMenuItem
@@ -249,7 +249,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // OfflineMode
-                    bool offlineMode = (contextMenuOption.ContextMenuOptions & ContextMenuOption.OFFLINE_MODE) == ContextMenuOption.OFFLINE_MODE;
+                    bool offlineMode = (contextMenuOption.ContextMenuOptions & (int)MenuOption.OFFLINE_MODE) == (int)MenuOption.OFFLINE_MODE;
                     if (offlineMode)
                     {
                         var item = new ToolStripMenuItem
@@ -269,8 +269,8 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // Help
-                    bool uploadLogs = (contextMenuOption.ContextMenuOptions & ContextMenuOption.UPLOAD_LOGS) == ContextMenuOption.UPLOAD_LOGS;
-                    bool openRecoveredFiles = (contextMenuOption.ContextMenuOptions & ContextMenuOption.OPEN_RECOVERED_FILES) == ContextMenuOption.OPEN_RECOVERED_FILES;
+                    bool uploadLogs = (contextMenuOption.ContextMenuOptions & (int)MenuOption.REPORT_ISSUE) == (int)MenuOption.REPORT_ISSUE;
+                    bool openRecoveredFiles = (contextMenuOption.ContextMenuOptions & (int)MenuOption.OPEN_RECOVERED_FILES) == (int)MenuOption.OPEN_RECOVERED_FILES;
                     if (uploadLogs || openRecoveredFiles)
                     {
                         var helpMenuItem = new ToolStripMenuItem(StringResources.SysTray_Menu_Help);
@@ -298,7 +298,7 @@ namespace JaldaTec.ContextMenu
                         }
 
                         // OpenUserGuideMenuItem
-                        if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.OPEN_USER_GUIDE) == ContextMenuOption.OPEN_USER_GUIDE)
+                        if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.USER_GUIDE) == (int)MenuOption.USER_GUIDE)
                         {
                             var openUserGuideMenuItem = new ToolStripMenuItem(StringResources.SysTray_Menu_Help_User_Guide);
                             openUserGuideMenuItem.Click += (sender, args) => metricsReporter.CreateReport("IPC.OpenUserGuideMenuItem").Instrument(
@@ -313,7 +313,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // DeregisterDrive
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.DEREGISTER_DRIVE) == ContextMenuOption.DEREGISTER_DRIVE)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.DEREGISTER_DRIVE) == (int)MenuOption.DEREGISTER_DRIVE)
                     {
                         var deregisterDriveMenuItem = new ToolStripMenuItem
                         {
@@ -325,7 +325,7 @@ namespace JaldaTec.ContextMenu
                     }
 
                     // Exit
-                    if ((contextMenuOption.ContextMenuOptions & ContextMenuOption.EXIT) == ContextMenuOption.EXIT)
+                    if ((contextMenuOption.ContextMenuOptions & (int)MenuOption.UNMOUNT_DRIVE) == (int)MenuOption.UNMOUNT_DRIVE)
                     {
                         var exitMenuItem = new ToolStripMenuItem
                         {
@@ -420,14 +420,14 @@ namespace JaldaTec.ContextMenu
             MetricsReport metricsReport;
             switch (lockState)
             {
-                case LockState.LOCKED:
+                case LockState.LOCKABLE:
                     op = (ipc) =>
                     {
                         ipc.Lock(path);
                     };
                     metricsReport = metricsReporter.CreateReport("IPC.Lock");
                     break;
-                case LockState.UNLOCKED:
+                case LockState.UNLOCKABLE:
                     op = (ipc) =>
                     {
                         ipc.Unlock(path);

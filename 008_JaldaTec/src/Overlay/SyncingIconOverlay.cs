@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using DordeLix.IPC;
 using JaldaTec.Overlay.Base;
+using JaldaTec.Properties;
 
 namespace JaldaTec.Overlay
 {
@@ -8,7 +9,7 @@ namespace JaldaTec.Overlay
     public class SyncingIconOverlay : BaseIconOverlay
     {
 
-        public SyncingIconOverlay() : base(ResourceStatus.SYNCING)
+        public SyncingIconOverlay() : base(ResourceStatus.SYNCING, Resources.SyncingOverlayIcon)
         {
 
         }

@@ -19,5 +19,8 @@ namespace IxbeRex.IPC
         SHOW_ABOUT = 1 << 13,
         SEARCH = 1 << 14,
         ENABLE_PREVIEW = 1 << 15, // To invert the flag
+        PREFERENCES = 1 << 16,
+        LOGOUT = 1 << 17,
+        PROVIDER_LOGOUT = 1 << 18,
     }
 }

@@ -1,3 +1,4 @@
+using System.Drawing;
 using DordeLix.IPC;
 using DordeLix.IPC.Client;
 using SharpShell.Interop;
@@ -11,11 +12,24 @@ namespace JaldaTec.Overlay.Base
 
         public readonly ResourceStatus Status;
 
+        private readonly Icon overlayIcon;
+
         private IWDWinClientIPCService ipcClient;
 
-        public BaseIconOverlay(ResourceStatus resourceStatus)
+        public BaseIconOverlay(ResourceStatus resourceStatus, Icon overlayIcon)
         {
             Status = resourceStatus;
+            this.overlayIcon = overlayIcon;
+        }
+
+        protected override Icon GetOverlayIcon()
+        {
+            return overlayIcon;
+        }
+
+        protected override int GetPriority()
+        {
+            return 0;
         }
 
         protected override bool CanShowOverlay(string path, FILE_ATTRIBUTE attributes)

@@ -67,6 +67,7 @@ namespace RenvaLia.FeatureManager.FeatureFetcher
         EnableLoginV2,
         UseMetricsDeliveryService,
         DeleteJournalErrorsFeature,
-        DisableSyncNotifications
+        DisableSyncNotifications,
+        PROVIDER_SIDE_LOGIN
     }
 }

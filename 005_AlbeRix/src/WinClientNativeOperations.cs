@@ -1,9 +1,11 @@
-using RenvaLia.Native;
+using IxbeRex.Native;
 using AlbeRix.FileSystem;
 using AlbeRix.View.SystemTray;
 using IxbeRex.Util;
 using System.Collections.Generic;
 using System;
+using System.Linq;
+using System.Net.NetworkInformation;
 
 namespace AlbeRix
 {
@@ -21,14 +23,32 @@ namespace AlbeRix
             return FileSystemUtils.GetFileId(fullPath);
         }
 
-        public Boolean CreateHardLink(String hardlinkPath, String fullPath)
+        public void CreateHardLink(String hardlinkPath, String fullPath)
         {
-            return FileSystemUtils.CreateHardLink(hardlinkPath, fullPath);
+            FileSystemUtils.CreateHardLink(hardlinkPath, fullPath);
         }
 
         public void FileOrFolderUpdated(String path)
         {
             FileSystemUtils.FileOrFolderUpdated(path);
+        }
+
+        public void InvalidateFolderPath(String folderMountPath)
+        {
+            FileSystemUtils.FileOrFolderUpdated(folderMountPath);
+        }
+
+        /// <summary>
+        /// Windows' preview handlers open a file only to show it: they do not fetch a document that is not present.
+        /// </summary>
+        public Boolean ShouldDisablePreview(Optional<String> processName)
+        {
+            return processName.HasValue && processName.Value.EndsWith(@"\prevhost.exe", StringComparison.OrdinalIgnoreCase);
+        }
+
+        public Boolean IsPortAvailable(int port)
+        {
+            return !IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(endPoint => endPoint.Port == port);
         }
 
         public Boolean IsUserProcess(Optional<String> processName)
@@ -49,7 +69,7 @@ namespace AlbeRix
             return false;
         }
 
-        private static readonly IList<String> USER_ACTION_PROCESS_NAMES = new List<String>
+        public static readonly IList<String> USER_ACTION_PROCESS_NAMES = new List<String>
         {
             @"\explorer.exe"
         };

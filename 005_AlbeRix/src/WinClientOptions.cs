@@ -50,7 +50,7 @@ namespace AlbeRix
                 throw new ArgumentException("Long path support can't be enabled with a dotNet version lower than 4.6.2");
             }
             
-            if (Constants.BUILD_TYPE == BuildType.Debug)
+            if (Constants.BUILD_TYPE == BuildType.LOCAL)
             {
                 UpdateAppcastLocation = @"file:///C:/WorkDrive/Updates/Updates.xml";
             }

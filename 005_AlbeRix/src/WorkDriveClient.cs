@@ -1,7 +1,6 @@
 using RenvaLia;
 using RenvaLia.Cache;
 using RenvaLia.Cache.Exceptions;
-using RenvaLia.Custodian;
 using RenvaLia.Data;
 using RenvaLia.FeatureManager;
 using RenvaLia.FeatureManager.FeatureFetcher;
@@ -31,7 +30,6 @@ using RenvaLia.Sync;
 using RenvaLia.TempFiles;
 using RenvaLia.Restart;
 using RenvaLia.Discovery;
-using RenvaLia.Logs.Transform.Util;
 using RenvaLia.Util;
 using RenvaLia.Util.Net;
 using RenvaLia.Validator;
@@ -46,9 +44,7 @@ using AlbeRix.FileSystem;
 using AlbeRix.IPC;
 using AlbeRix.IPC.Server;
 using AlbeRix.Logs;
-using AlbeRix.ProcessUtil;
 using AlbeRix.Search;
-using AlbeRix.Sync;
 using AlbeRix.Util;
 using AlbeRix.View.InstallationSettings;
 using AlbeRix.View.LandingPage;
@@ -58,15 +54,12 @@ using AlbeRix.WorkDocs.Auth;
 using IxbeRex;
 using IxbeRex.Assets;
 using IxbeRex.AppMutex;
-using IxbeRex.CommunicationUtilities;
-using IxbeRex.Commands;
 using IxbeRex.Exceptions;
 using IxbeRex.IPC;
 using IxbeRex.IPC.Client;
 using IxbeRex.IPC.Service.MyBackup;
 using IxbeRex.Metrics;
 using IxbeRex.Native;
-using IxbeRex.Notification;
 using IxbeRex.ProcessUtil;
 using IxbeRex.Settings;
 using IxbeRex.Settings.Machine;
@@ -95,12 +88,8 @@ using Amazon;
 using Amazon.KeyManagementService;
 using Amazon.Runtime;
 using WinClientCommon;
-using WinClientCommon.Shortcut;
 using WinClientCommon.ProcessUtil;
-using WinClientCommon.Native;
-using IxbeRex.IPC.Shared;
 using WinClientCommon.InstallationSettings;
-using WinClientCommon.IPC;
 using ToolStripItem = System.Windows.Forms.ToolStripItem;
 using ToolStripMenuItem = System.Windows.Forms.ToolStripMenuItem;
 
@@ -113,8 +102,8 @@ namespace AlbeRix
         private static readonly Stopwatch SINCE_START = Stopwatch.StartNew();
         private static volatile Application mainApp;
 
-        private static IMetricsReporter metricsReporter = new MetricsReporter("", "", "", "", SystemType.WinDrive, new NullRecorder());
-        private static IMetricsReporter globalRegionMetricsReporter = new MetricsReporter("", "", "", "", SystemType.WinDrive, new NullRecorder());
+        private static IMetricsReporter metricsReporter = new MetricsReporter("", "", "", "", WinClientConstants.SYSTEM_TYPE, new NullRecorder());
+        private static IMetricsReporter globalRegionMetricsReporter = new MetricsReporter("", "", "", "", WinClientConstants.SYSTEM_TYPE, new NullRecorder());
 
         private static Optional<IPCServer<IWDWinClientIPCService, int>> IpcServer = Optional.empty<IPCServer<IWDWinClientIPCService, int>>();
         private static Optional<IPCServiceHelper> IPCServiceHelper = Optional.empty<IPCServiceHelper>();
@@ -433,7 +422,7 @@ namespace AlbeRix
 
             Func<IFeatureManager, string> featureFetcherDriveLetterPath = (fm) =>
             {
-                if (fm.IsFeatureEnabled(FeatureName.DriveLetterSelection) &&
+                if (fm.IsFeatureEnabled(FeatureName.UserControllingDriveLetter) &&
                     !DefaultDriveLetterValidation.INSTANCE.IsDriveLetterAvailable(options.DriveLetter))
                 {
                     // Show popup for user to select new drive letter
@@ -454,7 +443,7 @@ namespace AlbeRix
                 return localFeatureFetcherDriveLetterPath;
             };
 
-            INativeOperations nativeOperations = new WinClientNativeOperations();
+            IxbeRex.Native.INativeOperations nativeOperations = new WinClientNativeOperations(winSystemNotification);
 
             Stopwatch timeSpentOnOrgInfoUICounter = new Stopwatch();
             Stopwatch timeSpentOnLoginUICounter = new Stopwatch();
@@ -625,7 +614,7 @@ namespace AlbeRix
             }
 
             systemPopupNotificationObserver.Register(statusMonitor);
-            if (featureManager.IsFeatureEnabled(FeatureName.WinHandleDispatcherRequestProcessingFailureCompatibilityPreference))
+            if (featureManager.IsFeatureEnabled(FeatureName.SetHandleDispatcherRequestProcessingFailureToThrow))
             {
                 Functions.RunSafely(() => { SetHandleDispatcherRequestProcessingFailureToThrow(); }, true);
             }
@@ -740,7 +729,7 @@ namespace AlbeRix
             driveLocal = new Drive(fileSystem, asyncFetchFolderManager, "DranoRel", "CBFS_RUNTIME_LICENSE_KEY_PLACEHOLDER", drivePath, maxPathComponentLength);
 
             IFavoriteResourceRefresherStorage favoriteRefresherStateStorage;
-            if (featureManager.IsFeatureEnabled(FeatureName.WinFileBasedFavoriteRefresherState))
+            if (featureManager.IsFeatureEnabled(FeatureName.PersistFavoritesData))
             {
                 favoriteRefresherStateStorage = new FavoriteResourceRefresherStoragePersistedJson(Path.Combine(Constants.CACHE_DATA_PATH, "favorite-resource-refresher.json"));
             }
@@ -775,9 +764,9 @@ namespace AlbeRix
             {
                 if (options.LogUploadOnCrash)
                 {
-                    if (Constants.BUILD_TYPE.Equals(BuildType.Pentest) || Constants.BUILD_TYPE.Equals(BuildType.Release))
+                    if (Constants.BUILD_TYPE.Equals(BuildType.PENTEST) || Constants.BUILD_TYPE.Equals(BuildType.PROD))
                     {
-                        if (userInfo.OrganizationName != null && userInfo.OrganizationName.HasValue)
+                        if (userInfo.OrganizationName.HasValue)
                         {
                             if (string.Equals(userInfo.OrganizationName.Value, "amazon"))
                             {
@@ -885,6 +874,13 @@ namespace AlbeRix
                 ipcServiceHelper,
                 options.LongPathSupportedFeature,
                 ServiceProviderExecutor.INSTANCE);
+
+            // What only the client does: exit, restart, and its windows
+            service.ExitAppProvider = ExitApp;
+            service.RestartAndCleanCacheProvider = () => RestartApp(RestartReason.ToCleanCache);
+            service.OpenRecoveredFilesProvider = OpenRecoveredFiles;
+            service.ShowAboutWindowProvider = () => executor.Execute(AboutView.ShowWindow);
+            service.ShowLandingWindowProvider = () => executor.Execute(() => LandingPageView.ShowWindow(searchController));
 
             ipcServer = new ServiceHostIPCServer<IWDWinClientIPCService>(nativeOperations,
                 new WDWinClientSecureIPCService(service));
@@ -1184,11 +1180,11 @@ namespace AlbeRix
                  * WorkDrive client KeepsAlive backup when MyAssets is enabled. When feature went from disabled
                  * to enabled, start the keep alive, otherwise stop checking to conserver resources.
                  */
-                featureManager.SubscribeEvents(FeatureName.MyAssetsFolder,
+                featureManager.SubscribeEvents(FeatureName.BackupAndSync,
                     appKeepAlive.OnEnableFeatureEvent,
                     appKeepAlive.OnDisableFeatureEvent);
 
-                if (featureManager.IsFeatureEnabled(FeatureName.MyAssetsFolder))
+                if (featureManager.IsFeatureEnabled(FeatureName.BackupAndSync))
                 {
                     appKeepAlive.OnEnableFeatureEvent(null, EventArgs.Empty);
                 }
@@ -1221,7 +1217,7 @@ namespace AlbeRix
 
                 IPCServiceHelper.IfPresent(ipcServiceHelper =>
                 {
-                    if (_isRestartApplicationRequested && _restartApplicationReason == RestartReason.Logout)
+                    if (_isRestartApplicationRequested && _restartApplicationReason == RestartReason.ToDeregister)
                     {
                         // Once logged off and now we are going to restart, recover the journal to avoid loosing any in-memory entries held by the DedupingJournal
                         LOG.Debug("Logout - Recovering journal entries and resetting app settings ....");
@@ -1256,7 +1252,7 @@ namespace AlbeRix
 
                    if (!typeof(DoNotRestartAppException).IsAssignableFrom(failure.GetType()))
                    {
-                       restartManager.RestartApplicationIfNeeded(failureReason.Value is JournalProcessingException ? RestartReason.GatewayJournalReconciliationError : RestartReason.ApplicationCrashed);
+                       restartManager.RestartApplicationIfNeeded(failureReason.Value is JournalProcessingException ? RestartReason.JournalCrashed : RestartReason.Crashed);
                    }
                });
             });
@@ -1355,6 +1351,14 @@ namespace AlbeRix
                 mainApp.Dispatcher.InvokeShutdown();
             }
 
+        }
+
+        public static void OpenRecoveredFiles()
+        {
+            Directories.Create(Constants.RECOVERED_FILES_PATH, false);
+            using (Process.Start(Constants.RECOVERED_FILES_PATH))
+            {
+            }
         }
 
         public static void RestartApp(RestartReason restartReason)

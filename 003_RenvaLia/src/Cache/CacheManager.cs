@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 
 using RenvaLia.Cache.Exceptions;
@@ -8,6 +9,7 @@ using RenvaLia.FeatureManager;
 using RenvaLia.FeatureManager.FeatureFetcher;
 using RenvaLia.FileSystem;
 using RenvaLia.Reference;
+using RenvaLia.Search;
 using RenvaLia.StatusMonitor;
 using RenvaLia.StorageProvider;
 using RenvaLia.StorageProvider.Exceptions;
@@ -637,6 +639,21 @@ namespace RenvaLia.Cache
                 .SetSize(content.Exists ? content.Length : 0)
                 .SetCreatedDate(content.Exists ? content.CreationTimeUtc : timeProvider.UtcNow)
                 .SetLastUpdatedDate(content.Exists ? content.LastWriteTimeUtc : timeProvider.UtcNow);
+        }
+
+        /// <summary>
+        /// Searches the documents that the drive knows, by a part of their name: the offline search.
+        /// </summary>
+        public List<SearchFileMetadata> SearchFile(string query, LocationFilter locationFilter)
+        {
+            return new[] { ResourceState.PLACEHOLDER, ResourceState.PRESENT, ResourceState.LOCAL }
+                .SelectMany(state => metadataManager.GetEntriesWithState(state))
+                .Where(entry => entry.Value.Type == ResourceType.FILE
+                    && Path.GetFileName(entry.Key).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0
+                    && (locationFilter == LocationFilter.ALL || entry.Key.StartsWith(IxbeRex.Constants.MY_DOCUMENTS_PATH, StringComparison.OrdinalIgnoreCase)))
+                .Select(entry => new SearchFileMetadata(() => entry.Key, Path.GetFileName(entry.Key), entry.Value.LastUpdatedDate,
+                    entry.Value.Size, Optional.Empty<string>()))
+                .ToList();
         }
 
         private void Throttle()

@@ -149,7 +149,7 @@ namespace RenvaLia.Restart
             LOG.Info($"Restarting DranoRel because {restartReason.Description()}");
             var updatedArgs = new System.Collections.Generic.List<string>(args);
             // if we crash, add the clean cache flag that causes a cache wipe
-            if (RestartReason.Crashed == restartReason && !updatedArgs.Contains("--cleanCache"))
+            if ((RestartReason.Crashed == restartReason || RestartReason.ToCleanCache == restartReason) && !updatedArgs.Contains("--cleanCache"))
             {
                 updatedArgs.Add("--cleanCache");
             }

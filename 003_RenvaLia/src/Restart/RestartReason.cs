@@ -11,7 +11,8 @@ namespace RenvaLia.Restart
         GatewayJournalReconciliationError,
         Logout,
         ToDeregister,
-        ToMountWithoutRetryAndErrorPromptEnabled
+        ToMountWithoutRetryAndErrorPromptEnabled,
+        ToCleanCache
     }
 
     /// <summary>

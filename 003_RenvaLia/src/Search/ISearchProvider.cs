@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace RenvaLia.Search
 {
     /// <summary>
@@ -5,5 +7,7 @@ namespace RenvaLia.Search
     /// </summary>
     public interface ISearchProvider
     {
+        /// <returns>the documents whose name matches the query, in the location given</returns>
+        List<SearchFileMetadata> SearchFile(string query, LocationFilter locationFilter);
     }
 }

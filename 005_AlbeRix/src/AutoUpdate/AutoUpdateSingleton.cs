@@ -1,6 +1,7 @@
 using AlbeRix.AutoUpdate;
 using IxbeRex;
 using IxbeRex.AutoUpdate;
+using IxbeRex.AutoUpdate.InstallerValidation;
 using IxbeRex.Metrics;
 using log4net;
 using System;
@@ -27,6 +28,7 @@ namespace AlbeRix.AutoUpdate
         private static System.Threading.Timer CheckForUpdatesTimer;
 
         private string DownloadUrl = "";
+        private string DsaSignature = "";
 
         private AutoUpdateSingleton()
         {
@@ -172,6 +174,7 @@ namespace AlbeRix.AutoUpdate
                         LOG.Info("AutoUpdate: new version detected when checking for update.");
                         DownloadUrl = result.DownloadUrl;
                         UpdateVersion = result.UpdateVersion;
+                        DsaSignature = result.DsaSignature;
                     }
                 });
 
@@ -235,6 +238,8 @@ namespace AlbeRix.AutoUpdate
                 {
                         AutoUpdateManager.DownloadUpdate(DownloadUrl, UpdateVersion, UpdateFileDest);
                 });
+                // A tampered or incomplete installer is refused: no sentinel is written for it
+                new DsaSignatureValidator(DsaSignature).Validate(UpdateFileDest);
                 using (StreamWriter outputFile = new StreamWriter(downloadedSentinelFile, false, Encoding.UTF8))
                 {
                     outputFile.WriteLine(Path.GetFileName(downloadedSentinelFile));

@@ -1,101 +1,71 @@
+using IxbeRex.ProcessUtil;
 using log4net;
 using System;
-using System.Diagnostics;
-using System.Linq;
 using System.Threading;
 
 namespace AlbeRix.Util
 {
     /// <summary>
-    /// Keep an application alive by restarting it if it exits
+    /// Keep an application alive by restarting it if it exits, while its feature is enabled
     /// </summary>
     class AppKeepAlive : IDisposable
     {
+        private readonly object timerLock = new object();
         private Timer timer;
-        private TimeSpan intervalCheck;
-        private Process process;
-        private string appName;
-        private string appArgs;
+        private readonly TimeSpan intervalCheck;
+        private readonly IProcessManager processManager;
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(AppKeepAlive));
 
-        public AppKeepAlive(TimeSpan intervalCheck, string appName, string appArgs = null)
+        public AppKeepAlive(TimeSpan intervalCheck, IProcessManager processManager)
         {
-            this.appName = appName;
-            this.appArgs = appArgs;
             this.intervalCheck = intervalCheck;
-        }
-
-        public void Start()
-        {
-            timer = createKeepAlive(intervalCheck, appName);
+            this.processManager = processManager;
         }
 
         /// <summary>
-        /// Create a timer thread to periodically check if an application has exited
+        /// Starts checking, every interval, that the application runs, and starts it when it does not.
         /// </summary>
-        /// <param name="intervalCheck">the time between each check</param>
-        /// <param name="appName">the name of the application that will be checked</param>
-        /// <returns>the timer thread</returns>
-        private Timer createKeepAlive(TimeSpan intervalCheck, string appName)
+        public void OnEnableFeatureEvent(object sender, EventArgs e)
         {
-            return new Timer((state) =>
+            lock (timerLock)
             {
-                try
+                if (timer == null)
                 {
-                    if (process == null || process.HasExited || !IsApplicationRunningForUser(appName))
+                    timer = new Timer((state) =>
                     {
-                        if (process != null)
+                        try
                         {
-                            process.Dispose();
+                            processManager.StartProcessIfNotAlreadyRunning();
                         }
-                        process = RunApplication(string.Format("{0}.exe", appName), appArgs);
-                    }
+                        catch (Exception ex)
+                        {
+                            Log.Error("Error occurred while trying to start the application", ex);
+                        }
+                    }, null, TimeSpan.Zero, intervalCheck);
                 }
-                catch(Exception ex)
-                {
-                    Log.Error(string.Format("Error occurred while trying to start application with appName: {0} and appArgs: {1}", appName, appArgs), ex);
-                }
-                
-            }, null, TimeSpan.Zero, intervalCheck);
+            }
         }
 
-        private static bool IsApplicationRunningForUser(string appName)
+        /// <summary>
+        /// Stops checking and stops the application.
+        /// </summary>
+        public void OnDisableFeatureEvent(object sender, EventArgs e)
         {
-            var allProcesses = Process.GetProcesses();
-            var currentSessionId = Process.GetCurrentProcess().SessionId;
-            var processes = allProcesses.Where(p => p.SessionId == currentSessionId).ToArray();
-            var backgroundProcesses = processes.Where(p => p.ProcessName == appName).ToArray();
-            return backgroundProcesses.Length != 0;
-        }
-
-        private static Process RunApplication(string appPath, string appArgs)
-        {
-            return Process.Start(new ProcessStartInfo
+            lock (timerLock)
             {
-                FileName = appPath,
-                Arguments = appArgs
-            });
+                if (timer != null)
+                {
+                    timer.Dispose();
+                    timer = null;
+                    processManager.StopProcess();
+                }
+            }
         }
 
         public void Dispose()
         {
-            if (process != null && !process.HasExited)
-            {
-                try
-                {
-                    process.Kill();
-                }
-                catch(Exception ex)
-                {
-                    Log.Error("Failed to stop backup process", ex);
-                }
-            }
-            
-            if (timer != null)
-            {
-                timer.Dispose();
-            }
+            OnDisableFeatureEvent(this, EventArgs.Empty);
         }
     }
 }

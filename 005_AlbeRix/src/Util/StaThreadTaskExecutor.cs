@@ -23,6 +23,11 @@ namespace AlbeRix.Util
             return true;
         }
 
+        public T Execute<T>(Func<T> func)
+        {
+            return dispatcher.Invoke(func);
+        }
+
         public void Submit(Action action)
         {
             dispatcher.InvokeAsync(action);

@@ -101,6 +101,10 @@ namespace EvmeLor
             {
                 StatisticsFilePath = Path.Combine(OutputFolderPath, OutputFilePrefix + "_Stats.csv");
             }
+            if (!DisableGenerateReport)
+            {
+                Directory.CreateDirectory(OutputFolderPath);
+            }
 
             Setup();
             HookupProfiler(this);

@@ -140,7 +140,7 @@ namespace EvmeLor
                 {
                     Benchmark.ShellHelper?.Init();
 
-                    treatDriveAsExplorer = explorerCase.DisableActLikeExplorer;
+                    treatDriveAsExplorer = !explorerCase.DisableActLikeExplorer;
                 }
 
                 var newBenchmarkCase = benchmarkCase as BaseBenchmarkCase;

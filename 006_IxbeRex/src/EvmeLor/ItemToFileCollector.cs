@@ -47,8 +47,9 @@ namespace EvmeLor
             // add all promaining items in the queue
             Flush();
 
-            // terminate task
+            // terminate task, once the items are written
             _writeTaskQueue.Add(new KeyValuePair<string, IList<string>>(null, null));
+            _writerTask.Wait();
         }
 
         public void Add(string item)

@@ -18,6 +18,8 @@ namespace IxbeRex
         [Description("prod")]
         PROD,
         [Description("unknown")]
-        UNKNOWN
+        UNKNOWN,
+        [Description("pentest")]
+        PENTEST
     }
 }

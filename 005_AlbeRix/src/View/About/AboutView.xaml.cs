@@ -15,6 +15,17 @@ namespace AlbeRix.View.About
         public AboutView()
         {
             InitializeComponent();
+            DataContext = new AboutViewModel();
+            VersionLabel.Text = string.Format(IxbeRex.Assets.StringResources.SysTray_Notification_AppVersion, IxbeRex.Constants.VERSION);
+            SetLink(HelpLink, IxbeRex.Constants.HELP_LINK);
+            SetLink(TOSLink, IxbeRex.Constants.TERMS_OF_USE_LINK);
+            SetLink(EULALink, IxbeRex.Constants.EULA_LINK);
+        }
+
+        private static void SetLink(System.Windows.Documents.Hyperlink link, string uri)
+        {
+            link.NavigateUri = new System.Uri(uri);
+            link.Inlines.Add(uri);
         }
 
         public static void SetMetricsReporter(IxbeRex.Metrics.IMetricsReporter reporter)

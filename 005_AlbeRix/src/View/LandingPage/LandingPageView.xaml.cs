@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Controls;
 
 using AlbeRix.IPC;
+using AlbeRix.IPC.Server;
 using AlbeRix.Search;
 
 using RenvaLia.Sync;
@@ -60,7 +61,7 @@ namespace AlbeRix.View.LandingPage
             landingPageViewModel.DriveOfflineModeStatus = ipcService.GetOfflineModeStatus();
             landingPageViewModel.DriveSyncFavoritesStatus = ipcService.GetSyncFavoritesStatus();
             landingPageViewModel.DriveAvailabilityStatus = LandingPageViewModel.GetDriveAvailabilityState(availabilityTracker.GetUnavailableReasons());
-            landingPageViewModel.IsOpenBackupVisible = enableBackup && featureManager.IsFeatureEnabled(FeatureName.RecoverFile);
+            landingPageViewModel.IsOpenBackupVisible = enableBackup && featureManager.IsFeatureEnabled(FeatureName.BackupAndSync);
         }
 
         public static IAvailabilityTracker AvailabilityTracker

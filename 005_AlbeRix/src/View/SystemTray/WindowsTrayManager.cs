@@ -10,11 +10,10 @@ using System.Collections.Immutable;
 using System.Windows.Forms;
 using RenvaLia;
 using RenvaLia.WorkDocs;
-using IxbeRex.Util.Env;
 using RenvaLia.FeatureManager;
 using IxbeRex;
 using AlbeRix.WorkDocs;
-using static RenvaLia.FeatureManager.FeatureFetcher;
+using RenvaLia.FeatureManager.FeatureFetcher;
 using RenvaLia.Native;
 using IDriveIPCService = DordeLix.IPC.IWDWinClientIPCService;
 
@@ -68,7 +67,7 @@ namespace AlbeRix.View.SystemTray
             ToolStripMenuItem exitMenuItem = new ToolStripMenuItemExt(StringResources.SysTray_Menu_Exit, (object c, EventArgs d) => service.ExitApp());
             ToolStripMenuItem searchMenuItem;
         
-            if (!featureManager.IsFeatureEnabled(FeatureName.OpenSearchFilter_))
+            if (!featureManager.IsFeatureEnabled(FeatureName.DisableImprovedUIUXLandingPage))
             {
                 rightClickEventHandler = (object c, EventArgs d) => service.ShowLandingWindow();
                 searchMenuItem = new ToolStripMenuItemExt(StringResources.SysTray_Menu_Search, rightClickEventHandler);
@@ -142,7 +141,7 @@ namespace AlbeRix.View.SystemTray
 
             if (enableBackup)
             {
-                featureManager.SubscribeEvents(FeatureName.Backup_, OnEnableBackupEvent, OnDisableBackupEvent);
+                featureManager.SubscribeEvents(FeatureName.BackupAndSync, OnEnableBackupEvent, OnDisableBackupEvent);
             }
             else
             {
@@ -150,7 +149,7 @@ namespace AlbeRix.View.SystemTray
             }
             this.availabilityTracker.StatusChanged += OnNetworkStatusChange;
 
-            if (!featureManager.IsFeatureEnabled(FeatureName.OpenSearchFilter_))
+            if (!featureManager.IsFeatureEnabled(FeatureName.DisableImprovedUIUXLandingPage))
             {
                 winSystemNotification.SetClickEventHandler(rightClickEventHandler);
             }
@@ -167,11 +166,11 @@ namespace AlbeRix.View.SystemTray
             Optional<String> iconText = Optional.Empty<String>();
             switch (driveIconStatus)
             {
-                case DriveIconStatus.ONLINE:
+                case DriveIconStatus.Online:
                     leftClickOnClickHandler = onlineLeftClickEventHandler;
                     iconText = Optional.of<String>(StringResources.SysTray_Status_Online);
                     break;
-                case DriveIconStatus.OFFLINE:
+                case DriveIconStatus.Offline:
                     leftClickOnClickHandler = offlineLeftClickEventHandler;
                     iconText = SystemNotificationHelper.TranslateReasonToUserFriendlyString(reasons);
                     break;
@@ -205,7 +204,7 @@ namespace AlbeRix.View.SystemTray
 
         private bool IsBackupEnabledInFeatureManager()
         {
-            return featureManager.IsFeatureEnabled(FeatureName.Backup_);
+            return featureManager.IsFeatureEnabled(FeatureName.BackupAndSync);
         }
 
         private ISet<ToolStripItem> GetContextMenuItemSet(IImmutableSet<UnavailableReason> reasons, bool featureEnabled)

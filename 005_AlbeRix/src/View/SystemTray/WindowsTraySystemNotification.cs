@@ -17,7 +17,7 @@ using IDriveIPCService = DordeLix.IPC.IWDWinClientIPCService;
 using RenvaLia.FeatureManager;
 using IxbeRex;
 using AlbeRix.WorkDocs;
-using static RenvaLia.FeatureManager.FeatureFetcher;
+using RenvaLia.FeatureManager.FeatureFetcher;
 
 namespace AlbeRix.View.SystemTray
 {
@@ -69,7 +69,7 @@ namespace AlbeRix.View.SystemTray
 
             versionStr = Constants.VERSION.ToString();
             BuildType buildType = Constants.BUILD_TYPE;
-            if (buildType != BuildType.RELEASE)
+            if (buildType != BuildType.PROD)
             {
                 versionStr = versionStr + "-" + EnumExtension.Description(buildType);
             }
@@ -81,13 +81,13 @@ namespace AlbeRix.View.SystemTray
 
             switch (driveIconStatus)
             {
-                case DriveIconStatus.ONLINE:
+                case DriveIconStatus.Online:
                     driveIcon = Properties.Resources.DefaultIcon;
                     break;
-                case DriveIconStatus.OFFLINE:
+                case DriveIconStatus.Offline:
                     driveIcon = Properties.Resources.OfflineIcon;
                     break;
-                case DriveIconStatus.ERROR:
+                case DriveIconStatus.Error:
                     driveIcon = Properties.Resources.ErrorIcon;
                     break;
                 default:

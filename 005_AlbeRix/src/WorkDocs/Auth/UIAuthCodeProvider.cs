@@ -45,7 +45,7 @@ namespace AlbeRix.WorkDocs.Auth
 
         public Optional<string> AcquireAuthToken(OrganizationInfo orgInfo)
         {
-            if (!availabilityTracker.IsAvailableExcept(UnavailableReason.USER))
+            if (!availabilityTracker.IsAvailableExcept(UnavailableReason.UNAUTHENTICATED))
             {
                 LOG.Warn("UIAuthCodeProvider AcquireAuthToken will not emit login prompt due to unavailibility reasons.");;
                 return Optional.empty<String>();

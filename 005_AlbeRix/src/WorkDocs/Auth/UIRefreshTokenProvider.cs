@@ -5,7 +5,6 @@ using AlbeRix.StorageProvider.WorkDocs.Auth.View;
 using AlbeRix.Util;
 using AlbeRix.WorkDocs.Auth.Util;
 using AlbeRix.WorkDocs.View;
-using IxbeRex.Auth;
 using IxbeRex.Exceptions;
 using IxbeRex.Metrics;
 using IxbeRex.Util;
@@ -42,7 +41,7 @@ namespace AlbeRix.WorkDocs.Auth
 
         public Optional<RefreshWithAuthCodeResponse> AcquireRefreshToken(OrganizationInfo orgInfo)
         {
-            if (!availabilityTracker.IsAvailableExcept(UnavailableReason.USER))
+            if (!availabilityTracker.IsAvailableExcept(UnavailableReason.UNAUTHENTICATED))
             {
                 LOG.Warn("UIRefreshTokenProvider AcquireRefreshToken will not emit login prompt due to unavailibility reasons.");;
                 return Optional.empty<RefreshWithAuthCodeResponse>();

@@ -1,5 +1,8 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using IxbeRex.Util;
 using log4net;
 
@@ -60,6 +63,44 @@ namespace IxbeRex.Metrics
         public static RESP Instrument<REQ, RESP>(this MetricsReport report, string name, REQ request, Func<REQ, RESP> call)
         {
             return Instrument(report, name, () => call(request));
+        }
+
+        /// <summary>
+        /// The target behind its interface, each call instrumented in a report named after the interface: the metric
+        /// name is the method's.
+        /// </summary>
+        public static T Instrumented<T>(T target, IMetricsReporter metricsReporter) where T : class
+        {
+            return (T)new InstrumentingProxy(typeof(T), target, metricsReporter).GetTransparentProxy();
+        }
+
+        private class InstrumentingProxy : RealProxy
+        {
+            private readonly object target;
+            private readonly IMetricsReporter metricsReporter;
+            private readonly string reportName;
+
+            public InstrumentingProxy(Type interfaceType, object target, IMetricsReporter metricsReporter) : base(interfaceType)
+            {
+                this.target = target;
+                this.metricsReporter = metricsReporter;
+                reportName = interfaceType.Name;
+            }
+
+            public override IMessage Invoke(IMessage message)
+            {
+                var call = (IMethodCallMessage)message;
+                try
+                {
+                    object result = metricsReporter.CreateReport(reportName).Instrument(call.MethodName,
+                        () => call.MethodBase.Invoke(target, call.Args));
+                    return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+                }
+                catch (TargetInvocationException e)
+                {
+                    return new ReturnMessage(e.InnerException, call);
+                }
+            }
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using IxbeRex.Exceptions;
 using Newtonsoft.Json;
 
 namespace IxbeRex.Settings
@@ -25,16 +26,24 @@ namespace IxbeRex.Settings
         /// <summary>
         /// Writes the configuration as JSON: first to a temporary file, which then replaces the settings file.
         /// </summary>
+        /// <exception cref="ErrorSavingSettingsException">the file could not be written; the cause tells why</exception>
         public static void Save(BaseConfiguration configuration, string path)
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string tempPath = path + ".tmp";
-            File.WriteAllText(tempPath, JsonConvert.SerializeObject(configuration, Formatting.Indented));
-            if (File.Exists(path))
+            try
             {
-                File.Delete(path);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                string tempPath = path + ".tmp";
+                File.WriteAllText(tempPath, JsonConvert.SerializeObject(configuration, Formatting.Indented));
+                if (File.Exists(path))
+                {
+                    File.Delete(path);
+                }
+                File.Move(tempPath, path);
             }
-            File.Move(tempPath, path);
+            catch (Exception e)
+            {
+                throw new ErrorSavingSettingsException($"Unable to save the settings to '{path}'", e);
+            }
         }
     }
 }

@@ -23,7 +23,7 @@ namespace RenvaLia.Util.Net
         private Stopwatch suspendedStateElapsedtTime;
         private readonly IMetricsReporter metricsReporter;
         
-        public static readonly IImmutableSet<UnavailableReason> UNAVAILABLE_NETWORK = ImmutableHashSet.Create(UnavailableReason.NETWORK_SUSPENDED);
+        public static readonly IImmutableSet<UnavailableReason> UNAVAILABLE_NETWORK = ImmutableHashSet.Create(UnavailableReason.NO_NETWORK_CONNECTION);
 
         internal PowerState PowerState { private get; set; } = PowerState.Undefined;
 

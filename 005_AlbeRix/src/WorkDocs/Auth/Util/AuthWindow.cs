@@ -11,13 +11,9 @@ using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using RenvaLia.PelriLio;
-using RenvaLia.PelriLio.Exceptions;
 using AlbeRix.View;
-using AlbeRix.View.ProcessList;
 using IxbeRex;
 using RenvaLia;
-using AlbeRix.View.SiteRegistration;
 
 namespace AlbeRix.WorkDocs.Auth.Util
 {
@@ -95,7 +91,7 @@ namespace AlbeRix.WorkDocs.Auth.Util
                 OnStatusChange statusChangeHandler = (IAvailabilityTracker sender, IImmutableSet<UnavailableReason> reasons) =>
                 {
                     if (!okToAutoCloseLoginWindow() || reasons.Count == 0 ||
-                    (reasons.Count == 1 && reasons.Contains(UnavailableReason.OFFLINE_MODE_ENABLED)))
+                    (reasons.Count == 1 && reasons.Contains(UnavailableReason.USER_SELECTED_OFFLINE_MODE)))
                     {
                         return;
                     }

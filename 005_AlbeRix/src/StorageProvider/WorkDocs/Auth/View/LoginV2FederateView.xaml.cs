@@ -2,7 +2,6 @@ using RenvaLia.Discovery;
 using RenvaLia.StorageProvider.WorkDocs.Auth;
 using AlbeRix.NativeInterfaces;
 using IxbeRex.Assets;
-using IxbeRex.Auth;
 using IxbeRex.Metrics;
 using IxbeRex.Util;
 using log4net;

@@ -43,7 +43,7 @@ namespace AlbeRix.IPC.Server
             IJournalReader journalReader,
             IJournal journal,
             IPCServiceHelper helper,
-            bool longPathSupported,
+            bool? longPathSupported,
             IServiceProviderExecutor providerExecutor) : base(providerExecutor)
         {
             OpenBackupAppProvider = () => backupOperationInvoker.InvokeIpcServer(ipc => ipc.OpenBackupUI());

@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using System.Threading.Tasks;
-using SolleDex.UIDataModel;
+using Amazon.Workdocs.Drive.Backup.UIDataModel;
 using log4net;
 using log4net.Config;
 

@@ -29,5 +29,11 @@ namespace Amazon.Workdocs.Drive.Backup
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), BackupRootRelativePath);
         public static readonly string BackupDbFolderPath = Path.Combine(AppDataPath, BACKUP_DB_FOLDER_NAME);
         public static readonly string BackupDbPath = Path.Combine(BackupDbFolderPath, DB_FILE_NAME);
+
+        // The IxbeRex.Constants values that the library's callers read through this class.
+        public static readonly string ROOT_RELATIVE_PATH = IxbeRex.Constants.ROOT_RELATIVE_PATH;
+        public static readonly string APP_DATA_PATH = IxbeRex.Constants.APP_DATA_PATH;
+        public static readonly string BACKUP_APP_DATA_PATH = IxbeRex.Constants.BACKUP_APP_DATA_PATH;
+        public static readonly string BACKUP_SETTINGS_FILE_PATH = IxbeRex.Constants.BACKUP_SETTINGS_FILE_PATH;
     }
 }

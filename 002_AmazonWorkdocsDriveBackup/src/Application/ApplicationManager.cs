@@ -185,7 +185,7 @@ namespace Amazon.Workdocs.Drive.Backup.Application {
                 finally
                 {
                     // Resume the timer
-                    _eventQueueTimer.Change(ConfigHolder.GetConfig().EventTimer, -1);
+                    ResumeTimer(_eventQueueTimer, ConfigHolder.GetConfig().EventTimer);
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace Amazon.Workdocs.Drive.Backup.Application {
                 finally
                 {
                     // Resume the timer
-                    _stagingQueueTimer.Change(ConfigHolder.GetConfig().StagingTimer, -1);
+                    ResumeTimer(_stagingQueueTimer, ConfigHolder.GetConfig().StagingTimer);
                 }
             }
         }
@@ -221,7 +221,7 @@ namespace Amazon.Workdocs.Drive.Backup.Application {
             if (applicationStatusManager.IsBackupInOfflineMode())
             {
                 Log.Debug("Engine Paused - Will not process Action Queue");
-                _actionQueueTimer.Change(ConfigHolder.GetConfig().ActionTimer, -1);
+                ResumeTimer(_actionQueueTimer, ConfigHolder.GetConfig().ActionTimer);
                 return;
             }
 
@@ -244,8 +244,23 @@ namespace Amazon.Workdocs.Drive.Backup.Application {
                 finally
                 {
                     // Resume the timer
-                    _actionQueueTimer.Change(ConfigHolder.GetConfig().ActionTimer, -1);
+                    ResumeTimer(_actionQueueTimer, ConfigHolder.GetConfig().ActionTimer);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Starts a queue timer again, unless Stop disposed it while its callback ran.
+        /// </summary>
+        private static void ResumeTimer(Timer timer, int dueTime)
+        {
+            try
+            {
+                timer.Change(dueTime, -1);
+            }
+            catch (ObjectDisposedException)
+            {
+                Log.Debug("Queue timer stopped");
             }
         }
 

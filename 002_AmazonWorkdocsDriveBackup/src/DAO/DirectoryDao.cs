@@ -5,6 +5,8 @@ using System.Linq.Expressions;
 
 namespace Amazon.Workdocs.Drive.Backup.DAO
 {
+    using Directory = Amazon.Workdocs.Drive.Backup.DataModel.Directory;
+
     internal class DirectoryDao : GenericDao<Directory>, IDirectoryDao
     {
         private readonly BackupContext _backupContext;

@@ -72,7 +72,7 @@ namespace Amazon.Workdocs.Drive.Backup.DAO
 
         public StagingQueue GetLastOrDefaultByPredicate(Expression<Func<StagingQueue, bool>> predicate)
         {
-            return _backupContext.StagingQueue.Where(predicate).LastOrDefault();
+            return _backupContext.StagingQueue.Where(predicate).OrderBy(q => q.StagingQueueId).LastOrDefault();
         }
         public StagingQueue GetSingleOrDefaultByPredicate(Expression<Func<StagingQueue, bool>> predicate)
         {

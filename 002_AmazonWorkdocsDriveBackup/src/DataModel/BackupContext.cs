@@ -1,5 +1,6 @@
 using log4net;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using System.IO;
 
@@ -47,7 +48,7 @@ namespace Amazon.Workdocs.Drive.Backup.DataModel
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
             optionsBuilder.UseSqlite($"Data source={dbPath}");
-            optionsBuilder.ConfigureWarnings(x=>x.Ignore(RelationalEventId.QueryClientEvaluationWarning));
+            optionsBuilder.ConfigureWarnings(x=>x.Ignore(RelationalEventId.QueryClientEvaluationWarning, RelationalEventId.AmbientTransactionWarning));
         }
         
         protected override void OnModelCreating(ModelBuilder modelBuilder)

@@ -5,6 +5,8 @@ using Microsoft.EntityFrameworkCore;
 
 namespace Amazon.Workdocs.Drive.Backup.Database
 {
+    using Directory = System.IO.Directory;
+
     public class DatabaseManager
     {
         private static string dbPath;

@@ -152,7 +152,7 @@ namespace Amazon.Workdocs.Drive.Backup.Directory
             if (!_actionQueueDao.ContainsAny(predicate)) return;
 
             var predicates = new Expression<Func<ActionQueue, bool>>[] { predicate };
-            var actionQueues = _actionQueueDao.GetActionQueuesByPredicates(predicates, null, ignoreRelatedEntities: false);
+            var actionQueues = _actionQueueDao.GetActionQueuesByPredicates(predicates, null, getDistinctRows: false);
             foreach (var actionQueue in actionQueues)
             {
                 _actionQueueDao.Remove(actionQueue);
@@ -182,7 +182,7 @@ namespace Amazon.Workdocs.Drive.Backup.Directory
             if (!_stagingQueueDao.ContainsAny(predicate)) return;
 
             var predicates = new Expression<Func<StagingQueue, bool>>[] { predicate };
-            var stagingQueues = _stagingQueueDao.GetStagingQueuesByPredicates(predicates, null, ignoreRelatedEntities: false);
+            var stagingQueues = _stagingQueueDao.GetStagingQueuesByPredicates(predicates, null, getDistinctRows: false);
             foreach (var stagingQueue in stagingQueues)
             {
                 _stagingQueueDao.Remove(stagingQueue);

@@ -12,6 +12,8 @@ using Microsoft.Win32;
 
 namespace Amazon.Workdocs.Drive.Backup.Logs
 {
+    using Directory = System.IO.Directory;
+
     internal class LogsArchiver : ILogsArchiver
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(LogsArchiver));

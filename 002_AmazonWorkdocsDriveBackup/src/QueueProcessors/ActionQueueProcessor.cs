@@ -11,7 +11,9 @@ using Newtonsoft.Json;
 
 namespace Amazon.Workdocs.Drive.Backup.QueueProcessors
 {
-    internal class ActionQueueProcessor: CommonQueueProcessor
+    using Directory = System.IO.Directory;
+
+    internal class ActionQueueProcessor: CommonQueueProcessor, IActionQueueProcessor
     {
         private readonly IActivityFeedDao _activityFeedDao;
         private readonly IActionQueueDao _actionQueueDao;

@@ -9,8 +9,6 @@ using System.Management;
 using DordeLix.IPC;
 using IxbeRex;
 using IxbeRex.IPC.Client;
-using IxbeRex.Logging;
-using IxbeRex.Utils;
 
 namespace Amazon.Workdocs.Drive.Backup.QueueProcessors
 {

@@ -9,7 +9,7 @@ using Newtonsoft.Json;
 
 namespace Amazon.Workdocs.Drive.Backup.QueueProcessors
 {
-    internal class EventQueueProcessor : CommonQueueProcessor
+    internal class EventQueueProcessor : CommonQueueProcessor, IEventQueueProcessor
     {
         private readonly IEventQueueDao _eventQueueDao;
         private readonly IStagingQueueDao _stagingQueueDao;

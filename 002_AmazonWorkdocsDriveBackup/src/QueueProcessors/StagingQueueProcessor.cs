@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 
 namespace Amazon.Workdocs.Drive.Backup.QueueProcessors
 {
-    internal class StagingQueueProcessor : CommonQueueProcessor
+    internal class StagingQueueProcessor : CommonQueueProcessor, IStagingQueueProcessor
     {
         private readonly IStagingQueueDao _stagingQueueDao;
         private readonly IActionQueueDao _actionQueueDao;

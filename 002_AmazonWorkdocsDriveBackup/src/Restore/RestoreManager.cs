@@ -2,12 +2,12 @@ using System.IO;
 using System;
 using Amazon.Workdocs.Drive.Backup.Config;
 using log4net;
-using Directory = System.IO.Directory;
 
 namespace Amazon.Workdocs.Drive.Backup.Restore
 {
     using System.IO.Compression;
     using Utils;
+    using Directory = System.IO.Directory;
 
     public class RestoreManager : IRestoreManager
     {

@@ -6,6 +6,8 @@ using log4net;
 
 namespace Amazon.Workdocs.Drive.Backup.Utils
 {
+    using Directory = System.IO.Directory;
+
     public static class FileUtils
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(FileUtils));

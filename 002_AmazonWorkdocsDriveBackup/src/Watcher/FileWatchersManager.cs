@@ -165,7 +165,7 @@ namespace Amazon.Workdocs.Drive.Backup.Watcher
             watcher.Changed += _fileWatcherEventManager.Watcher_Changed;
             watcher.Deleted += _fileWatcherEventManager.Watcher_Deleted;
             watcher.Renamed += _fileWatcherEventManager.Watcher_Rename;
-            watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite | NotifyFilters.LastAccess;
+            watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.Size | NotifyFilters.LastWrite;
             watcher.EnableRaisingEvents = true;
 
             return watcher;

@@ -6,9 +6,9 @@ namespace SolleDex.IPC
 {
     public class InvokeIPC
     {
-        private IPCService ipcClient;
+        private IWDIPCService ipcClient;
 
-        public T InvokeIpcServer<T>(Func<IPCService, T> serverOperation)
+        public T InvokeIpcServer<T>(Func<IWDIPCService, T> serverOperation)
         {
             // Tries to establish server connection using available client instance.
             if (ipcClient != null)
@@ -24,7 +24,7 @@ namespace SolleDex.IPC
             }
 
             // If an attempt to operate fails, re-establish a new ipc client connection and try again.
-            ipcClient = IPCServiceClientFactory.Instantiate();
+            ipcClient = IPCServiceClientFactory.Instantiate<IWDIPCService>();
             return serverOperation(ipcClient);
         }
     }

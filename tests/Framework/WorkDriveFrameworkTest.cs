@@ -256,20 +256,24 @@ namespace WorkDrive.Tests.Framework
                 (exe, arguments) => started.Add(exe + " " + arguments), null);
             AppRestartManager first = start();
             Assert.True(first.TakeAppMutex(TimeSpan.FromSeconds(1)));
-            // Mono's named mutexes are per process, and the thread that holds one may take it again: the second instance
-            // runs on a thread of its own.
+            // Mono's named mutexes are per process: the second instance runs on a thread of its own.
             bool secondInstance = true;
             var thread = new Thread(() => secondInstance = start().TakeAppMutex(TimeSpan.FromSeconds(1)));
             thread.Start();
             thread.Join();
             Assert.False(secondInstance);
 
+            // At a crash the thread that failed (a timer's) releases it, then restarts
             first.StoreCrashFailureMsg(new InvalidOperationException("the drive failed"));
-            first.ReleaseAppMutex("Crashed");
-            first.RestartApplicationIfNeeded(RestartReason.Crashed);
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                first.ReleaseAppMutex("Crashed");
+                first.RestartApplicationIfNeeded(RestartReason.Crashed);
+            }).Wait();
             Assert.Equal(new[] { "WorkDriveClient.exe --siteId acme --cleanCache --restartApp true" }, started);
 
             AppRestartManager next = start();
+            Assert.True(next.TakeAppMutex(TimeSpan.FromSeconds(1)));
             Assert.True(next.StartingAfterACrash(out string crash));
             Assert.Contains("System.InvalidOperationException: the drive failed", crash);
             Assert.False(next.StartingAfterAJournalProcessingCrash());
@@ -277,6 +281,7 @@ namespace WorkDrive.Tests.Framework
             Assert.Single(started);
             next.RestartApplicationIfNeeded(RestartReason.ToDeregister);
             Assert.Equal("WorkDriveClient.exe --siteId acme --loggedOut --restartApp true", started[1]);
+            next.ReleaseAppMutex("Normal application exit");
         }
 
         /// <summary>

@@ -68,8 +68,8 @@ namespace WorkDrive.Tests.IPC
                 () => Drive.Favorites.IsFavoritesSyncEnabled,
                 () => !OfflineMode.ToggleAvailabilityStatus(),
                 () => !OfflineMode.IsAvailable(),
-                () => { },
-                () => { },
+                Optional.Empty<AlbeRix.Logs.ILogsUploadOrchestratorWithView>(),
+                Optional.Empty<AlbeRix.Search.ISearchController>(),
                 Drive.Features, Drive.JournalReader, Drive.Journal, helper, false, ServiceProviderExecutor.INSTANCE);
 
             // Mono's net.tcp does not authenticate the caller: a call has no caller's identity to check.

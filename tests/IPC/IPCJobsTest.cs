@@ -1,5 +1,6 @@
 using System.Linq;
 using IxbeRex.Assets;
+using IxbeRex.Settings;
 using WorkDrive.Tests.StorageProvider;
 using Xunit;
 
@@ -50,6 +51,10 @@ namespace WorkDrive.Tests.IPC
                 Assert.Equal("USER_SELECTED_OFFLINE_MODE", Cli(drive, "GetUnavailableReasons"));
                 Assert.Equal("False", Cli(drive, "SwitchOfflineModeStatus"));
                 Assert.Equal("", Cli(drive, "GetUnavailableReasons"));
+                bool preview = AppSettings.EnablePreview;
+                Assert.Equal((!preview).ToString(), Cli(drive, "SwitchPreviewModeStatus"));
+                Assert.Equal(!preview, AppSettings.EnablePreview);
+                Assert.Equal(preview.ToString(), Cli(drive, "SwitchPreviewModeStatus"));
                 Assert.Empty(drive.Drive.Store.ListFavorites());
                 Assert.False(drive.Drive.Locks.IsLocked(drive.Drive.MetadataOf(@"\My Documents\synced.txt").Id));
 

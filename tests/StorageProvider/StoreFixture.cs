@@ -15,6 +15,7 @@ using RenvaLia.FeatureManager;
 using RenvaLia.StorageProvider;
 using RenvaLia.StorageProvider.WorkDocs;
 using RenvaLia.StorageProvider.WorkDocs.Auth;
+using RenvaLia.Util;
 using RenvaLia.Util.Net;
 using RenvaLia.Validator;
 using Xunit;
@@ -53,11 +54,21 @@ namespace WorkDrive.Tests.StorageProvider
         /// </summary>
         public IStorageProvider SignIn(string authCode, string settingsFile, out UserInfo userInfo)
         {
+            return SignIn(authCode, settingsFile, new StaticAvailabilityTracker(), new StaticOrganizationInfoProvider("acme", new Directory()),
+                new List<IRefreshTokenProvider>(), out userInfo);
+        }
+
+        /// <summary>
+        /// Creates the provider as WorkDriveFramework.Initialize does, with the organization, the availability and the
+        /// sign-in windows given.
+        /// </summary>
+        public IStorageProvider SignIn(string authCode, string settingsFile, IAvailabilityTracker availability,
+            IOrganizationInfoProvider organization, List<IRefreshTokenProvider> signInWindows, out UserInfo userInfo)
+        {
             AppSettings.Initialize(settingsFile);
             IStorageProvider provider = new WorkDocsStorageProviderFactory("Tests", Metrics).Create(null,
-                new Options { OAuthCode = authCode }, new StaticAvailabilityTracker(),
-                Optional.Of<IOrganizationInfoProvider>(new StaticOrganizationInfoProvider("acme", new Directory())),
-                new List<IAuthCodeProvider>(), new List<IRefreshTokenProvider>(), AuthMethod.LoginV2,
+                new Options { OAuthCode = authCode }, availability, Optional.Of(organization),
+                new List<IAuthCodeProvider>(), signInWindows, AuthMethod.LoginV2,
                 out userInfo, out _, out _, out Func<Optional<IFeatureManager>, IResourceNameValidator> validatorFactory, out _);
             LastValidatorFactory = validatorFactory;
             return provider;
@@ -92,7 +103,7 @@ namespace WorkDrive.Tests.StorageProvider
         /// <summary>
         /// Answers the discovery of an organization as the org's region.json would: the organization is in us-west-2.
         /// </summary>
-        private class Directory : IDiscoveryClient
+        internal class Directory : IDiscoveryClient
         {
             public OrganizationInfo GetOrganizationInfo(string organizationName)
             {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
 using Amazon;
 using Amazon.WorkDocs;
 using PelriLioClient = RenvaLia.StorageProvider.WorkDocs.PelriLioClient;
@@ -24,6 +26,7 @@ using RenvaLia.Settings;
 using RenvaLia.StorageProvider;
 using RenvaLia.StorageProvider.WorkDocs;
 using RenvaLia.StorageProvider.WorkDocs.Auth;
+using RenvaLia.Util;
 using RenvaLia.Util.Net;
 using RenvaLia.Validator;
 using Xunit;
@@ -67,6 +70,32 @@ namespace WorkDrive.Tests.StorageProvider
         {
             Assert.Throws<RenvaLia.StorageProvider.WorkDocs.Exceptions.InvalidCredentialsException>(
                 () => store.SignIn(null, store.NewSettingsFile(), out _));
+        }
+
+        [Fact]
+        public void TheSignInHandsOnACancelWaitsForTheNetworkAndAsksForTheSiteAgainWhenTheUserChangesIt()
+        {
+            var cancel = new SignInWindow(org => throw new LoginCanceledException("Login canceled", null));
+            AggregateException canceled = Assert.Throws<AggregateException>(() => store.SignIn(null, store.NewSettingsFile(),
+                new StaticAvailabilityTracker(), new Sites("acme"), new List<IRefreshTokenProvider> { cancel }, out _));
+            Assert.IsType<LoginCanceledException>(canceled.Flatten().InnerExceptions.Single());
+
+            // The client's login window (WPF) answers nothing while the network is down; a site lookup fails without one
+            var offline = new StaticAvailabilityTracker(UnavailableReason.NO_NETWORK_CONNECTION);
+            var loginWindow = new SignInWindow(org => Optional.Empty<RefreshWithAuthCodeResponse>());
+            Assert.Throws<NoNetworkAvailableException>(() => store.SignIn(null, store.NewSettingsFile(), offline, new Sites("acme"),
+                new List<IRefreshTokenProvider> { loginWindow }, out _));
+            Assert.Throws<NoNetworkAvailableException>(() => store.SignIn(null, store.NewSettingsFile(), new StaticAvailabilityTracker(),
+                new Sites(), new List<IRefreshTokenProvider> { cancel }, out _));
+
+            // "Change site" answers empty: the site is asked again, and the user signs in to the one chosen there
+            var sites = new Sites("acme", "globex");
+            var changeSite = new SignInWindow(org => org.OrganizationName == "acme" ? Optional.Empty<RefreshWithAuthCodeResponse>()
+                : Optional.Of(new WorkDocsApiClient(PelriLioClient.GetServiceUrl(org.Region), "Tests").RefreshWithAuthCode("dave")));
+            store.SignIn(null, store.NewSettingsFile(), new StaticAvailabilityTracker(), sites,
+                new List<IRefreshTokenProvider> { changeSite }, out UserInfo userInfo);
+            Assert.Equal("globex", userInfo.OrganizationName.Value);
+            Assert.Equal(2, sites.Asked);
         }
 
         [Fact]
@@ -260,6 +289,45 @@ namespace WorkDrive.Tests.StorageProvider
                 content.CopyTo(copy);
                 return copy.ToArray();
             }
+        }
+
+        /// <summary>A login window: answers the sign-in for the organization it is shown for.</summary>
+        private class SignInWindow : IRefreshTokenProvider
+        {
+            private readonly Func<OrganizationInfo, Optional<RefreshWithAuthCodeResponse>> answer;
+
+            public SignInWindow(Func<OrganizationInfo, Optional<RefreshWithAuthCodeResponse>> answer)
+            {
+                this.answer = answer;
+            }
+
+            public Optional<RefreshWithAuthCodeResponse> AcquireRefreshToken(OrganizationInfo info) => answer(info);
+
+            public void Dismiss()
+            {
+            }
+        }
+
+        /// <summary>The site window: the user chooses the sites given in turn; with none left, the lookup finds no network.</summary>
+        private class Sites : IOrganizationInfoProvider
+        {
+            private readonly Queue<string> names;
+            public int Asked;
+
+            public Sites(params string[] names)
+            {
+                this.names = new Queue<string>(names);
+            }
+
+            public Task<OrganizationInfo> GetOrganizationInfoAsync()
+            {
+                Asked++;
+                return names.Count == 0
+                    ? Task.FromException<OrganizationInfo>(new WebException("offline", WebExceptionStatus.NameResolutionFailure))
+                    : Task.FromResult(new StoreFixture.Directory().GetOrganizationInfo(names.Dequeue()));
+            }
+
+            public Task<RenvaLia.S3.Auth.S3CredentialInfo> GetS3InfoAsync() => throw new NotSupportedException();
         }
 
         private class SameId : IEqualityComparer<LocalFolderMetadata>

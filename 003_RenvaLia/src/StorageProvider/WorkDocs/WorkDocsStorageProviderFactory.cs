@@ -17,6 +17,7 @@ using RenvaLia.StorageProvider.WorkDocs.Exceptions;
 using RenvaLia.Util;
 using RenvaLia.Util.Net;
 using RenvaLia.Validator;
+using IxbeRex.Exceptions;
 using IxbeRex.Metrics;
 using IxbeRex.Settings;
 using IxbeRex.User;
@@ -74,30 +75,50 @@ namespace RenvaLia.StorageProvider.WorkDocs
             out Func<Optional<IFeatureManager>, IResourceNameValidator> resourceNameValidatorFactory,
             out IAvailabilityTracker authAvailabilityTracker)
         {
-            OrganizationInfo orgInfo = organizationInfoProvider.Value.GetOrganizationInfoAsync().Result;
-            IAuthClient authClient = new WorkDocsApiClient(PelriLioClient.GetServiceUrl(orgInfo.Region), userAgent);
-
-            PersistedAuthSecrets secrets = userSecrets.FetchAuthSecrets();
-            if (secrets == null)
+            List<IAuthCodeProvider> authCodeProviders = new List<IAuthCodeProvider>();
+            if (!string.IsNullOrEmpty(options.OAuthCode))
             {
-                List<IAuthCodeProvider> authCodeProviders = new List<IAuthCodeProvider>();
-                if (!string.IsNullOrEmpty(options.OAuthCode))
+                authCodeProviders.Add(new StaticAuthCodeProvider(options.OAuthCode));
+            }
+            List<IRefreshTokenProvider> refreshTokenProviders = new List<IRefreshTokenProvider>();
+            if (authMethod == AuthMethod.LoginV2)
+            {
+                refreshTokenProviders.AddRange(additionalRefreshTokenProviders);
+            }
+            else
+            {
+                authCodeProviders.AddRange(additionalAuthCodeProviders);
+            }
+
+            OrganizationInfo orgInfo;
+            IAuthClient authClient;
+            PersistedAuthSecrets secrets = userSecrets.FetchAuthSecrets();
+            while (true)
+            {
+                orgInfo = FetchOrganizationInfo(organizationInfoProvider.Value, availabilitytracker);
+                authClient = new WorkDocsApiClient(PelriLioClient.GetServiceUrl(orgInfo.Region), userAgent);
+                if (secrets != null)
                 {
-                    authCodeProviders.Add(new StaticAuthCodeProvider(options.OAuthCode));
-                }
-                List<IRefreshTokenProvider> refreshTokenProviders = new List<IRefreshTokenProvider>();
-                if (authMethod == AuthMethod.LoginV2)
-                {
-                    refreshTokenProviders.AddRange(additionalRefreshTokenProviders);
-                }
-                else
-                {
-                    authCodeProviders.AddRange(additionalAuthCodeProviders);
+                    break;
                 }
                 RefreshWithAuthCodeResponse signIn = SignIn(orgInfo, authClient, authCodeProviders, refreshTokenProviders);
-                userSecrets.PersistAuthSecrets(new PersistedAuthSecrets(signIn));
-                secrets = userSecrets.FetchAuthSecrets();
-                LOG.Info("WorkDocs.Auth - Signed in: user='" + secrets.User.Id + "'");
+                if (signIn != null)
+                {
+                    userSecrets.PersistAuthSecrets(new PersistedAuthSecrets(signIn));
+                    secrets = userSecrets.FetchAuthSecrets();
+                    LOG.Info("WorkDocs.Auth - Signed in: user='" + secrets.User.Id + "'");
+                    break;
+                }
+                // The providers answer empty while the drive is unavailable, or when the user asks to change the site
+                if (!availabilitytracker.IsAvailableExcept(UnavailableReason.UNAUTHENTICATED))
+                {
+                    throw new NoNetworkAvailableException();
+                }
+                if (authCodeProviders.Count + refreshTokenProviders.Count == 0)
+                {
+                    throw new InvalidCredentialsException("No sign-in for organization '" + orgInfo.OrganizationName + "'");
+                }
+                LOG.Info("WorkDocs.Auth - No sign-in for organization '" + orgInfo.OrganizationName + "', asking for the organization again");
             }
             AppSettings.SiteId = orgInfo.OrganizationName;
             AppSettings.Region = orgInfo.Region.SystemName;
@@ -129,9 +150,42 @@ namespace RenvaLia.StorageProvider.WorkDocs
         }
 
         /// <summary>
+        /// The organization of the provider; a lookup that fails for want of a network throws
+        /// <see cref="NoNetworkAvailableException"/>.
+        /// </summary>
+        private static OrganizationInfo FetchOrganizationInfo(IOrganizationInfoProvider provider, IAvailabilityTracker availabilityTracker)
+        {
+            try
+            {
+                return provider.GetOrganizationInfoAsync().Result;
+            }
+            catch (Exception e) when (!availabilityTracker.IsAvailableExcept(UnavailableReason.UNAUTHENTICATED) || IsConnectFailure(e))
+            {
+                LOG.Warn("WorkDocs.Auth - The organization lookup failed for want of a network", e);
+                throw new NoNetworkAvailableException();
+            }
+        }
+
+        private static bool IsConnectFailure(Exception e)
+        {
+            for (Exception cause = e; cause != null; cause = cause.InnerException)
+            {
+                if (cause is WebException webException && (webException.Status == WebExceptionStatus.ConnectFailure
+                    || webException.Status == WebExceptionStatus.NameResolutionFailure))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
         /// Asks the providers in turn until one signs the user in: the auth code providers, whose code the token
         /// service exchanges for tokens, then the refresh token providers.
         /// </summary>
+        /// <returns>the tokens of the sign-in; null when every provider answered empty</returns>
+        /// <exception cref="AggregateException">of <see cref="LoginCanceledException"/>, when the user closed the login
+        /// window (as an awaited task's Result hands it on)</exception>
         private static RefreshWithAuthCodeResponse SignIn(OrganizationInfo orgInfo, IAuthClient authClient,
             List<IAuthCodeProvider> authCodeProviders, List<IRefreshTokenProvider> refreshTokenProviders)
         {
@@ -154,12 +208,16 @@ namespace RenvaLia.StorageProvider.WorkDocs
                     }
                 }
             }
+            catch (LoginCanceledException e)
+            {
+                throw new AggregateException(e);
+            }
             finally
             {
                 authCodeProviders.ForEach(p => p.Dismiss());
                 refreshTokenProviders.ForEach(p => p.Dismiss());
             }
-            throw new InvalidCredentialsException("No sign-in for organization '" + orgInfo.OrganizationName + "'");
+            return null;
         }
 
         /// <summary>

@@ -6,32 +6,25 @@ using log4net;
 namespace WinClientCommon.AppMutex
 {
     /// <summary>
-    /// The application's single-instance mutex: a named mutex of the user's session, named after the process.
+    /// The application's single-instance mutex: a named semaphore of one count in the user's session, named after the
+    /// process. Unlike a mutex, any thread may release it, as the thread that fails does at a crash.
     /// </summary>
     public class WinMutexProvider : IAppMutexProvider
     {
         private static readonly ILog LOG = LogManager.GetLogger(typeof(WinMutexProvider));
 
-        private readonly Mutex mutex;
+        private readonly Semaphore mutex;
         private bool owned;
 
         public WinMutexProvider(string processName)
         {
-            mutex = new Mutex(false, @"Local\" + processName + "-AppMutex");
+            mutex = new Semaphore(1, 1, @"Local\" + processName + "-AppMutex");
         }
 
         /// <returns>whether this instance holds the mutex now; false when another instance holds it</returns>
         public bool TakeAppMutex()
         {
-            try
-            {
-                owned = owned || mutex.WaitOne(TimeSpan.Zero);
-            }
-            catch (AbandonedMutexException)
-            {
-                LOG.Warn("The previous instance ended without releasing the application mutex");
-                owned = true;
-            }
+            owned = owned || mutex.WaitOne(TimeSpan.Zero);
             return owned;
         }
 
@@ -40,7 +33,7 @@ namespace WinClientCommon.AppMutex
             if (owned)
             {
                 LOG.Info("Releasing the application mutex: " + message);
-                mutex.ReleaseMutex();
+                mutex.Release();
                 owned = false;
             }
         }

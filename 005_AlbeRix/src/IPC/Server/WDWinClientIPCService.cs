@@ -1,9 +1,13 @@
 using System;
 using System.Diagnostics;
+using AlbeRix.Logs;
+using AlbeRix.Search;
 using DordeLix.IPC;
 using IxbeRex.IPC;
 using IxbeRex.IPC.Client;
 using IxbeRex.IPC.Service.MyBackup;
+using IxbeRex.Settings;
+using IxbeRex.Util;
 using RenvaLia.Cache;
 using RenvaLia.FeatureManager;
 using RenvaLia.IPC;
@@ -25,8 +29,8 @@ namespace AlbeRix.IPC.Server
 
         /// <param name="toggleSyncFavorites">the tray's toggles (this one and <paramref name="toggleOfflineMode"/>) switch
         /// and return the state they switched to</param>
-        /// <param name="showReportAnIssueWindow">shows the client's window that uploads the logs</param>
-        /// <param name="initiateSearch">shows or hides the client's search window</param>
+        /// <param name="logsUploadOrchestrator">shows the client's window that uploads the logs</param>
+        /// <param name="searchController">shows or hides the client's search window</param>
         /// <param name="metadataManager">not read by the operations served here, nor are <paramref name="featureManager"/>,
         /// <paramref name="journalReader"/>, <paramref name="journal"/> and <paramref name="longPathSupported"/></param>
         public WDWinClientIPCService(
@@ -37,8 +41,8 @@ namespace AlbeRix.IPC.Server
             Func<bool> isSyncFavoritesEnabled,
             Func<bool> toggleOfflineMode,
             Func<bool> isOfflineModeEnabled,
-            Action showReportAnIssueWindow,
-            Action initiateSearch,
+            Optional<ILogsUploadOrchestratorWithView> logsUploadOrchestrator,
+            Optional<ISearchController> searchController,
             IFeatureManager featureManager,
             IJournalReader journalReader,
             IJournal journal,
@@ -57,8 +61,9 @@ namespace AlbeRix.IPC.Server
             GetSyncFavoritesStatusProvider = isSyncFavoritesEnabled;
             ToggleOfflineModeProvider = toggleOfflineMode;
             GetOfflineModeProvider = isOfflineModeEnabled;
-            ShowReportAnIssueWindowProvider = showReportAnIssueWindow;
-            InitiateSearchProvider = initiateSearch;
+            TogglePreviewModeProvider = () => AppSettings.EnablePreview = !AppSettings.EnablePreview;
+            ShowReportAnIssueWindowProvider = () => logsUploadOrchestrator.IfPresent(orchestrator => orchestrator.ShowUploadWindow());
+            InitiateSearchProvider = () => searchController.IfPresent(controller => controller.ToggleWindow());
 
             DeregisterProvider = helper.Deregister;
             OpenUserGuideProvider = helper.OpenUserGuideInWebBrowser;

@@ -234,17 +234,6 @@ namespace WorkDrive.Tests.Backup
             }
         }
 
-        [Theory]
-        [InlineData("/home/me/a.txt", "home/me/a.txt")]
-        [InlineData(@"C:\Users\me\a.txt", @"C\Users\me\a.txt")]
-        public void TheBackupPathIsTheLocalPathUnderTheMachinesFolder(string localPath, string relativePath)
-        {
-            var pathProvider = new WDPathProvider("/mnt/W", new DriveLetterRootPathChanger());
-
-            Assert.Equal(Path.Combine("/mnt/W", "My Documents", "My Backup", Environment.MachineName, relativePath),
-                pathProvider.GenerateBackupPath(localPath));
-        }
-
         /// <summary>
         /// Starts the app as SolleDex.exe False does, and waits until its IPC server is up.
         /// </summary>

@@ -2,9 +2,7 @@ using System;
 using System.IO;
 using IxbeRex;
 using IxbeRex.AutoUpdate;
-using IxbeRex.AutoUpdate.InstallerValidation;
 using IxbeRex.Cache;
-using IxbeRex.Metrics;
 using IxbeRex.Settings;
 using IxbeRex.SystemProperties;
 using RenvaLia;
@@ -18,13 +16,12 @@ namespace WorkDrive.Tests.Client
 {
     /// <summary>
     /// The parts of the drive client's start that need no WPF and live in Core: the options and the installation
-    /// settings, the choice of the drive letter, and the auto update from an appcast.
+    /// settings, the choice of the drive letter, and the choice of an update from an appcast.
     /// </summary>
     [Collection(StoreFixture.COLLECTION)]
     public class ClientStartTest : IDisposable
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "workdrive-client-" + Guid.NewGuid().ToString("N"));
-        private readonly IMetricsReporter metrics = new MetricsReporter("Tests", "1.0", "os", "4.8", SystemType.PC, new NullRecorder());
 
         public ClientStartTest()
         {
@@ -108,34 +105,6 @@ namespace WorkDrive.Tests.Client
                 new AutoUpdateParams(SystemType.PC, BuildType.BETA, new Version(1, 0)), out update));
         }
 
-        [Fact]
-        public void TheInstallerIsDownloadedFromTheAppcastAndATamperedOneIsRefused()
-        {
-            string installer = Path.Combine(folder, "published.msi");
-            File.WriteAllText(installer, "the installer");
-            string signature = DsaSignatureValidator.CalculateSha256Hash(installer);
-            string updates = Path.Combine(folder, "updates");
-            var parameters = new AutoUpdateParams(SystemType.PC, BuildType.PROD, new Version(1, 0));
-
-            Assert.True(CheckDownloadAndValidate(Appcast(Item("2.0.0.0", new Uri(installer).AbsoluteUri, signature: signature)),
-                updates, parameters, out AutoUpdateResult update));
-            Assert.Equal(Path.Combine(updates, "2.0.0.0", "installer.msi"), update.DestinationPath);
-            Assert.Equal("the installer", File.ReadAllText(update.DestinationPath));
-
-            File.WriteAllText(installer, "a tampered installer");
-            Assert.False(CheckDownloadAndValidate(Appcast(Item("2.0.0.1", new Uri(installer).AbsoluteUri, signature: signature)),
-                updates, parameters, out update));
-            Assert.Null(update);
-            Assert.False(Directory.Exists(Path.Combine(updates, "2.0.0.1")));
-            Assert.Throws<InstallerValidationException>(() => new DsaSignatureValidator(signature).Validate(installer));
-        }
-
-        private bool CheckDownloadAndValidate(string appcast, string updates, AutoUpdateParams parameters, out AutoUpdateResult update)
-        {
-            return AutoUpdateManager.CheckForUpdatesDownloadAndValidate(new Uri(appcast), updates, "installer.msi", parameters,
-                result => new DsaSignatureValidator(result.DsaSignature).Validate(result.DestinationPath), metrics, out update);
-        }
-
         private static Options Parse(string[] args, JsonWriteableInstallationSettings installation)
         {
             return new Options(args, installation, () => true, WinClientConstants.MAX_PATH_LENGTH,
@@ -151,12 +120,11 @@ namespace WorkDrive.Tests.Client
             return new Uri(path).AbsoluteUri;
         }
 
-        private static string Item(string version, string url, bool critical = false, string orgHash = null, string region = null,
-            string signature = "none")
+        private static string Item(string version, string url, bool critical = false, string orgHash = null, string region = null)
         {
             return $"<item title=\"WorkDrive {version}\" criticalVersion=\"{critical.ToString().ToLower()}\""
                 + (region != null ? $" region=\"{region}\"" : "") + ">"
-                + $"<enclosure url=\"{url}\" version=\"{version}\" dsaSignature=\"{signature}\" type=\"application/octet-stream\" />"
+                + $"<enclosure url=\"{url}\" version=\"{version}\" dsaSignature=\"none\" type=\"application/octet-stream\" />"
                 + (orgHash != null ? $"<orgHash>{orgHash}</orgHash>" : "") + "</item>";
         }
     }

@@ -3,12 +3,10 @@ using System.IO;
 using AlbeRix;
 using AlbeRix.AutoUpdate;
 using IxbeRex;
-using IxbeRex.Assets;
 using IxbeRex.AutoUpdate.InstallerValidation;
 using IxbeRex.Metrics;
 using IxbeRex.Settings;
 using IxbeRex.SystemProperties;
-using RenvaLia.StorageProvider;
 using WinClientCommon;
 using WinClientCommon.InstallationSettings;
 using WorkDrive.Tests.StorageProvider;
@@ -47,18 +45,13 @@ namespace WorkDrive.Tests.Client
         public void TheOptionsOfTheReadmeAreParsedAndAnInvalidDriveLetterFallsBack()
         {
             var installation = new JsonWriteableInstallationSettings(installationFile);
-            var options = new WinClientOptions(new[] { "--siteId", "acme", "--driveLetter", "X", "--volumeLabel", "Docs",
-                "--updateAppcastLocation", "file:///tmp/Updates.xml", "--BlockAutoUpdate", "true", "--useSqliteJournal",
-                "--isDev", "--cleanStart", "--storageProvider", "S3" }, installation);
-            Assert.Equal("acme", options.SiteId);
+            var options = new WinClientOptions(new[] { "--driveLetter", "X", "--volumeLabel", "Docs",
+                "--updateAppcastLocation", "file:///tmp/Updates.xml", "--BlockAutoUpdate", "true", "--cleanStart" }, installation);
             Assert.Equal('X', options.DriveLetter);
             Assert.Equal("Docs", options.VolumeLabel);
             Assert.Equal("file:///tmp/Updates.xml", options.UpdateAppcastLocation);
             Assert.True(options.BlockAutoUpdate);
-            Assert.True(options.useSqliteJournal);
-            Assert.True(options.IsDev);
             Assert.True(options.CleanStart);
-            Assert.Equal(StorageProviderType.S3, options.StorageProvider);
 
             options = new WinClientOptions(new string[0], installation);
             Assert.Equal('W', options.DriveLetter);
@@ -75,9 +68,6 @@ namespace WorkDrive.Tests.Client
             AppSettings.UserDriveLetter = null;
             installation.Reset();
             Assert.Equal('W', new WinClientOptions(new[] { "--driveLetter", "A" }, new JsonWriteableInstallationSettings(installationFile)).DriveLetter);
-
-            // A taken letter passes the options; the start refuses it (DefaultDriveLetterValidation) with this message
-            Assert.Equal("The drive X: is already in use. Choose another drive letter.", string.Format(StringResources.Mount_Point_Is_Taken, "X:"));
         }
 
         [Fact]

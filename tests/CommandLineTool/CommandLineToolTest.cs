@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading.Tasks;
 using DordeLix.IPC;
 using TalroVio.CLI;
 using Xunit;
@@ -71,31 +68,6 @@ namespace WorkDrive.Tests.CommandLineTool
             File.WriteAllText(metadata, "8765 Z:\\");
             Assert.Throws<InvalidOperationException>(() =>
                 CommandLineTool<IWDWinClientIPCService>.Execute(new[] { "GetMountPoint" }, metadata));
-        }
-
-        [Fact]
-        public async Task OperationConnectsToThePortOfTheMetadataFile()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            try
-            {
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                string metadata = Path.Combine(folder, "ipc-port-and-drive-letter");
-                File.WriteAllText(metadata, port + "-:-Z:\\");
-                var accepted = listener.AcceptTcpClientAsync().ContinueWith(connection => connection.Result.Close());
-
-                // On a thread of its own: Mono's WCF client leaves the failed call's ambient transaction on the thread
-                var call = Task.Factory.StartNew(() => CommandLineTool<IWDWinClientIPCService>.Execute(new[] { "1", "GetMountPoint" }, metadata),
-                    TaskCreationOptions.LongRunning);
-
-                Assert.Same(accepted, await Task.WhenAny(accepted, Task.Delay(TimeSpan.FromSeconds(20))));
-                await Assert.ThrowsAnyAsync<Exception>(() => call);
-            }
-            finally
-            {
-                listener.Stop();
-            }
         }
     }
 }

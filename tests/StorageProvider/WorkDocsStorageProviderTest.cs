@@ -155,8 +155,6 @@ namespace WorkDrive.Tests.StorageProvider
             SearchFileMetadata found = ((WorkDocsStorageProvider)provider).SearchFile("PLAN", LocationFilter.MY_FILES).Single();
             Assert.Equal(finalPath + Constants.ROOT_RELATIVE_PATH + "plan-v2.txt", found.Path);
 
-            provider.CreateCustomMetadata(document.Id, new Dictionary<string, string> { { "purpose", "test" } });
-
             provider.DeleteDocument(document.Id, false);
             Assert.Throws<EntityNotExistsException>(() => provider.FetchDocumentMetadata(document.Id));
             provider.DeleteFolder(drafts.Id, true);

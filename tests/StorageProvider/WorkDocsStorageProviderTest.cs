@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using Amazon;
 using Amazon.WorkDocs;
@@ -78,6 +79,9 @@ namespace WorkDrive.Tests.StorageProvider
             var cancel = new SignInWindow(org => throw new LoginCanceledException("Login canceled", null));
             AggregateException canceled = Assert.Throws<AggregateException>(() => store.SignIn(null, store.NewSettingsFile(),
                 new StaticAvailabilityTracker(), new Sites("acme"), new List<IRefreshTokenProvider> { cancel }, out _));
+            Assert.IsType<LoginCanceledException>(canceled.Flatten().InnerExceptions.Single());
+            canceled = Assert.Throws<AggregateException>(() => store.SignIn(null, store.NewSettingsFile(),
+                new StaticAvailabilityTracker(), new Sites(new string[] { null }), new List<IRefreshTokenProvider> { cancel }, out _));
             Assert.IsType<LoginCanceledException>(canceled.Flatten().InnerExceptions.Single());
 
             // The client's login window (WPF) answers nothing while the network is down; a site lookup fails without one
@@ -320,9 +324,14 @@ namespace WorkDrive.Tests.StorageProvider
             public Task<OrganizationInfo> GetOrganizationInfoAsync()
             {
                 Asked++;
-                return names.Count == 0
-                    ? Task.FromException<OrganizationInfo>(new WebException("offline", WebExceptionStatus.NameResolutionFailure))
-                    : Task.FromResult(new StoreFixture.Directory().GetOrganizationInfo(names.Dequeue()));
+                if (names.Count == 0)
+                {
+                    return Task.FromException<OrganizationInfo>(new WebException("offline", WebExceptionStatus.NameResolutionFailure));
+                }
+                string name = names.Dequeue();
+                // No name: the user closed the organization window, which cancels its task
+                return name == null ? Task.FromCanceled<OrganizationInfo>(new CancellationToken(true))
+                    : Task.FromResult(new StoreFixture.Directory().GetOrganizationInfo(name));
             }
 
             public Task<RenvaLia.S3.Auth.S3CredentialInfo> GetS3InfoAsync() => throw new NotSupportedException();

@@ -164,6 +164,11 @@ namespace RenvaLia.StorageProvider.WorkDocs
                 LOG.Warn("WorkDocs.Auth - The organization lookup failed for want of a network", e);
                 throw new NoNetworkAvailableException();
             }
+            catch (AggregateException e) when (e.InnerException is TaskCanceledException)
+            {
+                // The user closed the organization window: a cancel, as from the login window
+                throw new AggregateException(new LoginCanceledException("Login canceled", e.InnerException));
+            }
         }
 
         private static bool IsConnectFailure(Exception e)

@@ -64,13 +64,13 @@ namespace SolleDex.Util
 
                 foreach (var folderPathInDb in watchedDirectoriesinDbSet)
                 {
-                    if (folderPath.StartsWith(folderPathInDb.ToLower()))
+                    if (IsSameOrSubPath(folderPath, folderPathInDb.ToLower()))
                     {
                         errorsList.Add(string.Format(IxbeRex.Assets.StringResources.Backup_Parent_Directory_Error_Message, uiBackupFolder.FolderPath, folderPathInDb));
                         isError = true;
                         break;
                     }
-                    if (folderPathInDb.ToLower().StartsWith(folderPath))
+                    if (IsSameOrSubPath(folderPathInDb.ToLower(), folderPath))
                     {
                         errorsList.Add(string.Format(IxbeRex.Assets.StringResources.Backup_Subdirectory_Error_Message, uiBackupFolder.FolderPath, folderPathInDb));
                         isError = true;
@@ -79,6 +79,16 @@ namespace SolleDex.Util
                 }
             }
             return isError;
+        }
+
+        private static bool IsSameOrSubPath(string path, string parentPath)
+        {
+            if (!path.StartsWith(parentPath)) return false;
+            if (path.Length == parentPath.Length) return true;
+            var next = path[parentPath.Length];
+            var last = parentPath.Length > 0 ? parentPath[parentPath.Length - 1] : '\0';
+            return next == Path.DirectorySeparatorChar || next == Path.AltDirectorySeparatorChar
+                || last == Path.DirectorySeparatorChar || last == Path.AltDirectorySeparatorChar;
         }
 
         private static bool ValidateDuplicates(List<UIBackupFolder> newWatchedDirectoriesList, out List<string> errorsList)

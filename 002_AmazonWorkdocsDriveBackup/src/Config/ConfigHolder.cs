@@ -7,7 +7,7 @@ namespace Amazon.Workdocs.Drive.Backup.Config
 {
     public static class ConfigHolder
     {
-        private static JsonConfig _config;
+        private static volatile JsonConfig _config;
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(ConfigHolder));
         private static readonly object ConfigLock = new object();
@@ -31,8 +31,6 @@ namespace Amazon.Workdocs.Drive.Backup.Config
 
         public static void LoadConfig()
         {
-            _config = new JsonConfig();
-
             // Apply App config
             var appConfigLib = @"Amazon.Workdocs.Drive.Backup.Config.Config.json";
             DeserializeAppConfigFile(appConfigLib);
@@ -60,22 +58,24 @@ namespace Amazon.Workdocs.Drive.Backup.Config
 
 
             // Merge Configs
-            _config.BackupRoot = config.BackupRoot;
-            _config.EventTimer = config.EventTimer;
-            _config.StagingTimer = config.StagingTimer;
-            _config.ActionTimer = config.ActionTimer;
-            _config.SyncTaskTimer = config.SyncTaskTimer;
-            _config.BackupInfoInWorkDriveTimer = config.BackupInfoInWorkDriveTimer;
-            _config.FileWatchersTrackingTimer = config.FileWatchersTrackingTimer;
-            _config.FileSizeMax = config.FileSizeMax;
-            _config.OwnerRegistry = config.OwnerRegistry;
-            _config.DefaultQueueThreshold = config.DefaultQueueThreshold;
-            _config.DefaultDirectory = config.DefaultDirectory;
-            _config.IsBackupExempt = config.IsBackupExempt;
-            _config.FileTypeBlackList = config.FileTypeBlackList;
-            _config.UserProfileDeny = config.UserProfileDeny;
-            _config.BackupEnabled = config.BackupEnabled;
-            _config.MeteredConnection = config.MeteredConnection;
+            var merged = new JsonConfig();
+            merged.BackupRoot = config.BackupRoot;
+            merged.EventTimer = config.EventTimer;
+            merged.StagingTimer = config.StagingTimer;
+            merged.ActionTimer = config.ActionTimer;
+            merged.SyncTaskTimer = config.SyncTaskTimer;
+            merged.BackupInfoInWorkDriveTimer = config.BackupInfoInWorkDriveTimer;
+            merged.FileWatchersTrackingTimer = config.FileWatchersTrackingTimer;
+            merged.FileSizeMax = config.FileSizeMax;
+            merged.OwnerRegistry = config.OwnerRegistry;
+            merged.DefaultQueueThreshold = config.DefaultQueueThreshold;
+            merged.DefaultDirectory = config.DefaultDirectory;
+            merged.IsBackupExempt = config.IsBackupExempt;
+            merged.FileTypeBlackList = config.FileTypeBlackList;
+            merged.UserProfileDeny = config.UserProfileDeny;
+            merged.BackupEnabled = config.BackupEnabled;
+            merged.MeteredConnection = config.MeteredConnection;
+            _config = merged;
         }
     }
 }

@@ -104,9 +104,9 @@ namespace Amazon.Workdocs.Drive.Backup.DAO
         {
             return _backupContext.ActionQueue
                 .Where(a => a.Action == "UPLOAD")
-                .OrderBy(o => o.ActionQueueId)
+                .OrderByDescending(o => o.ActionQueueId)
                 .Take(1)
-                .LastOrDefault();
+                .FirstOrDefault();
         }
 
         /// <summary>

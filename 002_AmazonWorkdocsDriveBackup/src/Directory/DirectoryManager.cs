@@ -148,7 +148,8 @@ namespace Amazon.Workdocs.Drive.Backup.Directory
         {
             Log.Info($"removing '{path}' from Action Queue");
 
-            Expression<Func<ActionQueue, bool>> predicate = x => x.FilePath.StartsWith(path);
+            var prefix = ChildPrefix(path);
+            Expression<Func<ActionQueue, bool>> predicate = x => x.FilePath == path || x.FilePath.StartsWith(prefix);
             if (!_actionQueueDao.ContainsAny(predicate)) return;
 
             var predicates = new Expression<Func<ActionQueue, bool>>[] { predicate };
@@ -163,7 +164,8 @@ namespace Amazon.Workdocs.Drive.Backup.Directory
         {
             Log.Info($"removing '{path}' from Event Queue");
 
-            Expression<Func<EventQueue, bool>> predicate = x => x.FilePath.StartsWith(path);
+            var prefix = ChildPrefix(path);
+            Expression<Func<EventQueue, bool>> predicate = x => x.FilePath == path || x.FilePath.StartsWith(prefix);
             if (!_eventQueueDao.ContainsAny(predicate)) return;
 
             var predicates = new Expression<Func<EventQueue, bool>>[] { predicate };
@@ -178,7 +180,8 @@ namespace Amazon.Workdocs.Drive.Backup.Directory
         {
             Log.Info($"removing '{path}' from Staging Queue");
 
-            Expression<Func<StagingQueue, bool>> predicate = x => x.FilePath.StartsWith(path);
+            var prefix = ChildPrefix(path);
+            Expression<Func<StagingQueue, bool>> predicate = x => x.FilePath == path || x.FilePath.StartsWith(prefix);
             if (!_stagingQueueDao.ContainsAny(predicate)) return;
 
             var predicates = new Expression<Func<StagingQueue, bool>>[] { predicate };
@@ -187,6 +190,12 @@ namespace Amazon.Workdocs.Drive.Backup.Directory
             {
                 _stagingQueueDao.Remove(stagingQueue);
             }
+        }
+
+        private static string ChildPrefix(string path)
+        {
+            var separator = Path.DirectorySeparatorChar.ToString();
+            return path.EndsWith(separator) ? path : path + separator;
         }
 
         private bool CheckUserProfileExclusions(string filePath)

@@ -39,6 +39,10 @@ namespace Amazon.Workdocs.Drive.Backup.Index
 
                 var remotePath = file.FullName;
                 var localPath = ConvertRemoteFileToLocal(file.FullName);
+                if (localPath == null)
+                {
+                    continue;
+                }
                 var fileName = file.Name;
                 var fileType = GetDescription(file.Extension);
                 var backupTime = file.LastWriteTime;
@@ -64,6 +68,11 @@ namespace Amazon.Workdocs.Drive.Backup.Index
             var tokens = remotePath
                 .Replace(ConfigHolder.GetConfig().BackupRoot, string.Empty)
                 .Split(Path.DirectorySeparatorChar);
+
+            if (tokens.Length < 4)
+            {
+                return null;
+            }
 
             var driveLetter = tokens[2];
             var localPath = $"{driveLetter}:{Path.DirectorySeparatorChar}";

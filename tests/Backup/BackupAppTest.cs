@@ -203,10 +203,11 @@ namespace WorkDrive.Tests.Backup
                 AddEvent(context, "Change", null, "/d/a.txt");
                 AddEvent(context, "Rename", "/d/a.txt", "/d/b.txt");
                 AddEvent(context, "Create", null, "/e/c.txt");
+                AddEvent(context, "Create", null, "/e/a.txt");
                 new EventQueueProcessor(context).ProcessEventQueue();
                 context.SaveChanges();
 
-                Assert.Equal(new[] { "UPLOAD  -> /d/b.txt", "MOVE /d/c.txt -> /e/c.txt" }, context.StagingQueue
+                Assert.Equal(new[] { "UPLOAD  -> /d/b.txt", "MOVE /d/c.txt -> /e/c.txt", "UPLOAD  -> /e/a.txt" }, context.StagingQueue
                     .OrderBy(staged => staged.StagingQueueId).Select(staged => $"{staged.Action} {staged.OldFilePath} -> {staged.FilePath}"));
                 Assert.All(context.EventQueue, processed => Assert.True(processed.IsComplete));
             }

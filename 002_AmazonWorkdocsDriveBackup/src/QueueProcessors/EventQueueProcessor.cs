@@ -82,6 +82,10 @@ namespace Amazon.Workdocs.Drive.Backup.QueueProcessors
 
                 if (lastStatus.Action == "UPLOAD")
                 {
+                    if (lastStatus.FilePath != e.FilePath)
+                    {
+                        AddStagingQueue("UPLOAD", null, null, e.FilePath, e.FileName);
+                    }
                     results.Add(string.Format("Last entry for {0} was UPLOAD - do nothing", e.FileName));
                     record.IsComplete = true;
                 }
@@ -160,7 +164,7 @@ namespace Amazon.Workdocs.Drive.Backup.QueueProcessors
         {
             if (_stagingQueueDao.ContainsAny(q => q.FilePath == e.FilePath))
             {
-                var lastStatus = _stagingQueueDao.GetLastOrDefaultByPredicate(q => q.FileName == e.FileName);
+                var lastStatus = _stagingQueueDao.GetLastOrDefaultByPredicate(q => q.FilePath == e.FilePath);
                 if (lastStatus != null)
                 {
                     if (lastStatus.Action == "UPLOAD")

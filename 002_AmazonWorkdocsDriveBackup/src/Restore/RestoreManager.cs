@@ -24,7 +24,7 @@ namespace Amazon.Workdocs.Drive.Backup.Restore
             }
             else
             {
-                RestoreSingleFile(remotePath, restorePath, machineName, true);
+                return RestoreSingleFile(remotePath, restorePath, machineName, true);
             }
             return true;
         }
@@ -117,11 +117,19 @@ namespace Amazon.Workdocs.Drive.Backup.Restore
             DirectoryInfo source = new DirectoryInfo(restoreFileFullPath);
 
             System.Collections.Generic.IEnumerable<FileInfo> files = source.EnumerateFiles("*.*", SearchOption.AllDirectories);
+            bool allRestored = true;
             foreach (var file in files)
             {
                 string toRestore = file.FullName.Remove(0,restoreFileFullPath.EndsWith(Path.DirectorySeparatorChar.ToString())?restoreFileFullPath.Length:restoreFileFullPath.Length+1);
                 string destinationPath = Path.Combine(destFile, toRestore);
-                RestoreSingleFile(file.FullName, destinationPath, machineName, overWrite);
+                if (!RestoreSingleFile(file.FullName, destinationPath, machineName, overWrite))
+                {
+                    allRestored = false;
+                }
+            }
+            if (!allRestored)
+            {
+                throw new IOException(string.Format("ERROR: one or more files under {0} could not be restored.", remotePath));
             }
         }
 

@@ -118,9 +118,8 @@ namespace Amazon.Workdocs.Drive.Backup.Sync
         private Dictionary<string, String> PrepareLocalFileTreeDictionary(string localPath, bool includeSubdirectories)
         {
             Dictionary<string, String> localTreeDictionary = new Dictionary<string, String>();
-            var searchOption = includeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
             var di = new DirectoryInfo(localPath);
-            FileInfo[] localTree = di.GetFiles("*.*", searchOption);
+            var localTree = GetAccessibleFiles(di, includeSubdirectories);
             try
             {
                 foreach (var f in localTree)
@@ -145,6 +144,27 @@ namespace Amazon.Workdocs.Drive.Backup.Sync
             // DO NOT log local dictionary - contains personally identifiable information
             Log.Debug($"Enumerated {localTreeDictionary.Count} local files");
             return localTreeDictionary;
+        }
+
+        private static List<FileInfo> GetAccessibleFiles(DirectoryInfo di, bool includeSubdirectories)
+        {
+            var files = new List<FileInfo>();
+            try
+            {
+                files.AddRange(di.GetFiles("*.*"));
+                if (includeSubdirectories)
+                {
+                    foreach (var sub in di.GetDirectories())
+                    {
+                        files.AddRange(GetAccessibleFiles(sub, true));
+                    }
+                }
+            }
+            catch (UnauthorizedAccessException ex)
+            {
+                Log.Error(ex.Message);
+            }
+            return files;
         }
     }
 }

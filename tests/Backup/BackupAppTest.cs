@@ -118,8 +118,10 @@ namespace WorkDrive.Tests.Backup
             Assert.Equal(new[] { $"The folder '{drive}' cannot be backed up." }, Choose(drive));
             string driveData = Path.Combine(Constants.APP_DATA_PATH, "logs");
             Assert.Equal(new[] { string.Format(StringResources.Backup_Blacklisted_Path_Error, driveData) }, Choose(driveData));
-            Assert.Equal(new[] { documents }, app.Controller.GetWatchedDirectoriesList().Where(listed => listed.IsMarked)
-                .Select(listed => listed.FolderPath));
+            string sibling = NewFolder("documents2");
+            Assert.Null(Choose(sibling));
+            Assert.Equal(new[] { documents, sibling }, app.Controller.GetWatchedDirectoriesList().Where(listed => listed.IsMarked)
+                .Select(listed => listed.FolderPath).OrderBy(path => path));
         }
 
         [Fact]

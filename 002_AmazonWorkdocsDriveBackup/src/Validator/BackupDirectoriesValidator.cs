@@ -97,7 +97,7 @@ namespace Amazon.Workdocs.Drive.Backup.Validator
                 // Check for the conflict if the directory is already included in any existing directory
                 foreach (var existingPath in watchedDirectoriesinDbSet)
                 {
-                    if (filepathLower.StartsWith(existingPath.ToLower()))
+                    if (IsSameOrChildPath(filepathLower, existingPath.ToLower()))
                     {
                         errorsList.Add(String.Format(StringResources.Backup_Parent_Directory_Error_Message, directory.FolderPath, existingPath));
                         hasErrors = true;
@@ -105,7 +105,7 @@ namespace Amazon.Workdocs.Drive.Backup.Validator
                     }
 
                     // Check for the conflict if the directory is part of any old path  
-                    if (existingPath.ToLower().StartsWith(filepathLower))
+                    if (IsSameOrChildPath(existingPath.ToLower(), filepathLower))
                     {
                         errorsList.Add(String.Format(StringResources.Backup_Subdirectory_Error_Message, directory.FolderPath, existingPath));
                         hasErrors = true;
@@ -115,6 +115,18 @@ namespace Amazon.Workdocs.Drive.Backup.Validator
             }
 
             return hasErrors;
+        }
+
+        private static bool IsSameOrChildPath(string path, string basePath)
+        {
+            if (!path.StartsWith(basePath))
+                return false;
+            if (path.Length == basePath.Length)
+                return true;
+            return basePath.EndsWith(Path.DirectorySeparatorChar.ToString())
+                || basePath.EndsWith(Path.AltDirectorySeparatorChar.ToString())
+                || path[basePath.Length] == Path.DirectorySeparatorChar
+                || path[basePath.Length] == Path.AltDirectorySeparatorChar;
         }
 
         private static bool ValidateDuplicates(List<UIBackupFolder> newWatchedDirectoriesList, out List<string> errorsList)

@@ -176,6 +176,7 @@ namespace RenvaLia.Cache
                                     nativeOperations.InvalidateFolderPath(pathConverter.ToMountDrivePath(relativePath));
                                 }
                                 UpdateFolderState(transaction, relativePath, metadata, ResourceState.PRESENT, remoteFolderSignature);
+                                transaction.Commit();
                                 LOG.Info("WorkDocs remote folder is not updated for path: ." + relativePath + ". It has the same signature: " + remoteFolderSignature + ". Returning after local reconciliation");
                                 report.AddCount(FETCH_FOLDER_SKIPPED_AFTER_SIGNATURE_CHECK_METRIC, 1);
                                 return GetCacheFolderContents(relativePath, !async);

@@ -192,11 +192,16 @@ namespace RenvaLia.Cache
             foreach (var favorite in favoritesToRefresh)
             {
                 int localRefreshCount = 0;
-                Functions.RunSafely(
+                bool refreshCompleted = Functions.RunSafely(
                     () => RefreshFavoriteFileOrFolder(favorite, out localRefreshCount),
                     Optional.of($"Unable to refresh favorite content: id='{favorite.Id}'," +
                     $" type='{favorite.Type}', path='{favorite.Path}'"),
-                    true);
+                    true).HasValue;
+                if (!refreshCompleted)
+                {
+                    // Forget the stored signature so the folder is retried on the next pass.
+                    favoriteResourceRefresherStorage.KeepOnlyFolderBy(folderId => folderId != favorite.Id);
+                }
                 refreshedFilesCount += localRefreshCount;
             }
 

@@ -361,11 +361,30 @@ namespace RenvaLia.Cache
 
         private volatile Task<Optional<Folder>> fetchFolderTask;
 
+        private readonly object fetchFolderTaskLock = new object();
+
         public FetchFolderLock(Func<Task<Optional<Folder>>> fetchFolderTaskProvider)
         {
             FetchFolderTaskProvider = fetchFolderTaskProvider;
         }
 
-        public Task<Optional<Folder>> FetchFolderTask => fetchFolderTask ?? (fetchFolderTask = FetchFolderTaskProvider());
+        public Task<Optional<Folder>> FetchFolderTask
+        {
+            get
+            {
+                if (fetchFolderTask == null)
+                {
+                    lock (fetchFolderTaskLock)
+                    {
+                        if (fetchFolderTask == null)
+                        {
+                            fetchFolderTask = FetchFolderTaskProvider();
+                        }
+                    }
+                }
+
+                return fetchFolderTask;
+            }
+        }
     }
 }

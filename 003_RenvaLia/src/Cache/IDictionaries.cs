@@ -114,15 +114,7 @@ namespace RenvaLia.Cache
 
             public void CopyTo(KeyValuePair<K, V>[] array, int arrayIndex)
             {
-                var newArray = new KeyValuePair<K, V>[array.Length - arrayIndex];
-
-                int originIndex = arrayIndex;
-                for (int destinationIndex = 0; originIndex < array.Length; originIndex++, destinationIndex++)
-                {
-                    newArray[destinationIndex] = new KeyValuePair<K, V>(k(array[originIndex].Key), array[originIndex].Value);
-                }
-
-                inner.CopyTo(newArray, 0);
+                inner.CopyTo(array, arrayIndex);
             }
 
             public IEnumerator<KeyValuePair<K, V>> GetEnumerator()

@@ -143,7 +143,12 @@ namespace RenvaLia.Cache
         public virtual IDictionary<string, ResourceMetadata> GetEntriesWithState(ResourceState state)
         {
             // Copy to another dictionary to prevent outside modifications to the cache
-            return QueryDBWithPredicate(entry => entry.State == state.ToString());
+            string stateName = state.ToString();
+            using (var db = dbProvider.GetConnection())
+            {
+                return db.Set<ResourceMetadataDb>().Where(entry => entry.State == stateName)
+                    .ToDictionary(entry => entry.LocalPath, entry => ToResourceMetadata(entry));
+            }
         }
 
         private IDictionary<string, ResourceMetadata> QueryDBWithPredicate(

@@ -167,7 +167,7 @@ namespace RenvaLia.Data
         {
             lock (writeLock)
             {
-                var entries = dbSet.Where(predicate);
+                var entries = dbSet.Where(predicate).ToList();
                 dbSet.RemoveRange(entries);
                 if (autoSave)
                 {

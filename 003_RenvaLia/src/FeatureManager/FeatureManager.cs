@@ -131,6 +131,7 @@ namespace RenvaLia.FeatureManager
 
         public void Dispose()
         {
+            timer.Dispose();
             foreach(var fetcher in featureFetchers)
             {
                 Functions.RunSafely(() => fetcher.Dispose());

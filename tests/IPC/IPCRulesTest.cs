@@ -64,7 +64,7 @@ namespace WorkDrive.Tests.IPC
                 };
                 Assert.Equal(expected, expected.Select(e => Tuple.Create(e.Item1, drive.Service.GetResourceStatus(e.Item1),
                     drive.Service.GetContextMenuOptions(e.Item1).Params.LockState)));
-                Assert.Equal(paths[3], drive.Opened.Single());
+                Assert.Empty(drive.Opened);
             }
         }
 

@@ -487,10 +487,6 @@ namespace RenvaLia.IPC
             {
                 throw new LockingException(e.Message);
             }
-            finally
-            {
-                webBrowserOpener(resourcePath);
-            }
         }
 
         public void Unlock(string resourcePath)

@@ -119,6 +119,8 @@ namespace RenvaLia.Reference
         {
             executeOnLock(key, () =>
             {
+                K previousLockedKey = keyLockedFromAddingUnreferencedActions;
+                bool wasRunningUnreferencedActions = runningUnreferencedActions;
                 keyLockedFromAddingUnreferencedActions = key;
                 runningUnreferencedActions = true;
                 try
@@ -133,13 +135,15 @@ namespace RenvaLia.Reference
                         {
                             break; // there are no more actions and we bail out
                         }
-                        executeActionSafely(actions.First.Value);
+                        Action nextAction = actions.First.Value;
                         actions.RemoveFirst();
+                        executeActionSafely(nextAction);
                     }
                 }
                 finally
                 {
-                    runningUnreferencedActions = false;
+                    runningUnreferencedActions = wasRunningUnreferencedActions;
+                    keyLockedFromAddingUnreferencedActions = previousLockedKey;
                 }
             });
         }

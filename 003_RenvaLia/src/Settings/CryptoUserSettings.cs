@@ -154,7 +154,7 @@ namespace RenvaLia.Settings
 
             if (persistingAuthSecrets.RefreshToken == RefreshToken &&
                 persistingAuthSecrets.AccessToken == AccessToken &&
-                persistingAuthSecrets.User.Id == UserId &&
+                (persistingAuthSecrets.User?.Id ?? UserId) == UserId &&
                 persistingAuthSecrets.ExpirationDateTime == AccessTokenExpiry)
             {
                 return null;

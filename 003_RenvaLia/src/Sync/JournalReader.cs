@@ -104,7 +104,7 @@ namespace RenvaLia.Sync
 
         public void Flush() {
             bool isRequired = true;
-            var driveInReadOnlyMode = IsSpecialProcessingWhenInReadOnlyModeEnabled();
+            var driveInReadOnlyMode = IsDriveInReadOnlyMode();
             IxbeRex.Metrics.MetricsReport report = metricsReporter.CreateReport("JournalFlush");
             ReadInstrumentedOnLock(isRequired, report, () => {
                 ReadInstrumented(isRequired, driveInReadOnlyMode, report);

@@ -99,11 +99,12 @@ namespace RenvaLia.Util
         /// </summary>
         public void AddRange(C5LRUCache<K, V> data)
         {
+            var entries = data.BackwardsEntries();
             Profiler.BeforeLock();
             lock (cacheLock)
             {
                 Profiler.AfterLock();
-                foreach (var entry in data.BackwardsEntries())
+                foreach (var entry in entries)
                 {
                     AddOrUpdate(entry.Key, entry.Value);
                 }

@@ -127,7 +127,7 @@ namespace RenvaLia.Util
         {
             using (var stream = info.OpenWrite())
             {
-                stream.SetLength(0);
+                stream.SetLength(newLength);
             }
         }
     }

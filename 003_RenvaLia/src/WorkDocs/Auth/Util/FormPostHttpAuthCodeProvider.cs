@@ -43,7 +43,7 @@ namespace RenvaLia.WorkDocs.Auth.Util
                                clientId + "|" + orgName + "|" + password + "|" + username + "|" + "1|" + "2|" + "3|" + "4|" + "1|" + "5|" + "5|" + "6|"
                                + "6|" + "7|" + "6|" + "0|" + "8|" + "9|" + "6|10|";
 
-            var authPostArray = Encoding.ASCII.GetBytes(authPostData);
+            var authPostArray = Encoding.UTF8.GetBytes(authPostData);
             authHttpRequest.Method = "POST";
             authHttpRequest.ContentLength = authPostArray.Length;
             authHttpRequest.ContentType = "text/x-gwt-rpc; charset=utf-8";

@@ -81,7 +81,11 @@ namespace WinClientCommon
                 if (retVal)
                 {
                     tokUser = (TOKEN_USER) Marshal.PtrToStructure(tu, typeof (TOKEN_USER));
-                    SID = tokUser.User.Sid;
+                    int sidLength = 8 + 4 * Marshal.ReadByte(tokUser.User.Sid, 1);
+                    byte[] sidBytes = new byte[sidLength];
+                    Marshal.Copy(tokUser.User.Sid, sidBytes, 0, sidLength);
+                    SID = Marshal.AllocHGlobal(sidLength);
+                    Marshal.Copy(sidBytes, 0, SID, sidLength);
                 }
 
                 return retVal;
@@ -280,6 +284,7 @@ namespace WinClientCommon
                 if (TokenToSID(token, out pSID))
                 {
                     NativeMethods.ConvertSidToStringSid(pSID, ref strSid);
+                    Marshal.FreeHGlobal(pSID);
                 }
             }
             finally

@@ -84,16 +84,19 @@ namespace AlbeRix.FeatureManager {
         public void SubscribeEvents(FeatureName featureName, EnableFeatureEventHandler enableFeatureEventHandler,
             DisableFeatureEventHandler disableFeatureEventHandler) {
 
-            if (!this.featureMap.ContainsKey(featureName)) {
-                this.featureMap.Add(featureName, new Feature());
-            }
-            Feature feature = this.featureMap[featureName];
+            lock (this.updateLock) {
+                if (!this.featureMap.ContainsKey(featureName)) {
+                    this.featureMap.Add(featureName, new Feature());
+                }
+                Feature feature = this.featureMap[featureName];
 
-            feature.EnableFeatureEvent += enableFeatureEventHandler;
-            feature.DisableFeatureEvent += disableFeatureEventHandler;
+                feature.EnableFeatureEvent += enableFeatureEventHandler;
+                feature.DisableFeatureEvent += disableFeatureEventHandler;
+            }
         }
 
         public void Dispose() {
+            this.timer.Dispose();
             this.s3FeatureFetcher.Dispose();
         }
     }

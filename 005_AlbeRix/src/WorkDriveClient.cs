@@ -1028,7 +1028,14 @@ namespace AlbeRix
 
             ThreadPool.QueueUserWorkItem(delegate
             {
-                Process.Start(destinationUri.AbsoluteUri);
+                try
+                {
+                    Process.Start(destinationUri.AbsoluteUri);
+                }
+                catch (Exception exception)
+                {
+                    LOG.Error("Unable to open link in default web browser.", exception);
+                }
             });
         }
 

@@ -359,7 +359,17 @@ namespace AlbeRix.IPC.Server
 
         private static void StartProcess(string destinationUrl)
         {
-            ThreadPool.QueueUserWorkItem(state => { Process.Start(destinationUrl); });
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                try
+                {
+                    Process.Start(destinationUrl);
+                }
+                catch (Exception exception)
+                {
+                    LOG.Error("Unable to open link in default web browser.", exception);
+                }
+            });
         }
 
         public void Lock(string resourcePath)

@@ -55,7 +55,14 @@ namespace AlbeRix.Restart {
                 }
             }
 
-            bool result2 = this.mutex.WaitOne(TimeSpan.Zero);
+            bool result2;
+            try {
+                result2 = this.mutex.WaitOne(TimeSpan.Zero);
+            }
+            catch (AbandonedMutexException e) {
+                LOG.Info($"Acquired abandoned mutex", e);
+                result2 = true;
+            }
 
             // We need to know whether the MUTEX is acquired due to a restart intentionally.
             // This can cause unnecessary metrics alarms and false reporting.

@@ -19,6 +19,7 @@ namespace AlbeRix.Search
 
         private readonly IPathConverter pathConverter;
         private readonly ISearchProvider searchProvider;
+        private int searchGeneration;
 
         public SearchView(IPathConverter pathConverter, ISearchProvider searchProvider)
         {
@@ -30,6 +31,7 @@ namespace AlbeRix.Search
         public async void Search(string query)
         {
             QueryTextBox.Text = query;
+            int generation = ++searchGeneration;
             ResultsListBox.Items.Clear();
             StatusTextBlock.Text = "Searching...";
             LocationFilter location = MyFilesCheckBox.IsChecked == true ? LocationFilter.MY_FILES : LocationFilter.ALL;
@@ -37,12 +39,20 @@ namespace AlbeRix.Search
             {
                 var found = await Task.Run(() => searchProvider.SearchFile(query, location)
                     .Select(file => pathConverter.ToMountDrivePath(file.Path)).ToList());
+                if (generation != searchGeneration)
+                {
+                    return;
+                }
                 found.ForEach(path => ResultsListBox.Items.Add(path));
                 StatusTextBlock.Text = $"{found.Count} found";
             }
             catch (Exception e)
             {
                 LOG.Error("Search failed", e);
+                if (generation != searchGeneration)
+                {
+                    return;
+                }
                 StatusTextBlock.Text = "The search failed. Please try again later.";
             }
         }

@@ -60,7 +60,7 @@ namespace AlbeRix
 
             foreach(String userActionProcessName in USER_ACTION_PROCESS_NAMES)
             {
-                if(processName.Value.EndsWith(userActionProcessName, StringComparison.Ordinal))
+                if(processName.Value.EndsWith(userActionProcessName, StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }

@@ -12,6 +12,7 @@ namespace EvmeLor
     public class ItemToFileCollector : IDisposable
     {
         private IList<string> _items = new List<string>();
+        private readonly object _itemsLock = new object();
         private int _fileIndex = 0;
         private int _fileItemCount = 0;
 
@@ -45,7 +46,10 @@ namespace EvmeLor
         public void Stop()
         {
             // add all promaining items in the queue
-            Flush();
+            lock (_itemsLock)
+            {
+                Flush();
+            }
 
             // terminate task, once the items are written
             _writeTaskQueue.Add(new KeyValuePair<string, IList<string>>(null, null));
@@ -54,18 +58,18 @@ namespace EvmeLor
 
         public void Add(string item)
         {
-            lock (_items)
+            lock (_itemsLock)
             {
-                if (NewFileHeader != null && _items.Count == 0)
+                if (NewFileHeader != null && _fileItemCount == 0 && _items.Count == 0)
                 {
                     _items.Add(NewFileHeader);
                 }
                 _items.Add(item);
-            }
 
-            if (_items.Count >= MaxCacheItemCount)
-            {
-                Flush();
+                if (_items.Count >= MaxCacheItemCount)
+                {
+                    Flush();
+                }
             }
         }
 

@@ -77,7 +77,7 @@ namespace EvmeLor.SystemCases {
 
         private void MeasureCopyReference() {
             String sourceFolder = String.IsNullOrEmpty(ReferenceSourceFolder) ? SourceFolder : ReferenceSourceFolder;
-            String targetFolder = String.IsNullOrEmpty(ReferenceTargetFolder) ? sourceFolder + "-reference" : ReferenceTargetFolder;
+            String targetFolder = String.IsNullOrEmpty(ReferenceTargetFolder) ? sourceFolder + "-reference" : Path.Combine(ReferenceTargetFolder, "BenchmarkTestFolder-reference-" + DateTime.Now.Ticks.ToString());
             String nextTargetFolder = String.IsNullOrEmpty(ReferenceNextTargetFolder) ? sourceFolder + "-reference-next" : ReferenceNextTargetFolder;
             bool isUsingSource = sourceFolder.Equals(SourceFolder);
 
@@ -126,7 +126,7 @@ namespace EvmeLor.SystemCases {
             long overallNanoseconds = sw.ElapsedTicks * ProfilerMeasurement.NanosecondsPerTick;
 
             // Delete the source folder if the sourceFolder and renamedSourceFolder do not point to SourceFolder.
-            if (!isUsingSource) {
+            if (!isUsingSource && GenerateSourceFileCount > 0) {
                 Directory.Delete(sourceFolder, true);
                 if (renamedSourceFolder != null) {
                     Directory.Move(renamedSourceFolder, sourceFolder);

@@ -222,7 +222,7 @@ namespace IxbeRex.Util
         {
             using (var writeStream = info.OpenWrite())
             {
-                writeStream.SetLength(0);
+                writeStream.SetLength(newLength);
             }
         }
 

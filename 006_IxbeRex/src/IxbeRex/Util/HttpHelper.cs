@@ -22,7 +22,7 @@ namespace IxbeRex.Util
 
         public static HttpClient ConfigureAmazonDateHeader(this HttpClient httpClient)
         {
-            httpClient.DefaultRequestHeaders.Add("X-Amz-Date", DateTime.UtcNow.ToString());
+            httpClient.DefaultRequestHeaders.Add("X-Amz-Date", DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmss'Z'", global::System.Globalization.CultureInfo.InvariantCulture));
             return httpClient;
         }
     }

@@ -1,390 +1,522 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using RenvaLia.Cache.Model;
+using RenvaLia.FeatureManager;
+using RenvaLia.FeatureManager.FeatureFetcher;
 using RenvaLia.Reference;
 using RenvaLia.StorageProvider;
-using IxbeRex;
+using RenvaLia.Sync.Exceptions;
+using RenvaLia.Util;
+using RenvaLia.Util.Net;
+using EvmeLor;
 using IxbeRex.Metrics;
 using IxbeRex.Native;
 using IxbeRex.Util;
 using log4net;
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
-using Path = System.IO.Path;
 
 namespace RenvaLia.Cache
 {
-    /// <summary>
-    /// Base class for the <see cref="IFetchFolderManager"/> implementations.
-    /// This class isn't thread safe.
-    /// </summary>
-    public abstract class AbstractFetchFolderManager : IFetchFolderManager
+    // FetchFolders lists the contents of the folder given by path and updates the cache. The contents of any updated folder is also cached.
+    public class FetchFolderManager : AbstractFetchFolderManager, IFetchFolderManager
     {
-        private static readonly ILog LOG = LogManager.GetLogger(typeof(AbstractFetchFolderManager));
+        private static readonly ILog LOG = LogManager.GetLogger(typeof(FetchFolderManager));
+        private readonly IStorageProvider storageProvider;
+        private readonly LockManager lockManager;
+        private readonly IFeatureManager featureManager;
+        private readonly PathValidator pathValidator;
+        private readonly IMetricsReporter metricsReporter;
+        private readonly RetryStrategy readRetryStrategy;
+        private readonly ITimeProvider timeProvider;
 
-        protected readonly TimeSpan folderMetadataTimeToLive;
-
-        protected readonly IMetadataManager metadataManager;
-        protected readonly IFileRecoverManager fileRecoverManager;
-        protected readonly IPathConverter pathConverter;
-        protected readonly INativeOperations nativeOperations;
-        protected readonly IReferenceManager<long> referenceCountManager;
-        protected readonly IJournalChangeReferenceManager journalChangeManager;
-
-        /// <summary>
-        /// Constructor.
-        /// </summary>
-        protected AbstractFetchFolderManager(
+        public FetchFolderManager(
             TimeSpan folderMetadataTimeToLive,
             IMetadataManager metadataManager,
-            IFileRecoverManager fileRecoverManager,
-            IPathConverter pathConverter,
-            INativeOperations nativeOperations,
+            IStorageProvider storageProvider,
+            LockManager lockManager,
             IReferenceManager<long> referenceCountManager,
-            IJournalChangeReferenceManager journalChangeManager)
+            IJournalChangeReferenceManager journalChangeManager,
+            IFileRecoverManager fileRecoverManager,
+            IFeatureManager featureManager,
+            IPathConverter pathConverter,
+            PathValidator pathValidator,
+            IMetricsReporter metricsReporter,
+            RetryStrategy readRetryStrategy,
+            INativeOperations nativeOperations,
+            ITimeProvider timeProvider
+        ) : base(
+            folderMetadataTimeToLive,
+            metadataManager,
+            fileRecoverManager,
+            pathConverter,
+            nativeOperations,
+            referenceCountManager,
+            journalChangeManager
+        )
         {
-            this.folderMetadataTimeToLive = folderMetadataTimeToLive;
-            this.metadataManager = metadataManager;
-            this.fileRecoverManager = fileRecoverManager;
-            this.pathConverter = pathConverter;
-            this.nativeOperations = nativeOperations;
-            this.referenceCountManager = referenceCountManager;
-            this.journalChangeManager = journalChangeManager;
+            this.storageProvider = storageProvider;
+            this.lockManager = lockManager;
+            this.featureManager = featureManager;
+            this.pathValidator = pathValidator;
+            this.metricsReporter = metricsReporter;
+            this.readRetryStrategy = readRetryStrategy;
+            this.timeProvider = timeProvider;
         }
 
-        public abstract Optional<Folder> FetchFolder(string relativePath, MetricsReport metricsReport, bool forceFetch = false);
-
-        protected IMetadataManagerTransaction BeginTransaction()
+        public override Optional<Folder> FetchFolder(string relativePath, MetricsReport metricsReport, bool forceFetch = false)
         {
-            return metadataManager.BeginTransaction();
+            return MetricsUtils.Instrument(metricsReport,
+                "ListFolder.local",
+                () => FetchFolder(relativePath, forceFetch, metricsReport)
+            );
         }
 
-        protected bool ShouldSkipFolderFetch(
-            string relativePath,
-            bool forceFetch,
-            MetricsReport report,
-            out ResourceMetadata metadata,
-            out Optional<Folder> cacheFolder,
-            bool readFolderContentFromCache = true)
+        private Optional<Folder> FetchFolder(string relativePath, bool forceFetch, MetricsReport report)
         {
-            if (!metadataManager.TryGetValue(relativePath, out metadata) ||
-                metadata.State == ResourceState.IGNORED ||
-                metadata.State == ResourceState.LOCAL)
+            // We don't always need to fetch list of files for given folder.
+            // Let's see what have we in cache. If nothing has changed we can skip all folder processing process and save some CPU and memory too.
+            if (ShouldSkipFolderFetch(relativePath, forceFetch, report, out var metadata, out var emptyOptionalOfFolder, readFolderContentFromCache: true))
             {
-                string parent = Path.GetDirectoryName(relativePath);
-                if (parent != null)
-                {
-                    FetchFolder(parent, report);
-                }
+                return emptyOptionalOfFolder;
             }
 
-            if (!metadataManager.TryGetValue(relativePath, out metadata))
+
+            using (var transaction = BeginTransaction())
             {
-                LOG.Debug("Skipping folder fetch (metadata doesn't exits): path='" + relativePath + "'");
-                report.AddCount("NonExisting.Skip.local", 1);
-                cacheFolder = Optional.Empty<Folder>();
-                return true;
-            }
+                Optional<Folder> result = FetchFolder(transaction, relativePath, metadata, forceFetch, report);
 
-            if (metadata.Type != ResourceType.FOLDER)
-            {
-                LOG.Debug("Skipping folder fetch (non a folder): path='" + relativePath + "'");
-                report.AddCount("NotAFolder.Skip.local", 1);
-                cacheFolder = Optional.Empty<Folder>();
-                return true;
-            }
+                transaction.Commit();
 
-            if (metadata.State == ResourceState.IGNORED ||
-                metadata.State == ResourceState.LOCAL ||
-                metadata.State == ResourceState.DELETED)
-            {
-                LOG.Debug($"Skipping folder fetch (state='{metadata.State}'): path='{relativePath}'");
-                report.AddCount($"{metadata.State}.Skip.local", 1);
-                cacheFolder = Optional.Empty<Folder>();
-                return true;
-            }
-
-            if (!forceFetch &&
-                metadata.State == ResourceState.PRESENT &&
-                metadata.GetNonAccessedTimeSpan() < folderMetadataTimeToLive)
-            {
-                LOG.Debug("Skipping folder fetch (it has been recently fetched): path='" + relativePath + "'");
-                report.AddCount("CacheHit.Skip.local", 1);
-                cacheFolder = GetCacheFolderContents(relativePath, readFolderContentFromCache);
-                return true;
-            }
-
-            cacheFolder = Optional.Empty<Folder>();
-
-            return false;
-        }
-
-        protected Optional<Folder> GetCacheFolderContents(string relativePath, bool readFolderContentFromCache)
-        {
-            var dirInfo = new DirectoryInfo(ToFullPath(relativePath));
-
-            if (readFolderContentFromCache)
-            {
-                return Optional.Of(new Folder(
-                    relativePath,
-                    dirInfo.EnumerateDirectories().Select(d => d.Name).ToList(),
-                    dirInfo.EnumerateFiles().Select(f => f.Name).ToList()));
-            }
-
-            return Optional.Empty<Folder>();
-        }
-
-        protected void ClearPlaceholders(
-            IMetadataManagerTransaction transaction,
-            string relativePath,
-            DirectoryInfo dirInfo,
-            DateTime fetchStarted)
-        {
-            LOG.Debug("Removing placeholder files: path='" + relativePath + "'");
-            foreach (var localFile in dirInfo.GetFiles())
-            {
-                if (transaction.TryGetValue(Path.Combine(relativePath, localFile.Name), out var fileMetadata) &&
-                    fileMetadata.Type == ResourceType.FILE &&
-                    fileMetadata.State == ResourceState.PLACEHOLDER)
-                {
-                    DeleteLocalOutOfSyncDocument(transaction, relativePath, localFile.Name, false, Optional.of(fetchStarted));
-                }
+                return result;
             }
         }
 
-        protected void UpdateFolderState(
-            IMetadataManagerTransaction transaction,
-            string relativePath,
-            ResourceMetadata metadata,
-            ResourceState state,
-            string signatureAfterFolderFetch = null)
+        private Optional<Folder> FetchFolder(IMetadataManagerTransaction transaction, string relativePath, ResourceMetadata metadata, bool forceFetch, MetricsReport report)
         {
-            LOG.Debug($"Folder state updated: state='{state}', path='{relativePath}'");
-            transaction.Put(relativePath, metadata.CopyBuilder()
-                .SetState(state)
-                .SetSignatureAfterFolderFetch(signatureAfterFolderFetch)
-                .RefreshLastAccessedTime()
-                .Build());
-        }
+            DirectoryInfo folderInfo = new DirectoryInfo(ToFullPath(relativePath));
 
-        protected void WhenOnlyLocal(
-            IMetadataManagerTransaction transaction,
-            string parentFolderRelativePath,
-            List<string> remoteChildren,
-            FileSystemInfo[] localChildren,
-            Func<FileSystemInfo, bool> deleteFunction,
-            out ISet<string> nonDeletedResourceIds)
-        {
+            var fetchStarted = timeProvider.UtcNow;
+            
+            List<LocalFolderMetadata> folders = null;
+            List<FileMetadata> documents = null;
+
+            try
+            {
+                LOG.Debug($"Fetching folder at '{relativePath}'");
+
+                MetricsUtils.Instrument(report,
+                    "ListFolder.remote",
+                    () => {
+                        // retry all storage calls for transient errors if enabled
+                        readRetryStrategy.Call(() => storageProvider.ListFolder(metadata.Id, out folders, out documents));
+                    },
+                    logOnFailure: false
+                );
+            }
+            catch (NoServerConnectionException)
+            {
+                // Offline Mode Support
+                LOG.Debug($"Server is unavailable, removing placeholder files in {relativePath}");
+
+                ClearPlaceholders(
+                    transaction, 
+                    relativePath, 
+                    folderInfo,
+                    fetchStarted);
+
+                UpdateFolderState(transaction, relativePath, metadata, ResourceState.PLACEHOLDER, null);
+
+                return Optional.empty<Folder>();
+            }
+            catch (InvalidAccessTokenException)
+            {
+                // User not authenticated - Suppress anonymous failures
+                LOG.Debug($"Customer is not authenticated, removing placeholder files in {relativePath}");
+
+                ClearPlaceholders(
+                    transaction, 
+                    relativePath, 
+                    folderInfo,
+                    fetchStarted);
+
+                UpdateFolderState(transaction, relativePath, metadata, ResourceState.PLACEHOLDER, null);
+
+                return Optional.empty<Folder>();
+            }
+            catch (Exception e)
+            {
+                LOG.Error($"Failed to list folder: path='{relativePath}', id='{metadata.Id}'", e);
+                throw;
+            }
+
+            var folderNames = folders.ConvertAll(d => d.Name);
+            var fileNames = documents.ConvertAll(f => f.Name);
+
+            // When there are local changes, mark local only folders and documents as modified and remove any that are deleted on the server.
+            // With file recover feature  we have to return list of all not deleted resources so it should be collected and later passed on as a parameter to CreateOrUpdatePlaceholderIfNecessary() method.
+            // Otherwise that method might delete already recovered, existing resource (because we have not yet removed it's path from ChildrenCache using folder.ext.bak pattern).
+            // Keeping all not deleted resource IDs in a list allow us to exclude currently recovered folder from processing and later recover it.
             ISet<string> localNonDeletedResourceIds = new HashSet<string>();
 
-            Action<FileSystemInfo> deleteActionWithInspector = delegate(FileSystemInfo info)
+            if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
             {
-                string childRelativePath = Path.Combine(parentFolderRelativePath, info.Name);
-                transaction.TryGetValue(childRelativePath, out var childMetadata);
-                if (!deleteFunction(info) && childMetadata != null)
+                WhenOnlyLocal(transaction, relativePath, folderNames, folderInfo.GetDirectories(), info =>
                 {
-                    localNonDeletedResourceIds.Add(childMetadata.Id);
-                }
+                    return DeleteLocalOutOfSyncFolder(
+                            transaction,
+                            relativePath,
+                            info.Name,
+                            Optional.of(fetchStarted) 
+                    );
+                }, out var localNonDeletedFolders);
+                localNonDeletedResourceIds.UnionWith(localNonDeletedFolders);
+            }
+            else
+            {
+                WhenOnlyLocal(folderNames, folderInfo.GetDirectories(), info =>
+                {
+                    DeleteLocalOutOfSyncFolder(
+                        transaction,
+                        relativePath, 
+                        info.Name,
+                        Optional.of(fetchStarted)
+                    );
+                });
+            }
+
+            Func<FileSystemInfo, bool> deleteLocalOutOfSyncDoc = info =>
+            {
+                // Don't delete metadata of local documents that have not been synced yet (they are being created).
+                return !transaction.TryGetValue(Path.Combine(relativePath, info.Name), out var currentMetadata) || currentMetadata.State != ResourceState.LOCAL ? DeleteLocalOutOfSyncDocument(
+                    transaction, 
+                    relativePath, 
+                    info.Name, 
+                    blockIfParentsContainUnsyncedResources: true, 
+                    Optional.of(fetchStarted) 
+                ) : false;
             };
-
-            WhenOnlyLocal(remoteChildren, localChildren, deleteActionWithInspector);
-            nonDeletedResourceIds = localNonDeletedResourceIds;
-        }
-
-        protected void WhenOnlyLocal(
-            List<string> remoteChildren,
-            FileSystemInfo[] localChildren,
-            Action<FileSystemInfo> action)
-        {
-            var remoteSet = new HashSet<string>(remoteChildren);
-            localChildren
-                .Where(child => !remoteSet.Contains(child.Name))
-                .ToList()
-                .ForEach(info =>
+            // With file recover feature  we have to return list of all not deleted resources so it should be collected and later passed on as a parameter to CreateOrUpdatePlaceholderIfNecessary() method.
+            // Otherwise that method might delete already recovered, existing resource (because we have not yet removed it's path from ChildrenCache using folder.ext.bak pattern).
+            // Keeping all not deleted resource IDs in a list allow us to exclude currently recovered folder from processing and later recover it.
+            if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
+            {
+                WhenOnlyLocal(transaction, relativePath, fileNames, folderInfo.GetFiles(), info =>
                 {
+                    // Don't delete metadata of local documents that have not been synced yet (they are being created).
+                    return deleteLocalOutOfSyncDoc(info);
+                }, out var localNonDeletedDocs);
+                localNonDeletedResourceIds.UnionWith(localNonDeletedDocs);
+            }
+            else
+            {
+                WhenOnlyLocal(fileNames, folderInfo.GetFiles(), info =>
+                {
+                    // Don't delete metadata of local documents that have not been synced yet (they are being created).
+                    deleteLocalOutOfSyncDoc(info);
+                });
+            }
+
+            MetricsUtils.Instrument(report, "CreateFolderPlaceholders.local",
+                () => folders.ForEach(folder =>
+                {
+                    // With file recover feature  we have to check are we creating placeholder for resource that is already present on file system (should not, log errors, skip creation).
+                    if (localNonDeletedResourceIds.Contains(folder.Id))
+                    {
+                        LOG.Info($"Skipping creating of placeholder for folder with name: { folder.Name } and id: {folder.Id}");
+                        report.AddCount("SkippedFolderPlaceholderCreation", 1);
+                        return;
+                    }
+
+                    var folderPath = Path.Combine(relativePath, folder.Name);
+                    var folderFullPath = ToFullPath(folderPath);
+                    var relativeMountDrivePath = pathConverter.ToMountDrivePath(folderPath);
                     try
                     {
-                        action(info);
+                        pathValidator.ValidateDirectory(relativeMountDrivePath);
                     }
-                    catch (Exception t)
+                    catch (Exception e)
                     {
-                        LOG.Warn("Error while deleting a local out of sync resource,"
-                                 + $" name='{info.Name}'", t);
+                        LOG.Warn($"Skipping invalid path {relativeMountDrivePath}: {e.Message}");
+                        return;
                     }
-                });
+
+                    if (Directory.Exists(folderFullPath) && transaction.TryGetValue(folderPath, out var localItemMetadata) &&
+                        localItemMetadata.Type == ResourceType.FOLDER && !string.Equals(localItemMetadata.Id, folder.Id))
+                    {
+                        DeleteLocalOutOfSyncFolder(
+                            transaction,
+                            relativePath, 
+                            folder.Name,
+                            Optional.empty<DateTime>()
+                        );
+                    }
+
+                    CreateOrUpdatePlaceholderIfNecessary(transaction, folder, folderPath, report);
+                })
+            );
+
+            MetricsUtils.Instrument(report, "CreateFilePlaceholders.local",
+                () => documents.ForEach(document =>
+                {
+                    // With file recover feature  we have to check are we creating placeholder for resource that is already present on file system (should not, log errors, skip creation).
+                    if (localNonDeletedResourceIds.Contains(document.Id))
+                    {
+                        LOG.Info($"Skipping creating of placeholder for document with name: { document.Name } and id: {document.Id}");
+                        report.AddCount("SkippedDocumentPlaceholderCreation", 1);
+                        return;
+                    }
+
+                    var documentPath = Path.Combine(relativePath, document.Name);
+                    var documentFullPath = ToFullPath(documentPath);
+                    var relativeMountDrivePath = pathConverter.ToMountDrivePath(documentPath);
+                    try
+                    {
+                        pathValidator.Validate(relativeMountDrivePath);
+                    }
+                    catch (Exception e)
+                    {
+                        LOG.Warn($"Skipping invalid path {relativeMountDrivePath}: {e.Message}");
+                        return;
+                    }
+
+                    if (File.Exists(documentFullPath) && transaction.TryGetValue(documentPath, out var localItemMetadata) &&
+                        localItemMetadata.Type == ResourceType.FILE && localItemMetadata.Id != document.Id)
+                    {
+                        if (localItemMetadata.State == ResourceState.LOCAL)
+                        {
+                            RecoverLocalFileIfUnreferenced(transaction, documentPath);
+                        }
+                        else
+                        {
+                            DeleteLocalOutOfSyncDocument(
+                                transaction,
+                                relativePath, 
+                                document.Name, 
+                                true,
+                                Optional.empty<DateTime>()
+                            );
+                        }
+                    }
+
+                    CreateOrUpdatePlaceholderIfNecessary(transaction, document, documentPath, report);
+
+                    lockManager.Update(document.Id, document.LockData);
+                })
+            );
+            
+            UpdateFolderState(transaction, relativePath, metadata,
+                ResourceState.PRESENT,
+                null);
+
+            return Optional.of(new Folder(relativePath, folderNames, fileNames));
         }
 
-        protected bool DeleteLocalOutOfSyncDocument(
-            IMetadataManagerTransaction transaction,
-            string parentFolderRelativePath,
-            string localDocName,
-            bool blockIfParentsContainUnsyncedResources,
-            Optional<DateTime> fetchStarted)
+        private void CreateOrUpdatePlaceholderIfNecessary(IMetadataManagerTransaction transaction, LocalFolderMetadata folder, string folderRelativePath, MetricsReport report)
         {
-            var localRelativePath = Path.Combine(parentFolderRelativePath, localDocName);
-            var localFullPath = ToFullPath(localRelativePath);
-
-            var fileId = nativeOperations.GetFileId(localFullPath);
-            bool fileDeleted = false;
-
-            referenceCountManager.ExecuteUnlessIsReferenced(fileId, fId =>
+            string folderFullPath = ToFullPath(folderRelativePath);
+            if (File.Exists(folderFullPath))
             {
-                if (fetchStarted.HasValue &&
-                    transaction.TryGetValue(localRelativePath, out var localMetadata) &&
-                    localMetadata.LastAccessedTime >= fetchStarted.Value)
+                LOG.Warn($"Unable to create folder at {folderRelativePath} a file by that name already exists");
+                return;
+            }
+
+            var newMetadata = new ResourceMetadata.Builder(timeProvider)
+                .SetId(folder.Id)
+                .SetCreatedDate(DateTime.SpecifyKind(folder.CreatedDate.ToUniversalTime(), DateTimeKind.Utc))
+                .SetLastUpdatedDate(DateTime.SpecifyKind(folder.LastUpdatedDate.ToUniversalTime(), DateTimeKind.Utc))
+                .SetType(ResourceType.FOLDER)
+                .SetState(ResourceState.PLACEHOLDER)
+                .SetCachedSignature(folder.Signature.ValueOrDefault(null));
+
+            var cachedAndValidState = transaction.TryGetValue(folderRelativePath, out var metadata) &&
+                                       !ResourceState.DELETED.Equals(metadata.State) &&
+                                       !ResourceState.IGNORED.Equals(metadata.State);
+
+            var localFolderExist = Directory.Exists(folderFullPath);
+
+            var addToCache = new Action(() =>
+            {
+                // Create folder and update cache.
+                using (Profiler.Measure("folderFullPath", folderFullPath,
+                    null, null, null, null, null, null, null, null, null,
+                    null, null, null, null, null, null, null, null, null,
+                    "CreateOrUpdatePlaceholderIfNecessary.CreateDirectory"))
                 {
-                    LOG.Info("Keeping local file because it was accessed after the fetch folder"
-                             + $" started: path='{localRelativePath}'");
-                    return true;
+                    Directory.CreateDirectory(folderFullPath);
+                    transaction.Put(folderRelativePath, newMetadata.Build());
                 }
+            });
 
-                return false;
-            }, () =>
+            if (cachedAndValidState)
             {
-                if (blockIfParentsContainUnsyncedResources)
+                if (localFolderExist)
                 {
-                    journalChangeManager.ExecuteUnlessIsReferenced(localRelativePath, Files.ANCESTOR_SUPPLIER, DeleteFile);
+                    // Only update the metadata if it changed on the server.
+                    if (metadata.State == ResourceState.PRESENT &&
+                        (!DateTimeTicksPrecisionComparison.EqualsToMillisPrecision(folder.LastUpdatedDate.ToUniversalTime(), metadata.LastUpdatedDate) ||
+                        !DateTimeTicksPrecisionComparison.EqualsToMillisPrecision(folder.CreatedDate.ToUniversalTime(), metadata.CreatedDate)))
+                    {
+                        LOG.Debug($"Folder metadata already exists, path='{folderRelativePath}'. Will update the metadata.");
+                        transaction.Put(folderRelativePath, newMetadata.Build());
+                    }
+                }
+                else if (journalChangeManager.ExecuteUnlessIsReferenced(folderRelativePath,
+                    Files.ANCESTOR_SUPPLIER, addToCache))
+                {
+                    // Cached folder metadata are found but no corresponding placeholder folder, re-create it.
+                    // This could happen if the user accidentally deleted the folder placeholder.
+                    report.AddCount("missingCacheError.folder", 1);
+                    LOG.Error($"Cache missing for '{folderRelativePath}', recreated placeholder.");
                 }
                 else
                 {
-                    DeleteFile();
+                    LOG.Debug($"Skip recreating placeholder because folder has pending changes, path='{folderRelativePath}'");
+                }
+            }
+            else if (localFolderExist)
+            {
+                var recreatedMetadata = false;
+                if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
+                {
+                    journalChangeManager.ExecuteUnlessIsReferenced(folderRelativePath, Files.ANCESTOR_SUPPLIER, () =>
+                    {
+                        if (!transaction.TryGetValue(folderRelativePath, out metadata) ||
+                            ResourceState.DELETED.Equals(metadata.State))
+                        {
+                            // Metadata may be missing due to Anti-Virus shutdown. Recreate the metadata for such locally existing folder.
+                            transaction.Put(folderRelativePath, newMetadata.Build());
+                            report.AddCount("missingMetadataError.folder", 1);
+                            LOG.Error($"Metadata missing for folder at '{folderRelativePath}', recreated metadata.");
+                            recreatedMetadata = true;
+                        }
+                    });
                 }
 
-                void DeleteFile()
+                if (!recreatedMetadata)
                 {
-                    LOG.Info($"Deleting file because it was not found remotely: path='{localRelativePath}'");
-                    transaction.Remove(localRelativePath);
-                    File.Delete(localFullPath);
-                    fileDeleted = true;
+                    // Skip this folder, all subfolders and documents.
+                    LOG.Debug($"Skip creating placeholder because folder already exists locally, path='{folderRelativePath}'");
+                }
+            }
+            else
+            {
+                addToCache();
+                LOG.Info($"Created placeholder folder at '{folderRelativePath}'");
+            }
+        }
+
+        private void CreateOrUpdatePlaceholderIfNecessary(IMetadataManagerTransaction transaction, FileMetadata file,
+            string documentRelativePath, MetricsReport report)
+        {
+            string documentFullPath = ToFullPath(documentRelativePath);
+            if (Directory.Exists(documentFullPath))
+            {
+                LOG.Warn($"Unable to create file at {documentRelativePath} a folder by that name already exists");
+                return;
+            }
+
+            var newMetadata = new ResourceMetadata.Builder(timeProvider)
+                .SetId(file.Id)
+                .SetCreatedDate(DateTime.SpecifyKind(file.CreatedDate.ToUniversalTime(), DateTimeKind.Utc))
+                .SetLastUpdatedDate(DateTime.SpecifyKind(file.LastUpdatedDate.ToUniversalTime(), DateTimeKind.Utc))
+                .SetType(ResourceType.FILE)
+                .SetState(ResourceState.PLACEHOLDER)
+                .SetSize(file.Size)
+                .SetCachedSignature(file.Signature);
+
+            var cachedAndValidState = transaction.TryGetValue(documentRelativePath, out var metadata) &&
+                                      !ResourceState.DELETED.Equals(metadata.State) &&
+                                      !ResourceState.RECOVERED.Equals(metadata.State);
+
+            var localDocumentExist = File.Exists(documentFullPath);
+
+            var addToCache = new Action(() =>
+            {
+                // Create file and update cache.
+                using (Profiler.Measure("documentFullPath", documentFullPath,
+                    null, null, null, null, null, null, null, null, null,
+                    null, null, null, null, null, null, null, null, null,
+                    "CreateOrUpdatePlaceholderIfNecessary.File.Create"))
+                {
+                    File.Create(documentFullPath).Close();
+                    transaction.Put(documentRelativePath, newMetadata.Build());
                 }
             });
 
-            if (!fileDeleted)
+            if (cachedAndValidState)
             {
-                LOG.Info($"Keeping local file because it's referenced OR was accessed recently: path='{localRelativePath}'");
-            }
-
-            return fileDeleted;
-        }
-
-        protected bool DeleteLocalOutOfSyncFolder(
-            IMetadataManagerTransaction transaction,
-            string parentFolderRelativePath,
-            string localFolderName,
-            Optional<DateTime> fetchStarted)
-        {
-            string localRelativePath = Path.Combine(parentFolderRelativePath, localFolderName);
-            string localFullPath = ToFullPath(localRelativePath);
-
-            var localChild = new DirectoryInfo(localFullPath);
-
-            // Do the same inside child folders.
-            foreach (var childSubFolder in localChild.GetDirectories())
-            {
-                if (!DeleteLocalOutOfSyncFolder(transaction, parentFolderRelativePath,
-                    Path.Combine(localFolderName, childSubFolder.Name), fetchStarted))
+                if (localDocumentExist)
                 {
-                    return false;
+                    if (metadata.State == ResourceState.PRESENT &&
+                        (file.Size != metadata.Size || !DateTimeTicksPrecisionComparison.EqualsToMillisPrecision(file.LastUpdatedDate.ToUniversalTime(), metadata.LastUpdatedDate) ||
+                        !DateTimeTicksPrecisionComparison.EqualsToMillisPrecision(file.CreatedDate.ToUniversalTime(), metadata.CreatedDate)))
+                    {
+                        LOG.Debug($"File metadata already exists, path='{documentRelativePath}'. will update the metadata.");
+                        transaction.Put(documentRelativePath, newMetadata.Build());
+                    }
+                }
+                else if (journalChangeManager.ExecuteUnlessIsReferenced(documentRelativePath,
+                    Files.ANCESTOR_SUPPLIER,
+                    addToCache)
+                )
+                {
+                    // Cached item found but no corresponding placeholder document, re-create it.
+                    // This could happen if the user accidentally deleted the doc placeholder.
+                    report.AddCount("missingCacheError.document", 1);
+                    LOG.Error($"Cache missing for '{documentRelativePath}', recreated placeholder.");
+                }
+                else
+                {
+                    LOG.Debug($"Skip recreating placeholder because file has pending changes, path='{documentFullPath}'");
                 }
             }
-
-            // Do the same inside child files.
-            foreach (var childSubFile in localChild.GetFiles())
+            else if (localDocumentExist)
             {
-                if (!DeleteLocalOutOfSyncDocument(transaction, parentFolderRelativePath,
-                    Path.Combine(localFolderName, childSubFile.Name), true, fetchStarted))
+                var recoveredFile = false;
+                if (featureManager.IsFeatureEnabled(FeatureName.RecoverResourceWithNoMetadata))
                 {
-                    return false;
-                }
-            }
-
-            bool IsAccessedAfterFetchFolderStarted(string relPath)
-            {
-                if (fetchStarted.HasValue &&
-                    relPath == localRelativePath &&
-                    transaction.TryGetValue(relPath, out var localMetadata) &&
-                    localMetadata.LastAccessedTime >= fetchStarted.Value)
-                {
-                    LOG.Info("Keeping local directory because it was accessed after the fetch folder" +
-                             $" started: path='{relPath}'");
-                    return true;
+                    journalChangeManager.ExecuteUnlessIsReferenced(documentRelativePath, Files.ANCESTOR_SUPPLIER, () =>
+                    {
+                        if (!transaction.TryGetValue(documentRelativePath, out metadata) ||
+                            ResourceState.DELETED.Equals(metadata.State))
+                        {
+                            recoveredFile = RecoverLocalFileIfUnreferenced(transaction, documentRelativePath);
+                        }
+                    });
                 }
 
-                return false;
-            }
-
-            bool deleted = journalChangeManager.ExecuteUnlessIsReferenced(localRelativePath, Files.ANCESTOR_SUPPLIER, IsAccessedAfterFetchFolderStarted, () =>
-            {
-                LOG.Info($"Deleting directory because it was not found remotely: path='{localRelativePath}'");
-                transaction.Remove(localRelativePath);
-                Directory.Delete(localFullPath);
-            });
-
-            if (!deleted)
-            {
-                LOG.Info($"Keeping local directory because it's referenced OR was accessed recently: path='{localRelativePath}'");
-            }
-
-            return deleted;
-        }
-
-        protected bool RecoverLocalFileIfUnreferenced(IMetadataManagerTransaction transaction, string relativePath)
-        {
-            var localFullPath = ToFullPath(relativePath);
-            var fileId = nativeOperations.GetFileId(localFullPath);
-
-            return referenceCountManager.ExecuteUnlessIsReferenced(fileId, () =>
-            {
-                fileRecoverManager.RecoverLocalFile(relativePath, fileId, RecoveryReason.MissingMetadata, Optional.Empty<object>());
-                if (transaction.TryGetValue(relativePath, out _) || File.Exists(localFullPath))
+                if (recoveredFile)
                 {
-                    DeleteLocalOutOfSyncDocument(transaction, Path.GetDirectoryName(relativePath), Path.GetFileName(relativePath), false, Optional.empty<DateTime>());
+                    // Metadata may be missing due to Anti-Virus shutdown. Recreate the metadata for such locally existing file.
+                    addToCache();
+                    report.AddCount("missingMetadataError.document", 1);
+                    LOG.Error($"Metadata missing for document at '{documentRelativePath}', placeholder recreated.");
                 }
-            });
-        }
-
-        protected string ToFullPath(string relativePath)
-        {
-            return pathConverter.ToFullPath(relativePath);
+                else
+                {
+                    LOG.Debug($"Skip creating placeholder because file already exists locally, path='{documentFullPath}'");
+                }
+            }
+            else
+            {
+                addToCache();
+                LOG.Info($"Created placeholder file at '{documentRelativePath}'");
+            }
         }
     }
 
-    /// <summary>
-    /// Represents lock on fetch folder operation.
-    /// We pass in a task provider as fetch folder operations are not idempotent.
-    /// </summary>
-    internal class FetchFolderLock
+    public class Folder
     {
-        private readonly Func<Task<Optional<Folder>>> FetchFolderTaskProvider;
+        public readonly string RelativePath;
+        public readonly List<string> ChildFolderNames;
+        public readonly List<string> ChildFileNames;
 
-        private volatile Task<Optional<Folder>> fetchFolderTask;
-
-        private readonly object fetchFolderTaskLock = new object();
-
-        public FetchFolderLock(Func<Task<Optional<Folder>>> fetchFolderTaskProvider)
+        public Folder(string relativePath, List<string> folderNames, List<string> fileNames)
         {
-            FetchFolderTaskProvider = fetchFolderTaskProvider;
-        }
-
-        public Task<Optional<Folder>> FetchFolderTask
-        {
-            get
-            {
-                if (fetchFolderTask == null)
-                {
-                    lock (fetchFolderTaskLock)
-                    {
-                        if (fetchFolderTask == null)
-                        {
-                            fetchFolderTask = FetchFolderTaskProvider();
-                        }
-                    }
-                }
-
-                return fetchFolderTask;
-            }
+            RelativePath = relativePath;
+            ChildFolderNames = folderNames;
+            ChildFileNames = fileNames;
         }
     }
 }

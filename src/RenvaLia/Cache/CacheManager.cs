@@ -580,7 +580,7 @@ namespace RenvaLia.Cache
         private string GetHardLinkPath(string relativePath, long fileId)
         {
             string linkPath = hardLinkManager.GetHardLinkPath(fileId);
-            if (!fileSystemOperations.FileExits(linkPath))
+            if (!fileSystemOperations.FileExists(linkPath))
             {
                 Optional<long> pathFileId = pathConverter.ToFileId(relativePath);
                 if (!pathFileId.HasValue || pathFileId.Value != fileId)

@@ -47,12 +47,12 @@ namespace RenvaLia.FileSystem
             RenvaLia.Util.Directories.DeleteIfPresent(path);
         }
 
-        public bool FileExits(string path)
+        public bool FileExists(string path)
         {
             return File.Exists(path);
         }
 
-        public bool DirectoryExits(string path)
+        public bool DirectoryExists(string path)
         {
             return Directory.Exists(path);
         }

@@ -23,8 +23,8 @@ namespace RenvaLia.FileSystem
 
         void DeleteFolderIfPresent(string path);
 
-        bool FileExits(string path);
+        bool FileExists(string path);
 
-        bool DirectoryExits(string path);
+        bool DirectoryExists(string path);
     }
 }

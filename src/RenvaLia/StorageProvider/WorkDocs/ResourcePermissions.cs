@@ -178,7 +178,7 @@ namespace RenvaLia.StorageProvider.WorkDocs {
 
             //only can happen between a symbolic linkand the place its being pointed to
             string newFullPath = pathConverter.ToFullPath(newRelativePath);
-            bool componentExist = isDirectory ? fileSystemOperations.DirectoryExits(newFullPath) : fileSystemOperations.FileExits(newFullPath);
+            bool componentExist = isDirectory ? fileSystemOperations.DirectoryExists(newFullPath) : fileSystemOperations.FileExists(newFullPath);
 
             if (!componentExist) {
                 return false;

@@ -36,12 +36,13 @@ namespace WorkDrive.Tests.Client
         [InlineData("benchmark-enumerate-folder", "Get files and folders", "")]
         [InlineData("benchmark-write-file", "Write", "--char-count 1000")]
         [InlineData("benchmark-copy-folder", "CopyDirectory", "--generate-file 3 --generate-size 100")]
+        [InlineData("benchmark-copy-folder", "CopyDirectory", "--generate-file 3 --generate-size 100 --target-folder {drive}")]
         public void AVerbRunsItsCaseOnTheDriveAndWritesItsMeasurementsAndStatistics(string verb, string measured, string options)
         {
             File.WriteAllText(Path.Combine(Benchmark.DriveSharedWithMePath, "shared.txt"), "shared");
             string[] args = new[] { verb, "--no-launch-drive", "--no-reference", "--output-folder", output, "--upload-metric", "Case",
                     "--source-folder", Path.Combine(drive, "source"), "--next-target-folder", Path.Combine(drive, "back") }
-                .Concat(options.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).ToArray();
+                .Concat(options.Replace("{drive}", drive).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).ToArray();
             var metrics = new List<string>();
             Benchmark.DefaultExecutor.BenchmarkMetricAdded = (name, method, duration, properties) => metrics.Add(name);
 

@@ -59,8 +59,9 @@ namespace EvmeLor.SystemCases {
                 SourceFolder = Path.Combine(Path.GetTempPath(), folderName);
             }
             if (String.IsNullOrEmpty(TargetFolder)) {
-                TargetFolder = Path.Combine(Benchmark.DriveMyDocumentPath, folderName);
+                TargetFolder = Benchmark.DriveMyDocumentPath;
             }
+            TargetFolder = Path.Combine(TargetFolder, folderName);
             if (String.IsNullOrEmpty(NextTargetFolder)) {
                 NextTargetFolder = Path.Combine(Path.GetTempPath(), folderName + "-back");
             }

@@ -31,6 +31,7 @@ namespace DordeLix.IPC
         Func<string, bool> OpenInDefaultWebBrowserProvider { set; }
         Func<string, ContextMenuOption> ContextMenuOptionsProvider { set; }
         Func<bool> ToggleSyncFavoritesProvider { set; }
+        Func<bool> GetSyncFavoritesStatusProvider { set; }
         Func<bool> ToggleOfflineModeProvider { set; }
         Func<bool> TogglePreviewModeProvider { set; }
         Func<bool> GetOfflineModeProvider { set; }

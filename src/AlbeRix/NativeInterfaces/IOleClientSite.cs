@@ -11,8 +11,8 @@ namespace AlbeRix.NativeInterfaces
     public interface IOleClientSite
     {
         void SaveObject();
-        void GetMoniker(uint dwAssign, uint dwWhichMoniker, [MarshalAs(UnmanagedType.Interface)] object ppmk);
-        void GetContainer([MarshalAs(UnmanagedType.Interface)] object ppContainer);
+        void GetMoniker(uint dwAssign, uint dwWhichMoniker, [MarshalAs(UnmanagedType.Interface)] out object ppmk);
+        void GetContainer([MarshalAs(UnmanagedType.Interface)] out object ppContainer);
         void ShowObject();
         void OnShowWindow([MarshalAs(UnmanagedType.Bool)] bool fShow);
         void RequestNewObjectLayout();

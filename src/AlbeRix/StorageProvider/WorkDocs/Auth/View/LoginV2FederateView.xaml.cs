@@ -222,8 +222,9 @@ namespace AlbeRix.StorageProvider.WorkDocs.Auth.View
         {
         }
 
-        public void GetMoniker(uint dwAssign, uint dwWhichMoniker, object ppmk)
+        public void GetMoniker(uint dwAssign, uint dwWhichMoniker, out object ppmk)
         {
+            ppmk = null;
         }
 
         public void ShowObject()
@@ -238,7 +239,7 @@ namespace AlbeRix.StorageProvider.WorkDocs.Auth.View
         {
         }
 
-        public void GetContainer(object ppContainer)
+        public void GetContainer(out object ppContainer)
         {
             ppContainer = this;
         }
